@@ -1,0 +1,89 @@
+namespace Ralrelia.Guest.Core.Services.Nt.Internal
+{
+    using System;
+    using System.Runtime.InteropServices;
+    using Microsoft.Win32.SafeHandles;
+
+    /// <summary>
+    /// This class declares a list of wrappers to the low-level Nt native methods.
+    /// </summary>
+    //// ReSharper disable once InconsistentNaming - this name is the name of a Windows dll
+    internal static class NtNativeMethods
+    {
+        /// <summary>
+        /// Translate an NT status to a Win32 error.
+        /// </summary>
+        /// <param name="status">The NT status.</param>
+        /// <returns>The Win32 error.</returns>
+        [DllImport("NtDll.dll", SetLastError = false, CharSet = CharSet.Unicode)]
+        public static extern int RtlNtStatusToDosError(int status);
+
+        /// <summary>
+        /// Opens an existing object directory.
+        /// </summary>
+        /// <param name="handle">On return, the object handle.</param>
+        /// <param name="access">The access mask.</param>
+        /// <param name="attributes">The object attributes.</param>
+        /// <returns>An NT status code.</returns>
+        [DllImport("NtDll.dll", SetLastError = false, CharSet = CharSet.Unicode)]
+        public static extern int NtOpenDirectoryObject(out SafeFileHandle handle, [In] int access, [In] ref ObjectAttributes attributes);
+
+        /// <summary>
+        /// Open a symbolic link object.
+        /// </summary>
+        /// <param name="handle">On return, the handle. </param>
+        /// <param name="access">The access mask.</param>
+        /// <param name="attributes">The attributes.</param>
+        /// <returns>An NT status code.</returns>
+        [DllImport("NtDll.dll", SetLastError = false, CharSet = CharSet.Unicode)]
+        public static extern int NtOpenSymbolicLinkObject(out SafeFileHandle handle, [In] int access, [In] ref ObjectAttributes attributes);
+
+        /// <summary>
+        /// Queries the specified information about the specified object.
+        /// </summary>
+        /// <param name="handle">An open handle to the object for which to obtain information.</param>
+        /// <param name="infoClass">Specifies a member of the OBJECT_INFORMATION_CLASS enumeration.</param>
+        /// <param name="buffer"> Buffer that receives the requested information. </param>
+        /// <param name="bufferSize">Specifies the size, in bytes, of the buffer pointed to by the ObjectInformation parameter.</param>
+        /// <param name="returnLength">Optional pointer to a location where the function writes the actual size of the information requested.</param>
+        /// <returns>NT status code.</returns>
+        [DllImport("NtDll.dll", SetLastError = false, CharSet = CharSet.Unicode)]
+        public static extern int NtQueryObject(SafeHandle handle, ObjectInformationClass infoClass, IntPtr buffer, int bufferSize, out int returnLength);
+
+        /// <summary>
+        /// Enumerate an object directory.
+        /// </summary>
+        /// <param name="handle">The directory handle.</param>
+        /// <param name="buffer">The buffer.</param>
+        /// <param name="bufferLength">Length of the buffer.</param>
+        /// <param name="returnSingleEntry">If true, return just one entry. </param>
+        /// <param name="restartScan">If true, start the scan from the beginning.</param>
+        /// <param name="context">The context.</param>
+        /// <param name="returnLength">On return, the required buffer length.</param>
+        /// <returns>An NT status code.</returns>
+        [DllImport("NtDll.dll", SetLastError = false, CharSet = CharSet.Unicode)]
+        public static extern int NtQueryDirectoryObject(SafeHandle handle, IntPtr buffer, int bufferLength, [MarshalAs(UnmanagedType.U1)] bool returnSingleEntry, [MarshalAs(UnmanagedType.U1)] bool restartScan, ref int context, out int returnLength);
+
+        /// <summary>
+        /// Query the target of a symbolic link.
+        /// </summary>
+        /// <param name="link">The symbolic link object.</param>
+        /// <param name="target">On return, the target name.</param>
+        /// <param name="requiredLength">The required length.</param>
+        /// <returns>An NT status.</returns>
+        [DllImport("NtDll.dll", SetLastError = false, CharSet = CharSet.Unicode)]
+        public static extern int NtQuerySymbolicLinkObject(SafeHandle link, ref UnicodeString target, out uint requiredLength);
+
+        /// <summary>
+        /// Query volume information.
+        /// </summary>
+        /// <param name="handle">The volume handle.</param>
+        /// <param name="statusBlock">An IO status block.</param>
+        /// <param name="buffer">A buffer.</param>
+        /// <param name="bufferLength">The buffer length.</param>
+        /// <param name="infoClass">The information requested class.</param>
+        /// <returns>An NT status code.</returns>
+        [DllImport("NtDll.dll", SetLastError = false, CharSet = CharSet.Unicode)]
+        public static extern int NtQueryVolumeInformationFile(SafeHandle handle, ref IoStatusBlock statusBlock, IntPtr buffer, int bufferLength, FsInformationClass infoClass);
+    }
+}
