@@ -3,6 +3,7 @@ namespace Obrotro.Utils.Diagnostics
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
+    using System.Runtime.CompilerServices;
     using System.Text;
 
     /// <summary>
@@ -25,6 +26,21 @@ namespace Obrotro.Utils.Diagnostics
         SummaryHidden = 5,
         ShortHidden = 6,
         DefaultHidden = 7,
+        /// <summary>
+        /// The names the callers use, each on the level of the same meaning above; a digit or
+        /// number in the name is its level.
+        /// </summary>
+        Critical = 0, Alarm = 0,
+        ERROR = 1, Fail = 1, AoError = 1, FunctionTraceError = 1, Important = 1, INFO1 = 1,
+        Warn = 2, FunctionTraceWarning = 2, FunctionTraceAlert = 2, AoImpacting = 2, DORQA = 2, MIN2 = 2, PROD = 2, Prod = 2,
+        BASIC_LOG = 3, High = 3, Notice = 3, DEV3 = 3, Info3 = 3,
+        INFO = 4, Info4 = 4, Normal = 4, FunctionTraceNormal = 4, AO_INFO = 4, MODERATE_TRACING = 4, Comment = 4,
+        Flow = 5, FUNCTION_LOG = 5, Advanced = 5,
+        Detail = 6, Detailed = 6, Diagnose = 6, Diagnostic = 6, Low = 6,
+        Trace = 7, TRACE = 7,
+        Debug = 9, FunctionTraceDebug = 9, Verbose = 9, VERBOSE = 9, FunctionTraceVerbose = 9, VERBOSE_LOG = 9,
+        Trivial = 9, FinestInfo = 9, Lowest = 9, Sensitive = 9,
+        Ten = 10, Twenty = 20, Thirty = 30,
         /// <summary>
         /// The levels skip 8, so no member produces the "8" categories, though a cast value could.
         /// </summary>
@@ -99,6 +115,27 @@ namespace Obrotro.Utils.Diagnostics
                 // cast value into a large one, which is capped too.
                 FunctionTrace._MaxLevel = ((uint)value < (uint)FunctionTraceLevel.Full) ? value : FunctionTraceLevel.Full;
             }
+        }
+
+        /// <summary>
+        /// Entry trace of the calling method, found on the stack.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static FunctionTrace Enter()
+        {
+            return Enter(new StackFrame(1).GetMethod());
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static FunctionTrace Enter(FunctionTraceLevel level)
+        {
+            return Enter(new StackFrame(1).GetMethod(), level);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static FunctionTrace Enter(FunctionTraceLevel level, string format, params object[] args)
+        {
+            return Enter(new StackFrame(1).GetMethod(), level, format, args);
         }
 
         public static FunctionTrace Enter(System.Reflection.MethodBase method)
