@@ -11,6 +11,13 @@ fi
 
 dotnet build LayeringAndPortica.sln -nologo -v:q
 
+# The advapi32 stand-in (stubs/native) goes beside upl-support.exe, wherever it was built or copied.
+mkdir -p stubs/native/obj
+gcc -shared -fPIC -o stubs/native/obj/libadvapi32.so stubs/native/advapi32.c
+for exe in */bin/*/*/upl-support.exe tests/*/bin/*/*/upl-support.exe; do
+  if [ -f "$exe" ]; then cp stubs/native/obj/libadvapi32.so "$(dirname "$exe")/"; fi
+done
+
 [ "${1:-}" = "test" ] || exit 0
 
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
