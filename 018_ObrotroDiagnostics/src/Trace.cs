@@ -32,10 +32,17 @@ namespace Obrotro.Diagnostics
                 ?? Attribute.GetCustomAttribute(moduleType.Assembly, typeof(TracingModuleAttribute)));
             Guid provider = module.Guid;
             // The provider is registered at the first trace, so making a Trace calls no native code.
+            // Where the host has no ETW, the handle stays 0 and tracing is off: a trace never stops the caller.
             _handle = new Lazy<long>(() =>
             {
-                long handle;
-                EventRegister(ref provider, IntPtr.Zero, IntPtr.Zero, out handle);
+                long handle = 0;
+                try
+                {
+                    EventRegister(ref provider, IntPtr.Zero, IntPtr.Zero, out handle);
+                }
+                catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+                {
+                }
                 return handle;
             });
         }
@@ -86,12 +93,15 @@ namespace Obrotro.Diagnostics
         /// </summary>
         private bool IsEnabled(int category, int level)
         {
-            return EventProviderEnabled(_handle.Value, (byte)level, Keyword((Category)(category + 1)));
+            return _handle.Value != 0 && EventProviderEnabled(_handle.Value, (byte)level, Keyword((Category)(category + 1)));
         }
 
         private void Write(Category category, byte level, string message)
         {
-            EventWriteString(_handle.Value, level, Keyword(category), message);
+            if (_handle.Value != 0)
+            {
+                EventWriteString(_handle.Value, level, Keyword(category), message);
+            }
         }
 
         private static ulong Keyword(Category category)
