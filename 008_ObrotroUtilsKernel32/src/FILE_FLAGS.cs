@@ -7,7 +7,8 @@ namespace Obrotro.Utils.Kernel32
         /// <summary>
         /// Same bit as OPEN_MODE.OVERLAPPED; both must stay 0x40000000.
         /// </summary>
-        OVERLAPPED = 0x40000000
+        OVERLAPPED = 0x40000000,
+        FILE_FLAG_OVERLAPPED = OVERLAPPED
 
     };
 }

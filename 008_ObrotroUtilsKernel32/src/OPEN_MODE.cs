@@ -14,6 +14,10 @@ namespace Obrotro.Utils.Kernel32
         OVERLAPPED = 0x40000000,
         WRITE_DAC = 0x00040000,
         WRITE_OWNER = 0x00080000,
-        ACCESS_SYSTEM_SECURITY = 0x01000000
+        ACCESS_SYSTEM_SECURITY = 0x01000000,
+        /// <summary>
+        /// The winbase.h names of the same bits.
+        /// </summary>
+        PIPE_ACCESS_DUPLEX = DUPLEX, FILE_FLAG_OVERLAPPED = OVERLAPPED, FILE_FLAG_FIRST_PIPE_INSTANCE = FIRST_PIPE_INSTANCE
     }
 }

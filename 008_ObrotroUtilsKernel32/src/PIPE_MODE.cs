@@ -11,5 +11,10 @@ namespace Obrotro.Utils.Kernel32
         READ_MESSAGE = 0x00000002,
         TYPE_MESSAGE = 0x00000004,
         MESSAGE = READ_MESSAGE | TYPE_MESSAGE,
+        /// <summary>
+        /// The winbase.h names; PIPE_ACCESS_MESSAGE, as callers write it, is the message type bit.
+        /// </summary>
+        PIPE_WAIT = WAIT, READMODE_MESSAGE = READ_MESSAGE, PIPE_READMODE_MESSAGE = READ_MESSAGE,
+        PIPE_TYPE_MESSAGE = TYPE_MESSAGE, PIPE_ACCESS_MESSAGE = TYPE_MESSAGE,
     }
 }
