@@ -8,7 +8,7 @@ namespace Obrotro.LaunchErrorReporter
     /// ETW provider for launch error events. The event is written only when a session enables the
     /// provider at its level and keywords.
     /// </summary>
-    public static class CTX_LAUNCH_ERROR_REPORTER_PROVIDER
+    public static class GALRETIA_LAUNCH_ERROR_REPORTER_PROVIDER
     {
         internal static EventProviderVersionTwo m_provider = new EventProviderVersionTwo(new Guid("a1a75687-ac88-432f-b22c-d4b6e3e7ce5a"));
 

@@ -166,6 +166,48 @@ namespace Obrotro.StackControlCallback
 	}
 
 	/// <summary>
+	/// IStackControlCallback3 to IStackControlCallback5 link the chain from 2 to 6; this service
+	/// calls none of their own methods. The broker's type library that holds their IIDs and the
+	/// class id is not in this tree: the GUIDs here stand for them.
+	/// </summary>
+	[Guid("4C09CCA0-A2CE-4EB1-945B-14747EF04818")]
+	[ComImport]
+	public interface IStackControlCallback3 : IStackControlCallback2
+	{
+	}
+
+	[Guid("CAFAA30E-0EB3-47A4-BA71-6F778D5EADA8")]
+	[ComImport]
+	public interface IStackControlCallback4 : IStackControlCallback3
+	{
+	}
+
+	[Guid("F4881899-BC8A-41D6-93F2-D524A0C59353")]
+	[ComImport]
+	public interface IStackControlCallback5 : IStackControlCallback4
+	{
+	}
+
+	/// <summary>
+	/// The broker agent's coclass: new StackControlCallback() creates StackControlCallbackClass
+	/// and hands back its default interface, IStackControlCallback3. The other interfaces are
+	/// reached by casting, which queries the object for them.
+	/// </summary>
+	[Guid("4C09CCA0-A2CE-4EB1-945B-14747EF04818")]
+	[CoClass(typeof(StackControlCallbackClass))]
+	[ComImport]
+	public interface StackControlCallback : IStackControlCallback3
+	{
+	}
+
+	[Guid("B6A35A02-4B4A-422F-9FDB-B6AB22F8E958")]
+	[ClassInterface(ClassInterfaceType.None)]
+	[ComImport]
+	public class StackControlCallbackClass
+	{
+	}
+
+	/// <summary>
 	/// Derives from IStackControlCallback5, so its slots follow that whole chain of inherited
 	/// interfaces.
 	/// </summary>

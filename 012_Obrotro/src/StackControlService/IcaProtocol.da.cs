@@ -17,4 +17,16 @@ namespace Obrotro.StackControlService
         USE_UDP,
         UDP_WITH_FALLBACK_TO_TCP
     }
+
+    /// <summary>
+    /// The service's own copy of the protocol enum: the callback one's values, and UNKNOWN after
+    /// them for a broker that names no protocol.
+    /// </summary>
+    public enum PROTOCOL_TYPE
+    {
+        PROTOCOL_TYPE_CONSOLE,
+        PROTOCOL_TYPE_ICA,
+        PROTOCOL_TYPE_RDP,
+        PROTOCOL_TYPE_UNKNOWN
+    }
 }

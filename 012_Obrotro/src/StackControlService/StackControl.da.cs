@@ -3,7 +3,6 @@ namespace Obrotro.StackControlService
     using System;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
-    using global::Obrotro.StackControlCallback;
 
     /// <summary>
     /// DispIds step by 0x10 up to 0x600300C0, then by 1. New methods must go at the end of the
@@ -104,5 +103,101 @@ namespace Obrotro.StackControlService
         [DispId(0x600300C3)]
         [MethodImpl(MethodImplOptions.InternalCall)]
         bool GetRecordingStatus([In] Guid SessionKey, out bool IsRecording);
+    }
+
+    /// <summary>
+    /// IStackControl2 to IStackControl5 each add the next PrepareForConnection form after the
+    /// inherited slots, as IStackControl's DispIds continue by 1. The broker's type library that
+    /// holds their IIDs is not in this tree: the GUIDs here stand for them.
+    /// </summary>
+    [ComImport]
+    [Guid("F6B644B4-3F22-44B5-A9BD-2DEA8A0FA6CD")]
+    public interface IStackControl2 : IStackControl
+    {
+        [DispId(0x600300C4)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        ProtocolIPPortDetails PrepareForConnection2([In] PROTOCOL_TYPE Protocol, [In] Guid SessionKey, [In] int IsReconnect,
+            [In] uint Timeout, [In] [MarshalAs(UnmanagedType.BStr)] string ClientIpAddress, [In] IP_ADDRESS_TYPE ClientIpAddressType,
+            out ProtocolUdpPortDetails udpPortDetails);
+    }
+
+    [ComImport]
+    [Guid("90554662-745E-41EF-BED0-089E0B81F31F")]
+    public interface IStackControl3 : IStackControl2
+    {
+        [DispId(0x600300C5)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        ProtocolIPPortDetails PrepareForConnection3([In] PROTOCOL_TYPE Protocol, [In] Guid SessionKey, [In] int IsReconnect,
+            [In] uint Timeout, [In] [MarshalAs(UnmanagedType.BStr)] string ClientIpAddress, [In] IP_ADDRESS_TYPE ClientIpAddressType,
+            out uint rendezvousEnabled, out ProtocolUdpPortDetails udpPortDetails);
+
+        [DispId(0x600300C6)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        uint PrepareRendezvousConnection([In] int protocol, [In] [MarshalAs(UnmanagedType.BStr)] string token,
+            [In] [MarshalAs(UnmanagedType.BStr)] string fqdn, [In] ushort port, out RendezvousDetails rendezvousDetails);
+    }
+
+    [ComImport]
+    [Guid("8582956B-DD85-4F96-A73A-CC32107DB17E")]
+    public interface IStackControl4 : IStackControl3
+    {
+        [DispId(0x600300C7)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        ProtocolIPPortDetails PrepareForConnection4([In] PROTOCOL_TYPE Protocol, [In] Guid SessionKey, [In] int IsReconnect,
+            [In] uint Timeout, [In] [MarshalAs(UnmanagedType.BStr)] string ClientIpAddress, [In] IP_ADDRESS_TYPE ClientIpAddressType,
+            [In] [MarshalAs(UnmanagedType.BStr)] string transactionId, out uint rendezvousEnabled, out ProtocolUdpPortDetails udpPortDetails);
+
+        [DispId(0x600300C8)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        uint PrepareRendezvousConnection2([In] int protocol, [In] [MarshalAs(UnmanagedType.BStr)] string token,
+            [In] [MarshalAs(UnmanagedType.BStr)] string fqdn, [In] ushort port, [In] [MarshalAs(UnmanagedType.BStr)] string transactionId,
+            [In] int rendezvousVersion, out RendezvousDetails rendezvousDetails);
+    }
+
+    [ComImport]
+    [Guid("1AC81A14-0D93-4A24-BF03-809B61ADC850")]
+    public interface IStackControl5 : IStackControl4
+    {
+        [DispId(0x600300C9)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        ProtocolIPPortDetails PrepareForConnection5([In] PROTOCOL_TYPE Protocol, [In] Guid SessionKey, [In] int IsReconnect,
+            [In] uint Timeout, [In] [MarshalAs(UnmanagedType.BStr)] string ClientIpAddress, [In] IP_ADDRESS_TYPE ClientIpAddressType,
+            [In] [MarshalAs(UnmanagedType.BStr)] string transactionId, [MarshalAs(UnmanagedType.BStr)] out string VdaAuthInfo,
+            out uint rendezvousEnabled, out ProtocolUdpPortDetails udpPortDetails);
+    }
+
+    /// <summary>
+    /// The TCP side of a prepared connection, returned by value from every PrepareForConnection
+    /// form, so it keeps the same layout rules as the other records.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 8)]
+    public struct ProtocolIPPortDetails
+    {
+        public uint IcaRdpPort;
+        public uint SslPort;
+        public uint CgpPort;
+        public uint Html5Port;
+        [MarshalAs(UnmanagedType.BStr)]
+        public string IpAddress;
+        public IP_ADDRESS_TYPE IpAddressType;
+    }
+
+    /// <summary>
+    /// The UDP side, from PrepareForConnection2 on.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 8)]
+    public struct ProtocolUdpPortDetails
+    {
+        public uint UdpIcaPort;
+        public uint UdpDtlsPort;
+        public uint UdpCgpPort;
+        public uint UdpHtml5Port;
+        public HDX_OVER_UDP HdxOverUdp;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 8)]
+    public struct RendezvousDetails
+    {
+        public uint Status;
     }
 }
