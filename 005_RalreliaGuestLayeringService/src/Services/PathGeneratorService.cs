@@ -10,7 +10,6 @@ using Uni.Core.Base.Extensions;
 using Uni.Core.Interfaces;
 using log4net;
 using Uni.Core.Contract;
-using Ralrelia.Uni.ServicesUtil;
 using Uni.Core.Contract.GuestServices;
 
 namespace Ralrelia.Guest.LayeringService.Services {

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using log4net;
 using log4net.Core;
 using Uni.Core.Base.Extensions;
-using Uni.Core.Contract.GuestServices.LayerWinServices;
+using static Uni.Core.Contract.GuestServices.LayerWinServices;
 using Uni.Core.EventManager.Interfaces;
 using Uni.Core.Interfaces;
 using Uni.Core.Models;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using Ralrelia.Guest.Core.Services;
 using Ralrelia.Guest.Core.Services.Interfaces;
-using Uni.Core.Contract.GuestServices.LayerWinServices;
+using static Uni.Core.Contract.GuestServices.LayerWinServices;
 using Uni.Core.Interfaces;
 using Ralrelia.Guest.LayeringService.Interfaces;
 using Ralrelia.Guest.LayeringService.RegistryServices;

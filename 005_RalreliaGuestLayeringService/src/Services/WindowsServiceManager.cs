@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 using log4net;
 using Uni.Core.Base.Extensions;
-using Uni.Core.Contract.GuestServices.LayerWinServices;
+using static Uni.Core.Contract.GuestServices.LayerWinServices;
 using Uni.Core.Services;
 using Ralrelia.Guest.Core.Services.Interfaces;
 using Ralrelia.Guest.LayeringService.Interfaces;

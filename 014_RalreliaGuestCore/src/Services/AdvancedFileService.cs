@@ -5,7 +5,7 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
-using Pelbenor.Core.Interfaces;
+using Uni.Core.Interfaces;
 using Ralrelia.Guest.Core.Services.Interfaces;
 
 namespace Ralrelia.Guest.Core.Services

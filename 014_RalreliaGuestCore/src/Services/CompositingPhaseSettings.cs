@@ -1,4 +1,4 @@
-using Pelbenor.Core.Contract.GuestServices;
+using Uni.Core.Contract.GuestServices;
 
 namespace Ralrelia.Guest.Core.Services
 {

@@ -1,7 +1,7 @@
 using System;
 using log4net;
-using Pelbenor.Core.Base.Extensions;
-using Pelbenor.Core.Interfaces;
+using Uni.Core.Base.Extensions;
+using Uni.Core.Interfaces;
 
 namespace Ralrelia.Guest.Core.Services
 {

@@ -1,7 +1,7 @@
 using System;
 using System.IO.MemoryMappedFiles;
-using Pelbenor.Core.Base;
-using Pelbenor.Core.Base.Interfaces;
+using Uni.Core.Base;
+using Uni.Core.Base.Interfaces;
 
 namespace Ralrelia.Guest.Core.Utilities
 {

@@ -1,6 +1,6 @@
-using Pelbenor.Core.Contract.GuestServices;
-using Pelbenor.Core.Contract.Results;
-using Pelbenor.Core.Handlers.Exceptions;
+using Uni.Core.Contract.GuestServices;
+using Uni.Core.Contract.Results;
+using Uni.Core.Handlers.Exceptions;
 using Ralrelia.Guest.Core.Services.VirtualDisks;
 
 namespace Ralrelia.Guest.Core.Utilities

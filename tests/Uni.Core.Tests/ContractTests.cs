@@ -1,0 +1,51 @@
+using System;
+using Uni.Core.Contract.GuestServices;
+using Uni.Core.Contract.Results;
+using Uni.Core.Contract.Results.Interfaces;
+using Uni.Core.Handlers.Exceptions;
+using Uni.Core.ResourceManagement;
+using Uni.Core.Resources;
+using Uni.Core.Services;
+using Xunit;
+
+namespace Uni.Core.Tests
+{
+    public class ContractTests
+    {
+        [Fact]
+        public void GlobalizedErrorExceptionCarriesItsCategoryToTheApplicationError()
+        {
+            var inner = new InvalidOperationException("disk gone");
+            var exception = GlobalizedErrorException.Create(ErrorMessageId.USERLAYERBOGUSSIZE,
+                new UserLayerBogusSizeCategory { SpecifiedSize = "900", MinimumSize = "1", MaximumSize = "500" }, inner);
+
+            var error = exception.GetError();
+            Assert.Equal("The user layer size of 900 GB is outside the allowed range of 1 to 500 GB.", string.Format("{0:M}", error));
+            Assert.Equal("disk gone", string.Format("{0:D}", error));
+            Assert.Equal("900", error.CategoryData["SpecifiedSize"]);
+
+            // A user layer error shows the resource its category names, or the share's own message.
+            var named = GlobalizedErrorException.Create(ErrorMessageId.UserLayerError,
+                new DriversNotSignedCategory { MessageResourceId = nameof(ErrorMessages.ULayerUserLayerRepairFailureMessage) });
+            Assert.True(named is IApplicationError<UserLayerErrorCategory>);
+            Assert.Equal(ErrorMessages.ULayerUserLayerRepairFailureMessage, named.GetError().ToString());
+            var custom = GlobalizedErrorException.Create(ErrorMessageId.UserLayerError,
+                new UserLayerErrorCategory { MessageResourceId = new FormattableResource("Arg0", "Call the help desk: 555").ToString() });
+            Assert.Equal("Call the help desk: 555", custom.Message);
+        }
+
+        [Fact]
+        public void LayerInfoFileIsReadFromJson()
+        {
+            var file = new JsonConverter().Deserialize<LayerInfoFile>(
+                "{\"LayerInfos\":[{\"Id\":42,\"Name\":\"Office\",\"Priority\":7,\"OsLayerId\":null,\"CompositingPhase\":\"UserLogon\"," +
+                "\"RevisionInfos\":[{\"Id\":42,\"FileName\":\"Office_3.vhd\",\"Revision\":3}]}]}");
+
+            var layer = Assert.Single(file.LayerInfos);
+            Assert.Equal(42, layer.Id);
+            Assert.Null(layer.OsLayerId);
+            Assert.Equal(CompositingPhase.UserLogon, layer.CompositingPhase);
+            Assert.Equal("Office_3.vhd", Assert.Single(layer.RevisionInfos).FileName);
+        }
+    }
+}
