@@ -1,4 +1,3 @@
-using System.Runtime.Remoting.Messaging;
 using System.Threading.Tasks;
 using Castle.MicroKernel.Registration;
 using Castle.MicroKernel.SubSystems.Configuration;
@@ -10,7 +9,7 @@ using Uni.Core.Services;
 namespace Uni.Core.Installers
 {
     /// <summary>
-    /// Task, Task.Factory and the logical call context as services.
+    /// Task and Task.Factory as services.
     /// </summary>
     public class TaskInstaller : IWindsorInstaller
     {
@@ -18,8 +17,7 @@ namespace Uni.Core.Installers
         {
             container.Register(
                 Component.For<ITaskUtil>().StaticallyImplementedBy(typeof(Task)),
-                Component.For<ITaskFactory>().ImplementedBy<TaskFactoryService>(),
-                Component.For<ICallContext>().StaticallyImplementedBy(typeof(CallContext)));
+                Component.For<ITaskFactory>().ImplementedBy<TaskFactoryService>());
         }
     }
 
