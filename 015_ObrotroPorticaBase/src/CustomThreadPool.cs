@@ -298,6 +298,14 @@ namespace Obrotro.Portica.Base
         }
 
         /// <summary>
+        /// The process-wide pool, the one held by Singleton&lt;CustomThreadPool&gt;.
+        /// </summary>
+        public static CustomThreadPool Instance
+        {
+            get { return Singleton<CustomThreadPool>.Instance; }
+        }
+
+        /// <summary>
         /// The maximum number of threads of a thread pool.
         /// If the new max threads setting is less than the minimum # of threads, argumant exception will be thrown
         /// </summary>

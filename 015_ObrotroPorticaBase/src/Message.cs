@@ -460,15 +460,6 @@ namespace Obrotro.Portica.Base
     }
 
     /// <summary>
-    /// Interface for message argument values that are known at compile time.
-    /// Do not remove the member functions without having removed all references to the interface.
-    /// </summary>
-    public interface IIntValue
-    {
-        int Value { get; }
-    }
-
-    /// <summary>
     /// Classes implementing the message argument values that are known at compile time.
     /// </summary>
     public struct IntValue0 : IIntValue { public int Value { get { return 0;  } } }

@@ -21,7 +21,7 @@ namespace Obrotro.Portica.Base
         ///  Construct an empty or null request message
         /// </summary>
         public MsgSSOnAADNonceReq()
-            : base(MessageType.MSG_SSONAAD_NONCE_REQ)
+            : base(MessageTypeSSOnAADNonceReq)
         {
         }
 		
@@ -32,7 +32,7 @@ namespace Obrotro.Portica.Base
         ///  The data buffer that holds the already serialized MsgSSOnAADNonceReq message.
         /// </param>
         public MsgSSOnAADNonceReq(IOData ioData)
-            : base(MessageType.MSG_SSONAAD_NONCE_REQ, ioData)
+            : base(MessageTypeSSOnAADNonceReq, ioData)
         {
         }
 
@@ -43,7 +43,7 @@ namespace Obrotro.Portica.Base
         ///  correlation ID to correlate request with corresponding response and other log messages
         /// </param>
         public MsgSSOnAADNonceReq(Guid correlationId)
-            : base(MessageType.MSG_SSONAAD_NONCE_REQ)
+            : base(MessageTypeSSOnAADNonceReq)
         {
             _correlationId = correlationId;
         }
@@ -127,7 +127,7 @@ namespace Obrotro.Portica.Base
         ///  Construct an empty or null response message
         /// </summary>
         public MsgSSOnAADNonceAsyncRsp()
-            : base(MessageType.MSG_SSONAAD_NONCE_ASYNC_RSP)
+            : base(MessageTypeSSOnAADNonceAsyncRsp)
         {
         }
 		
@@ -138,7 +138,7 @@ namespace Obrotro.Portica.Base
         ///  The data buffer that holds the already serialized MsgSSOnAADNonceAsyncRsp message.
         /// </param>
         public MsgSSOnAADNonceAsyncRsp(IOData ioData)
-            : base(MessageType.MSG_SSONAAD_NONCE_ASYNC_RSP, ioData)
+            : base(MessageTypeSSOnAADNonceAsyncRsp, ioData)
         {
         }
 
@@ -152,7 +152,7 @@ namespace Obrotro.Portica.Base
         ///  correlation ID to correlate request with corresponding response and other log messages
         /// </param>
         public MsgSSOnAADNonceAsyncRsp(byte[] nonce, Guid correlationId, int sessionId, int result)
-            : base(MessageType.MSG_SSONAAD_NONCE_ASYNC_RSP)
+            : base(MessageTypeSSOnAADNonceAsyncRsp)
         {
             // A null nonce is rejected here so the field keeps the never-null rule that Serialize
             // depends on.

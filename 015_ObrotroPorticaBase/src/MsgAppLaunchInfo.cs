@@ -15,7 +15,7 @@ namespace Obrotro.Portica.Base
         /// Construct an empty or null request message
         /// </summary>
         public MsgAppLaunchInfoReq()
-            : base(MessageType.MSG_APP_LAUNCH_INFO_REQ)
+            : base(MessageTypeAppLaunchInfoReq)
         {
         }
 
@@ -26,7 +26,7 @@ namespace Obrotro.Portica.Base
         /// The data buffer that holds the already serialized MsgAppLaunchInfoReq message.
         /// </param>
         public MsgAppLaunchInfoReq(IOData ioData)
-            : base(MessageType.MSG_APP_LAUNCH_INFO_REQ, ioData)
+            : base(MessageTypeAppLaunchInfoReq, ioData)
         {
         }
 
@@ -37,7 +37,7 @@ namespace Obrotro.Portica.Base
         /// Browser name of the pending application launch.
         /// </param>
         public MsgAppLaunchInfoReq(string browserName)
-            : base(MessageType.MSG_APP_LAUNCH_INFO_REQ)
+            : base(MessageTypeAppLaunchInfoReq)
         {
             // Stored without a null check; what a null string does on the wire is up to
             // IOData.Append.
@@ -104,7 +104,7 @@ namespace Obrotro.Portica.Base
         /// Construct an empty or null response message
         /// </summary>
         public MsgAppLaunchInfoRsp()
-            : base(MessageType.MSG_APP_LAUNCH_INFO_RSP)
+            : base(MessageTypeAppLaunchInfoRsp)
         {
         }
 
@@ -115,7 +115,7 @@ namespace Obrotro.Portica.Base
         /// The data buffer that holds the already serialized MsgAppLaunchInfoRsp message.
         /// </param>
         public MsgAppLaunchInfoRsp(IOData ioData)
-            : base(MessageType.MSG_APP_LAUNCH_INFO_RSP, ioData)
+            : base(MessageTypeAppLaunchInfoRsp, ioData)
         {
         }
 
@@ -126,7 +126,7 @@ namespace Obrotro.Portica.Base
         /// Application Information structure associated with a pending application launch.
         /// </param>
         public MsgAppLaunchInfoRsp(AppDetails appDetails)
-            : base(MessageType.MSG_APP_LAUNCH_INFO_RSP)
+            : base(MessageTypeAppLaunchInfoRsp)
         {
             _appDetails = appDetails;
         }
@@ -219,7 +219,7 @@ namespace Obrotro.Portica.Base
         /// Construct an empty or null request message
         /// </summary>
         public MsgEnumRSAppsReq()
-            : base(MessageType.MSG_ENUM_RS_APPS_REQ)
+            : base(MessageTypeEnumRSAppsReq)
         {
         }
 
@@ -230,7 +230,7 @@ namespace Obrotro.Portica.Base
         /// The data buffer that holds the already serialized MsgEnumRSAppsReq message.
         /// </param>
         public MsgEnumRSAppsReq(IOData ioData)
-            : base(MessageType.MSG_ENUM_RS_APPS_REQ, ioData)
+            : base(MessageTypeEnumRSAppsReq, ioData)
         {
         }
 
@@ -241,7 +241,7 @@ namespace Obrotro.Portica.Base
         /// Session Key.
         /// </param>
         public MsgEnumRSAppsReq(string sessionKey)
-            : base(MessageType.MSG_ENUM_RS_APPS_REQ)
+            : base(MessageTypeEnumRSAppsReq)
         {
             _sessionKey = sessionKey;
         }
@@ -311,7 +311,7 @@ namespace Obrotro.Portica.Base
         /// Construct an empty or null response message
         /// </summary>
         public MsgEnumRSAppsRsp()
-            : base(MessageType.MSG_ENUM_RS_APPS_RSP)
+            : base(MessageTypeEnumRSAppsRsp)
         {
         }
 
@@ -322,7 +322,7 @@ namespace Obrotro.Portica.Base
         /// The data buffer that holds the already serialized MsgEnumRSAppsRsp message.
         /// </param>
         public MsgEnumRSAppsRsp(IOData ioData)
-            : base(MessageType.MSG_ENUM_RS_APPS_RSP, ioData)
+            : base(MessageTypeEnumRSAppsRsp, ioData)
         {
         }
 
@@ -334,7 +334,7 @@ namespace Obrotro.Portica.Base
         /// </param>
         public MsgEnumRSAppsRsp(RSAppInfo[] rsAppInfo,
                                 int rsAppCount)
-            : base(MessageType.MSG_ENUM_RS_APPS_RSP)
+            : base(MessageTypeEnumRSAppsRsp)
         {
             _rsAppInfo = rsAppInfo;
             _rsAppCount = rsAppCount;
@@ -527,7 +527,7 @@ namespace Obrotro.Portica.Base
         /// Construct an empty or null request message
         /// </summary>
         public MsgNotifyAppEvent()
-            : base(MessageType.MSG_NOTIFY_APP_EVENT)
+            : base(MessageTypeNotifyAppEvent)
         {
         }
 
@@ -538,7 +538,7 @@ namespace Obrotro.Portica.Base
         /// The data buffer that holds the already serialized MsgNotifyAppEvent message.
         /// </param>
         public MsgNotifyAppEvent(IOData ioData)
-            : base(MessageType.MSG_NOTIFY_APP_EVENT, ioData)
+            : base(MessageTypeNotifyAppEvent, ioData)
         {
         }
 
@@ -557,7 +557,7 @@ namespace Obrotro.Portica.Base
         public MsgNotifyAppEvent(int appEvent,
                                  int sessionId,
                                  string browserName)
-            : base(MessageType.MSG_NOTIFY_APP_EVENT)
+            : base(MessageTypeNotifyAppEvent)
         {
             _appEvent = appEvent;
             _sessionId = sessionId;

@@ -19,7 +19,7 @@ namespace Obrotro.Portica.Base
         ///   Construct an empty or null info message
         /// </summary>
         public MsgEuemRecordInfo()
-            : base(MessageType.MSG_EUEM_RECORD_INFO)
+            : base(MessageTypeEuemRecordInfo)
         {
         }
 
@@ -30,7 +30,7 @@ namespace Obrotro.Portica.Base
         ///  The data buffer that holds the already serialized MsgEuemRecordInfo message..
         /// </param>
         public MsgEuemRecordInfo(IOData ioData)
-            : base(MessageType.MSG_EUEM_RECORD_INFO, ioData)
+            : base(MessageTypeEuemRecordInfo, ioData)
         {
         }
 
@@ -39,7 +39,7 @@ namespace Obrotro.Portica.Base
         /// </summary>
 
         public MsgEuemRecordInfo(int sessionId, int infoType, string info)
-            : base(MessageType.MSG_EUEM_RECORD_INFO)
+            : base(MessageTypeEuemRecordInfo)
         {
             _sessionId = sessionId;
             _infoType = infoType;
@@ -136,7 +136,7 @@ namespace Obrotro.Portica.Base
         ///   Construct an empty or null info message
         /// </summary>
         public MsgEuemData()
-            : base(MessageType.MSG_EUEM_DATA)
+            : base(MessageTypeEuemData)
         {
         }
 
@@ -147,7 +147,7 @@ namespace Obrotro.Portica.Base
         ///  The data buffer that holds the already serialized MsgEuemData message..
         /// </param>
         public MsgEuemData(IOData ioData)
-            : base(MessageType.MSG_EUEM_DATA, ioData)
+            : base(MessageTypeEuemData, ioData)
         {
         }
 
@@ -156,7 +156,7 @@ namespace Obrotro.Portica.Base
         /// </summary>
 
         public MsgEuemData(int sessionId, int infoType, int info)
-            : base(MessageType.MSG_EUEM_DATA)
+            : base(MessageTypeEuemData)
         {
             _sessionId = sessionId;
             _infoType = infoType;

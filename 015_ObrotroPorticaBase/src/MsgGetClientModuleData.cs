@@ -11,7 +11,7 @@ namespace Obrotro.Portica.Base
         ///  Construct an empty or null request message
         /// </summary>
         public MsgGetClientModuleDataReq()
-            : base(MessageType.MSG_GET_CLIENT_MODULE_DATA_REQ)
+            : base(MessageTypeGetClientModuleDataReq)
         {
         }
 
@@ -22,7 +22,7 @@ namespace Obrotro.Portica.Base
         ///  The data buffer that holds the already serialized MsgGetClientModuleDataReq message
         /// </param>
         public MsgGetClientModuleDataReq(IOData ioData)
-            : base(MessageType.MSG_GET_CLIENT_MODULE_DATA_REQ, ioData)
+            : base(MessageTypeGetClientModuleDataReq, ioData)
         {
         }
 
@@ -77,7 +77,7 @@ namespace Obrotro.Portica.Base
         /// Construct an empty or null response message 
         /// </summary>
         public MsgGetClientModuleDataRsp()
-            : base(MessageType.MSG_GET_CLIENT_MODULE_DATA_RSP)
+            : base(MessageTypeGetClientModuleDataRsp)
         {
         }
 
@@ -88,7 +88,7 @@ namespace Obrotro.Portica.Base
         ///  The data buffer that holds the already serialized MsgGetClientModuleDataRsp message
         /// </param>
         public MsgGetClientModuleDataRsp(IOData ioData)
-            : base(MessageType.MSG_GET_CLIENT_MODULE_DATA_RSP, ioData)
+            : base(MessageTypeGetClientModuleDataRsp, ioData)
         {
         }
 
@@ -99,7 +99,7 @@ namespace Obrotro.Portica.Base
         ///  the client module data to send back to the pos
         /// </param>
         public MsgGetClientModuleDataRsp(byte[] data)
-            : base(MessageType.MSG_GET_CLIENT_MODULE_DATA_RSP)
+            : base(MessageTypeGetClientModuleDataRsp)
         {
             // Null is refused so that _data is never null; an empty array is allowed and sends no
             // payload bytes.

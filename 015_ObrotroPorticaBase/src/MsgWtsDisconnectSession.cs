@@ -18,7 +18,7 @@ namespace Obrotro.Portica.Base
         ///  Construct an empty or null request message
         /// </summary>
         public MsgWtsDisconnectSessionReq()
-            : base(MessageType.MSG_WTS_DISCONNECT_SESSION_REQ)
+            : base(MessageTypeWtsDisconnectSessionReq)
         {
         }
 
@@ -29,7 +29,7 @@ namespace Obrotro.Portica.Base
         ///  The data buffer that holds the already serialized MsgWtsDisconnectSessionReq message.
         /// </param>
         public MsgWtsDisconnectSessionReq(IOData ioData)
-            : base(MessageType.MSG_WTS_DISCONNECT_SESSION_REQ, ioData)
+            : base(MessageTypeWtsDisconnectSessionReq, ioData)
         {
         }
 
@@ -44,7 +44,7 @@ namespace Obrotro.Portica.Base
         ///  True=tscon command will execute synchronously.
         /// </param>
         public MsgWtsDisconnectSessionReq(int sessionId, bool synchronous)
-            : base(MessageType.MSG_WTS_DISCONNECT_SESSION_REQ)
+            : base(MessageTypeWtsDisconnectSessionReq)
         {
             _sessionId = sessionId;
 
@@ -121,7 +121,7 @@ namespace Obrotro.Portica.Base
         ///  Construct an empty or null response message
         /// </summary>
         public MsgWtsDisconnectSessionRsp()
-            : base(MessageType.MSG_WTS_DISCONNECT_SESSION_RSP)
+            : base(MessageTypeWtsDisconnectSessionRsp)
         {
         }
 
@@ -132,7 +132,7 @@ namespace Obrotro.Portica.Base
         ///  The data buffer that holds the already serialized MsgWtsDisconnectSessionRsp message.
         /// </param>
         public MsgWtsDisconnectSessionRsp(IOData ioData)
-            : base(MessageType.MSG_WTS_DISCONNECT_SESSION_RSP, ioData)
+            : base(MessageTypeWtsDisconnectSessionRsp, ioData)
         {
         }
 		
@@ -189,7 +189,7 @@ namespace Obrotro.Portica.Base
         ///  Construct an empty or null request message
         /// </summary>
         public MsgGetLastInputInfoReq()
-            : base(MessageType.MSG_GET_LAST_INPUT_INFO_REQ)
+            : base(MessageTypeGetLastInputInfoReq)
         {
         }
 
@@ -200,7 +200,7 @@ namespace Obrotro.Portica.Base
         ///  The data buffer that holds the already serialized MsgGetLastInputInfoReq message.
         /// </param>
         public MsgGetLastInputInfoReq(IOData ioData)
-            : base(MessageType.MSG_GET_LAST_INPUT_INFO_REQ, ioData)
+            : base(MessageTypeGetLastInputInfoReq, ioData)
         {
         }
 
@@ -211,7 +211,7 @@ namespace Obrotro.Portica.Base
         ///  Terminal services session ID.
         /// </param>
         public MsgGetLastInputInfoReq(int sessionId)
-            : base(MessageType.MSG_GET_LAST_INPUT_INFO_REQ)
+            : base(MessageTypeGetLastInputInfoReq)
         {
             _sessionId = sessionId;
         }
@@ -278,7 +278,7 @@ namespace Obrotro.Portica.Base
         ///  Construct an empty or null response message
         /// </summary>
         public MsgGetLastInputInfoRsp()
-            : base(MessageType.MSG_GET_LAST_INPUT_INFO_RSP)
+            : base(MessageTypeGetLastInputInfoRsp)
         {
         }
 
@@ -289,7 +289,7 @@ namespace Obrotro.Portica.Base
         ///  The data buffer that holds the already serialized MsgGetLastInputInfoRsp message.
         /// </param>
         public MsgGetLastInputInfoRsp(IOData ioData)
-            : base(MessageType.MSG_GET_LAST_INPUT_INFO_RSP, ioData)
+            : base(MessageTypeGetLastInputInfoRsp, ioData)
         {
         }
 		
@@ -303,7 +303,7 @@ namespace Obrotro.Portica.Base
         ///  Result code.
         /// </param>
         public MsgGetLastInputInfoRsp(int lastInputTime, int result)
-            : base(MessageType.MSG_GET_LAST_INPUT_INFO_RSP)
+            : base(MessageTypeGetLastInputInfoRsp)
         {
             _lastInputTime = lastInputTime;
             _result = result;

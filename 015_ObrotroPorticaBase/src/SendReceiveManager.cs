@@ -158,8 +158,8 @@ namespace Obrotro.Portica.Base
         /// Wait for a message exchange context to complete
         /// </summary>
         /// <param name="sendReceiveContext">The message exchange context</param>
-        /// <param name="timeout">Timeout value in milliseconds</param>
-        public void WaitForSendReceiveContext(SendReceiveContext sendReceiveContext, int timeout)
+        /// <param name="timeout">Timeout value in milliseconds; infinite when left out</param>
+        public void WaitForSendReceiveContext(SendReceiveContext sendReceiveContext, int timeout = Timeout.Infinite)
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
             WaitForSendReceiveContext(sendReceiveContext, null, timeout);
