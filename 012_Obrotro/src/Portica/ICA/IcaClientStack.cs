@@ -335,7 +335,7 @@ namespace Obrotro.Portica.ICA
                 IntPtr inBuff = IntPtr.Zero;
                 IntPtr outBuff = IntPtr.Zero;
                 // Both buffers are empty; the IOCTL carries no data in either direction.
-                uint status = this.HandleIOControl(this.Handle, (uint)ICA_STACK_IOCTLS.ICA_STACK_SET_SUPRESS_ERROR_OUTPUT_OLD, inBuff, 0, outBuff, 0, out bytes);
+                uint status = this.HandleIOControl(this.Handle, (uint)Ioctl.IOCTL.ICA_VIDEO_ICA_DISABLE_GRAPHICS, inBuff, 0, outBuff, 0, out bytes);
 
                 if (status == 0)
                 {
@@ -379,7 +379,7 @@ namespace Obrotro.Portica.ICA
             IntPtr outBuff = IntPtr.Zero;
             // I/O on the stack is disabled after the close attempt, even if the close failed, and
             // before the base class releases the handle.
-            status = this.HandleIOControl(this.Handle, (uint)ICA_STACK_IOCTLS.ICA_STACK_DISABLE_IO, inBuff, 0, outBuff, 0, out bytes);
+            status = this.HandleIOControl(this.Handle, (uint)Ioctl.IOCTL.ICA_STACK_DISABLE_IO, inBuff, 0, outBuff, 0, out bytes);
 
             if (status != 0)
             {

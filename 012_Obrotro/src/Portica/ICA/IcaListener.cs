@@ -289,7 +289,7 @@ namespace Obrotro.Portica.ICA
                 if (_StackHandle != IntPtr.Zero)
                 {
                     uint status =
-                        Pica.IOCTLStack(_StackHandle, (uint)Ioctl.IOCTL.CANCEL_IO, IntPtr.Zero, 0, IntPtr.Zero, 0, out bytes);
+                        Pica.IOCTLStack(_StackHandle, (uint)Ioctl.IOCTL.ICA_STACK_CANCEL_IO, IntPtr.Zero, 0, IntPtr.Zero, 0, out bytes);
 
                     if (status != 0)
                         ft.Log(FunctionTraceLevel.ERROR, "IOCTL_ICA_STACK_CANCEL_IO Status:{0}", status);

@@ -119,7 +119,7 @@ namespace Obrotro.Portica.ICA {
             uint bytes = 0;
 
             uint status = 
-                Pica.IOCTLStack(this.Handle, (uint)Ioctl.IOCTL.CANCEL_IO, IntPtr.Zero, 0, IntPtr.Zero, 0, out bytes);
+                Pica.IOCTLStack(this.Handle, (uint)Ioctl.IOCTL.ICA_STACK_CANCEL_IO, IntPtr.Zero, 0, IntPtr.Zero, 0, out bytes);
             if (status != 0) {
                 ft.Log(FunctionTraceLevel.ERROR, "IOCTL_ICA_STACK_CANCEL_IO Status:{0}",status);
             }

@@ -24,6 +24,14 @@ namespace Obrotro.Portica.ICA
             get { return IntPtr.Size == 8; }
         }
 
+        /// <summary>
+        /// Win32 statuses of the stack calls that callers test by name.
+        /// </summary>
+        public enum ERROR_CODE : uint
+        {
+            OPERATION_IN_PROGRESS = 329
+        }
+
         #endregion
 
         #region PICADD Functions
