@@ -11,7 +11,7 @@ namespace Obrotro.Portica.EventLog
     /// manifest; when the provider is disabled for the event's level and keywords nothing is
     /// written and true is returned.
     /// </summary>
-    internal class EventProviderVersionTwo : EventProvider
+    internal partial class EventProviderVersionTwo : EventProvider
     {
         // Constructor.
         internal EventProviderVersionTwo(Guid id)

@@ -789,18 +789,6 @@ namespace Obrotro.Portica.EventLog
     #region Helper classes/methods
     internal partial class EventProviderVersionTwo : EventProvider
     {
-        internal EventProviderVersionTwo(Guid id) : base(id) { }
-
-        [StructLayout(LayoutKind.Explicit, Size = 16)]
-        private struct EventData
-        {
-            [FieldOffset(0)]
-            internal UInt64 DataPointer;
-            [FieldOffset(8)]
-            internal UInt32 Size;
-            [FieldOffset(12)]
-            internal Int32 Reserved;
-        }
     }
     #endregion
 
