@@ -8,6 +8,12 @@ if ! command -v mono >/dev/null 2>&1; then
   $sudo apt-get update -qq
   DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq mono-complete >/dev/null
 fi
+# mkfs.vfat makes the FAT images of the guest core's block copy tests.
+if ! command -v mkfs.vfat >/dev/null 2>&1; then
+  sudo=""; [ "$(id -u)" -eq 0 ] || sudo="sudo"
+  $sudo apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq dosfstools >/dev/null
+fi
 
 dotnet build LayeringAndPortica.sln -nologo -v:q
 

@@ -59,9 +59,8 @@ namespace Ralrelia.Guest.Core.BlockDevices
             var lastBlock = long.MaxValue;
             foreach (var sourceBlock in source.EnumerateUsedBlocks())
             {
-                // This divides by the target size in bytes, not by the ratio of the two block
-                // sizes.
-                var currentBlock = sourceBlock / blockSize;
+                // The block's byte offset, divided by the target size.
+                var currentBlock = sourceBlock * source.BlockSize / blockSize;
                 if (currentBlock != lastBlock)
                 {
                     yield return currentBlock;

@@ -18,7 +18,7 @@ namespace Ralrelia.Guest.Core.BlockDevices
     /// Writes a whole disk; locking takes its volumes offline and wipes the disk.
     /// </summary>
     [UriScheme(DeviceUri.DiskScheme)]
-    public sealed class DiskBlockDestination : IBlockDestination
+    public sealed class DiskBlockDestination : IBlockDestination, IDisposable
     {
         private readonly IVdsUtility _vds;
         private readonly string _path;

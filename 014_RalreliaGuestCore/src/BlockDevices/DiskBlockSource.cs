@@ -23,7 +23,7 @@ namespace Ralrelia.Guest.Core.BlockDevices
     /// Reads a whole disk and reports used blocks by asking each partition's volume source.
     /// </summary>
     [UriScheme(DeviceUri.DiskScheme)]
-    public sealed class DiskBlockSource : IBlockSource
+    public sealed class DiskBlockSource : IBlockSource, IDisposable
     {
         private readonly IUriResolver _uriResolver;
         private ScopedAction<IOverlappedFile> _handle;

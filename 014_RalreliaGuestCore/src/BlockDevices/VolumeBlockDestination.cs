@@ -19,7 +19,7 @@ namespace Ralrelia.Guest.Core.BlockDevices
     /// Writes a volume device; Lock holds an exclusive lock and dismounts when released.
     /// </summary>
     [UriScheme(DeviceUri.VolumeScheme)]
-    public sealed class VolumeBlockDestination : IBlockDestination
+    public sealed class VolumeBlockDestination : IBlockDestination, IDisposable
     {
         private readonly IExecutionService _execution;
         private IDisposableValue<IOverlappedFile> _handle;

@@ -9,7 +9,6 @@ using Castle.MicroKernel.SubSystems.Configuration;
 using Castle.Windsor;
 
 using Uni.Core.Adapters.ioc.Castle.Extensions;
-using Uni.Core.Extensions;
 
 using Ralrelia.Guest.Core.Services;
 using Ralrelia.Guest.Core.Services.Iscsi;

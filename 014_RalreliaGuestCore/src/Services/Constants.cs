@@ -48,9 +48,9 @@ namespace Ralrelia.Guest.Core.Services
         QueryLockStatus = 0x0010,
         ModifyBootConfig = 0x00020,
         /// <summary>
-        /// This is the OR of the six bits above, which is 0x3F.
+        /// SC_MANAGER_ALL_ACCESS: the six bits above with the standard rights 0xF0000, 0xF003F.
         /// </summary>
-        AllAccess = Connect | CreateService | EnumerateService | Lock |
+        AllAccess = 0xF0000 | Connect | CreateService | EnumerateService | Lock |
              QueryLockStatus | ModifyBootConfig
     }
 
@@ -96,7 +96,7 @@ namespace Ralrelia.Guest.Core.Services
         PermanentLifetime = 0x00000400, // The lifetime of the backing storage for the virtual device is static making caching and memory mapping possible.
     }
 
-    public struct DiskExtent
+    public struct VolumeDiskExtent
     {
         public uint DiskNumber;
         public long StartingOffset;

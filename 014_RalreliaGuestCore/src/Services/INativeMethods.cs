@@ -8,8 +8,6 @@ using System.Threading;
 using Microsoft.Win32;
 using Uni.Core.Logging;
 using Uni.Core.Registry;
-using Uni.Core.Storage;
-using Uni.Core.Windows;
 using Ralrelia.Guest.Core.Services.VirtualDisks;
 
 namespace Ralrelia.Guest.Core.Services
@@ -260,8 +258,8 @@ namespace Ralrelia.Guest.Core.Services
         int RpcRevertToSelf();
 
         /// <summary>
-        /// Returns a BOOL-style int. Buffer sizes are in bytes, and both buffers must stay valid
-        /// for the whole call.
+        /// Returns a Win32 error code, where 0 is success. Buffer sizes are in bytes, and both
+        /// buffers must stay valid for the whole call.
         /// </summary>
         int DeviceIoControl( SafeHandle hDevice,
                               uint dwIoControlCode,

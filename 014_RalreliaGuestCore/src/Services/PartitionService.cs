@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using log4net;
-using Ralrelia.Guest.Core.Exceptions;
 using Ralrelia.Guest.Core.Services.Interfaces;
 
 namespace Ralrelia.Guest.Core.Services

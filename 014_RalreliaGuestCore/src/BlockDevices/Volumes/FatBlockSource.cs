@@ -6,7 +6,6 @@ using System.Threading;
 using Uni.Core.Adapters.ioc.Castle.Facilities.Injectable;
 using Uni.Core.Adapters.ioc.Castle.Facilities.PropertyInjection;
 using Uni.Core.Adapters.ioc.Castle.Facilities.UriResolution;
-using Uni.Core.Utility;
 using Ralrelia.Guest.Core.BlockDevices.Interfaces;
 using Ralrelia.Guest.Core.Components.Interfaces;
 using Ralrelia.Guest.Core.Services;

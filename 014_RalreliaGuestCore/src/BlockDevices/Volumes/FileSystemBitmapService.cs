@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Uni.Core.Utility;
 using Ralrelia.Guest.Core.Components.Interfaces;
 using Ralrelia.Guest.Core.Services;
 using Ralrelia.Guest.Core.Services.Nt;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Uni.Core.Adapters.ioc.Castle.Facilities.PropertyInjection;
 using Uni.Core.Base;
-using Uni.Core.Utility;
 using Ralrelia.Guest.Core.BlockDevices.Interfaces;
 using Ralrelia.Guest.Core.Components.Interfaces;
 using Ralrelia.Guest.Core.Services;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Uni.Core.Adapters.ioc.Castle.Facilities.Injectable;
-using Uni.Core.Utility;
 using Ralrelia.Guest.Core.Components.Interfaces;
 using Ralrelia.Guest.Core.Services.Nt;
 using Ralrelia.Guest.Core.Utilities;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Uni.Core.Adapters.ioc.Castle.Facilities.Injectable;
 using Uni.Core.Adapters.ioc.Castle.Facilities.UriResolution;
-using Uni.Core.Utility;
 using Ralrelia.Guest.Core.BlockDevices.Interfaces;
 using Ralrelia.Guest.Core.Components.Interfaces;
 using Ralrelia.Guest.Core.Services;

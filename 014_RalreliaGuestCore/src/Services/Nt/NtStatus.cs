@@ -16,6 +16,11 @@ namespace Ralrelia.Guest.Core.Services.Nt
         public const int BufferOverflow = unchecked((int)0x80000005);
 
         /// <summary>
+        /// No more entries status, at the end of a directory.
+        /// </summary>
+        public const int NoMoreEntries = unchecked((int)0x8000001A);
+
+        /// <summary>
         /// Buffer too small status.
         /// </summary>
         public const int BufferTooSmall = unchecked((int)0xC0000023);

@@ -2,8 +2,6 @@ using log4net;
 using System.ComponentModel;
 using System.Linq;
 using System.ServiceModel;
-using Ralrelia.Guest.Core.Services.IO;
-using VdsApi;
 
 namespace Ralrelia.Guest.Core.Services.Vds
 {

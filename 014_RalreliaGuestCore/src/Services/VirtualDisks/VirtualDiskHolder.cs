@@ -21,6 +21,10 @@ namespace Ralrelia.Guest.Core.Services.VirtualDisks
             {".avhdx", DeviceType.VHDX},
         };
 
+        public VirtualDiskHolder(IVirtualDiskFactory factory, IVirtualDisk disk) : base(factory, disk)
+        {
+        }
+
         public IVirtualDisk Disk
         {
             get { return ScopedObject; }

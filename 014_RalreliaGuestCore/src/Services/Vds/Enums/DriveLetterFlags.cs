@@ -1,0 +1,14 @@
+namespace Ralrelia.Guest.Core.Services.Vds.Enums
+{
+    using System;
+
+    /// <summary>
+    /// VDS_DRIVE_LETTER_FLAG bits.
+    /// </summary>
+    [Flags]
+    public enum DriveLetterFlags : uint
+    {
+        None = 0,
+        NonPersistent = 0x1
+    }
+}

@@ -1,0 +1,17 @@
+namespace Ralrelia.Guest.Core.Services.Vds.Enums
+{
+    using System;
+
+    /// <summary>
+    /// VDS_FORMAT_OPTION_FLAGS, as IVdsVolumeMF3.FormatEx2 takes them.
+    /// </summary>
+    [Flags]
+    public enum FormatOptions : uint
+    {
+        None = 0,
+        ForceFormat = 0x1,
+        QuickFormat = 0x2,
+        Compression = 0x4,
+        DuplicateMetadata = 0x8
+    }
+}

@@ -1,0 +1,12 @@
+namespace Ralrelia.Guest.Core.Services.Vds.Enums
+{
+    /// <summary>
+    /// VDS_RECOVER_ACTION asked of a client by a service notification.
+    /// </summary>
+    public enum RecoverAction
+    {
+        Unknown = 0,
+        Refresh = 1,
+        Restart = 2
+    }
+}

@@ -1,0 +1,12 @@
+namespace Ralrelia.Guest.Core.Services.Vds.Enums
+{
+    /// <summary>
+    /// The MEDIA_TYPE of a disk.
+    /// </summary>
+    public enum StorageMediaType
+    {
+        Unknown = 0,
+        RemovableMedia = 11,
+        FixedMedia = 12
+    }
+}

@@ -1,0 +1,13 @@
+namespace Ralrelia.Guest.Core.Services.Vds.Enums
+{
+    /// <summary>
+    /// VIRTUAL_STORAGE_TYPE_DEVICE_* of a virtual disk.
+    /// </summary>
+    public enum VirtualDeviceType
+    {
+        Unknown = 0,
+        Iso = 1,
+        Vhd = 2,
+        Vhdx = 3
+    }
+}
