@@ -39,7 +39,6 @@ namespace Ralrelia.Guest.Core.Services
                     error = status;
                     break;
                 default:
-                    invocation.ReturnValue = null;
                     return;
             }
 
