@@ -54,6 +54,15 @@ namespace Obrotro.Portica.Base
         /// <summary>
         /// A cancel reason policy error on VDA
         /// </summary>
-        CancelReasonPolicyError
+        CancelReasonPolicyError,
+
+        // The names the service's state machine uses for these topics.
+        FailureToCheckOutLicense = CancelReasonNoIcaLicenseAvailable,
+        BrokeredUserNotLoggedOnUser = CancelReasonNotBrokeredUser,
+        UserNotPartOfDirectAccessUsersGroup = CancelReasonNotPartOfDirectAccessGroup,
+        GenericRdpDisconnect = CancelReasonGenericError,
+        RsopCalculationFailed = CancelReasonPolicyError,
+        MDR_INACTIVITY_WARNING = IdleTimerWarning,
+        MDR_CONNECTION_TIMEOUT_WARNING = ConnectionTimerWarning
     }
 }

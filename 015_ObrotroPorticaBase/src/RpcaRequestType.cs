@@ -6,6 +6,8 @@ namespace Obrotro.Portica.Base
         /// Values are implicit: Start is 0 and Stop is 1.
         /// </summary>
         Start,
-        Stop
+        Stop,
+        Enable = Start,
+        Disable = Stop
     }
 }

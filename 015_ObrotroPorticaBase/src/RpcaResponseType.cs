@@ -14,6 +14,13 @@ namespace Obrotro.Portica.Base
         Deny      = 2,
         Allow     = 3,
         Timeout   = 4,
-        Cancel    = 5
+        Cancel    = 5,
+
+        // The names the service's state machine uses for these responses.
+        LocalUserAccepted = Allow,
+        LocalUserRejected = Deny,
+        LocalUserTimedOut = Timeout,
+        RemoteUserTimedOut = Timeout,
+        RemoteUserCancelled = Cancel
     }
 }

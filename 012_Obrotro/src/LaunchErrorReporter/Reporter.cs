@@ -168,21 +168,21 @@ namespace Obrotro.LaunchErrorReporter
         /// empty transaction id is rejected with false before anything is written, because events
         /// are grouped by that id.
         /// </summary>
-        public static bool ObrotroCvadLaunchEvent(string TransactionId_, string Event, string Type, string Code, string Message, string Component)
+        public static bool ObrotroCvadLaunchEvent(string transaction_id, string launchNo, string detail, string markerId, string markerDesc, string module)
         {
-            if (string.IsNullOrEmpty(TransactionId_))
+            if (string.IsNullOrEmpty(transaction_id))
             {
                 return false;
             }
             // Null fields are replaced with the literal text "NULL" so the provider always
             // receives non-null strings; empty strings pass through unchanged.
-            if (Event == null) { Event = "NULL"; }
-            if (Type == null) { Type = "NULL"; }
-            if (Code == null) { Code = "NULL"; }
-            if (Component == null) { Component = "NULL"; }
-            if (Message == null) { Message = "NULL"; }
+            if (launchNo == null) { launchNo = "NULL"; }
+            if (detail == null) { detail = "NULL"; }
+            if (markerId == null) { markerId = "NULL"; }
+            if (module == null) { module = "NULL"; }
+            if (markerDesc == null) { markerDesc = "NULL"; }
             // The product header is appended here, so callers never supply it.
-            return GALRETIA_LAUNCH_ERROR_REPORTER_PROVIDER.EventWriteObrotroCvadLaunchEvent(TransactionId_, Event, Type, Code, Message, Component, LAUNCH_PRODUCTHEADER);
+            return GALRETIA_LAUNCH_ERROR_REPORTER_PROVIDER.EventWriteObrotroCvadLaunchEvent(transaction_id, launchNo, detail, markerId, markerDesc, module, LAUNCH_PRODUCTHEADER);
         }
     }
 }

@@ -17,12 +17,19 @@ using Obrotro.StackControlService;
 using Obrotro.StackControlCallback;
 
 using PROTOCOL_TYPE = Obrotro.StackControlService.PROTOCOL_TYPE;
+using IP_ADDRESS_TYPE = Obrotro.StackControlService.IP_ADDRESS_TYPE;
+using HRESULT = Obrotro.Portica.COM_STATUS;
 
 namespace Obrotro.Portica
 {
     [CLSCompliant(false)]
     public class BrokerAgentFacade : IStackControl, IStackControl2, IStackControl3
     {
+        internal static BrokerAgentFacade Instance
+        {
+            get { return Singleton<BrokerAgentFacade>.Instance; }
+        }
+
         private const int E_SHUTDOWN_FAILED = unchecked((int)0x8000900C);
         private const int E_CONNECTION_DENIED = unchecked((int)0x8000900B);
 
@@ -54,7 +61,7 @@ namespace Obrotro.Portica
                     if (currentFsmStateName.StartsWith("Console") || currentFsmStateName.StartsWith("RemoteConsole")) // covers ConsoleLockedByAgent too
                     {
                         trace.Log(FunctionTraceLevel.FUNCTION_LOG, "Stopping listener");
-                        Singleton<StackManager>.Instance.StopListeners(bExit: true);
+                        Singleton<StackManager>.Instance.StopListeners(bWait: true);
                     }
                     else
                     {
@@ -65,7 +72,7 @@ namespace Obrotro.Portica
                      // without the knowledge of the console login
                 {
                     trace.Log(FunctionTraceLevel.FUNCTION_LOG, "SessionKey is Zero GUID => leave High Availability mode => Stopping listener");
-                    Singleton<StackManager>.Instance.StopListeners(bExit: true);
+                    Singleton<StackManager>.Instance.StopListeners(bWait: true);
                     _bHighAvailabilityModeEnabled = false;
                 }
             }
@@ -701,7 +708,7 @@ namespace Obrotro.Portica
                                 if (!currentFsmStateName.StartsWith("RemoteSessionDisconnected"))
                                 {
                                     trace.Log(FunctionTraceLevel.FUNCTION_LOG, "Non-disconnected RemoteSession found => disconnect session");
-                                    remoteFsm.TriggerRemoteSessionDisconnect(bWaitForCompletion: true);
+                                    remoteFsm.TriggerRemoteSessionDisconnect(synchronous: true);
                                 }
                                 else
                                 {
@@ -737,7 +744,7 @@ namespace Obrotro.Portica
                     //
                     // set up the listen wherever we are
                     //
-                    int iRetVal = Singleton<StackManager>.Instance.StartListeners(Timeout, bStartSpeedscreen: true);
+                    int iRetVal = Singleton<StackManager>.Instance.StartListeners(Timeout, bWait: true);
                     if (0 != iRetVal) // 0 == SC_OK
                     {
                         trace.AOLogSupport(FunctionTraceLevel.AO_INFO,
@@ -867,7 +874,7 @@ namespace Obrotro.Portica
                     var kIcaMiscellaneaAccessors = new IcaMiscellaneaAccessors(LockSetting.Agent, CacheSetting.PerSession);
                     // Overrides the USE_TCP default set at the start of the method with the policy
                     // value. This happens only for ICA on the V2 path.
-                    udpPortDetails.HdxOverUdp = kIcaMiscellaneaAccessors.HDXAdaptiveTransport; // CCSSC-5870: client side prediction (default: HDX_OVER_UDP.USE_NO_UDP or HDX_OVER_UDP.USE_UDP_FIRST, i.e. DISABLE or ENABLE_PREFERRED)
+                    udpPortDetails.HdxOverUdp = (HDX_OVER_UDP)kIcaMiscellaneaAccessors.HDXAdaptiveTransport; // CCSSC-5870: client side prediction (default: HDX_OVER_UDP.USE_NO_UDP or HDX_OVER_UDP.USE_UDP_FIRST, i.e. DISABLE or ENABLE_PREFERRED)
                     
                     String ipLocal = "127.0.0.1"; // use 127.0.0.1 if any pb recovering using DNS
                     AddressFamily addrFamily = AddressFamily.InterNetwork; // AF_INET, consistently with 127.0.0.1

@@ -14,7 +14,7 @@ namespace Obrotro.Portica
 	/// This class wrapper the unmanaged dynamic library implementing create dump process
 	/// when an app is crashed.
 	/// </summary>
-	public class CCtxExceptionHandlerLibrary : CCtxExceptionHandlerInterface
+	public class CCtxExceptionHandlerLibrary : CGalretiaExceptionHandlerInterface
 	{
 	    /// <summary>
 		/// Default constructor, try look for the module path from registry, then load the DLL

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Obrotro.Utils.Diagnostics;
+using Constants = Obrotro.Portica.CommunicationChannelsConstants;
 
 namespace Obrotro.Portica
 {
@@ -155,7 +156,7 @@ namespace Obrotro.Portica
         {
             var ftrace = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod());
 
-            if (message.MessageType == Base.Message.MsgType.MsgTypeClientIdentity)
+            if (message.MessageType == Base.Message.MessageTypeClientIdentity)
             {
                 // remember the connection for later
                 var sessionId = (message as Base.MsgClientIdentity).SessionId;
@@ -442,7 +443,7 @@ namespace Obrotro.Portica
 
             // The type tag and the runtime type are both checked, so a mismatched message is
             // logged instead of throwing an invalid cast.
-            if (message.MessageType == Base.Message.MsgType.MsgTypeSSOnRcgCredentials)
+            if (message.MessageType == Base.Message.MessageTypeSSOnRcgCredentials)
             {
                 if (message is Base.MsgSSOnRcgCredentials)
                 {
@@ -484,7 +485,7 @@ namespace Obrotro.Portica
         public override void ProcessReceiveMessage(CommunicationChannelServerConn connection, Base.Message message)
         {
             var ftrace = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod());
-            if (message.MessageType == Base.Message.MsgType.MsgTypeBrokeredRemoteSessionTicket)
+            if (message.MessageType == Base.Message.MessageTypeBrokeredRemoteSessionTicket)
             {
                 if (message is Base.MsgBrokeredRemoteSessionTicket)
                 {
@@ -532,7 +533,7 @@ namespace Obrotro.Portica
         {
             var ftrace = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod());
 
-            if (message.MessageType == Base.Message.MsgType.MsgTypeAppProtectionDisconnectSessionRequest)
+            if (message.MessageType == Base.Message.MessageTypeAppProtectionDisconnectSession)
             {
                 //received from AppProtection service to trigger disconnect
                 if (message is Base.MsgAppProtectionDisconnectSession)

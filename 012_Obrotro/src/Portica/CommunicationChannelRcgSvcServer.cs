@@ -1,13 +1,10 @@
 using System.Reflection;
-using Obrotro.Portica.Grfx;
 using Obrotro.Portica.Base;
-using Obrotro.Memory;
 using Obrotro.Utils.Diagnostics;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Obrotro.Utils.Kernel32;
-using Obrotro.Portica.Core.Eventing;
 
 namespace Obrotro.Portica
 {

@@ -1,9 +1,5 @@
-using Obrotro.Portica.Grfx;
 using Obrotro.Portica.Base;
 using Obrotro.Utils.Diagnostics;
-using Obrotro.Portica.Grfx.Solo;
-using Obrotro.Portica.Core.Pica.Grfx;
-using WDsettings;
 
 namespace Obrotro.Portica
 {

@@ -130,7 +130,7 @@ namespace Obrotro.Portica
         {
             FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
 
-            ConfigurationManager cfgMgr = ConfigurationManager.Instance;
+            ConfigurationManager cfgMgr = Singleton<ConfigurationManager>.Instance;
             string key = "/System/" + Name + "/";
 
             Configuration cfg = new Configuration();

@@ -2,9 +2,7 @@ using System;
 using System.Reflection;
 using Microsoft.Win32;
 using Obrotro.Utils.Diagnostics;
-using Obrotro.WindowsService;
 using Obrotro.Portica.Base;
-using Obrotro.Portica.ICAPolicies;
 
 namespace Obrotro.Portica
 {
@@ -14,7 +12,7 @@ namespace Obrotro.Portica
         {
             FunctionTrace functionTrace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
 
-            Record(SessionId, EuemInfoType.UserLogOffDuration);
+            Record(SessionId, EuemInfoType.Logoff);
 
             functionTrace.Exit();
         }
@@ -23,7 +21,7 @@ namespace Obrotro.Portica
         {
             FunctionTrace functionTrace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
 
-            Record(SessionId, EuemInfoType.ProfileLoadingDuration, info );
+            Record(SessionId, EuemInfoType.ProfileLoadDuration, info );
 
             functionTrace.Exit();
         }

@@ -2,9 +2,7 @@ using System;
 using System.Reflection;
 using Microsoft.Win32;
 using Obrotro.Utils.Diagnostics;
-using Obrotro.WindowsService;
 using Obrotro.Portica.Base;
-using Obrotro.Portica.ICAPolicies;
 
 namespace Obrotro.Portica
 {

@@ -1,11 +1,6 @@
 using System.Reflection;
-using Obrotro.Portica.Grfx;
 using Obrotro.Portica.Base;
 using Obrotro.Utils.Diagnostics;
-using Obrotro.Portica.Core.Globals;
-using Obrotro.Portica.Core.Metrics;
-using Obrotro.Portica.Core.Eventing;
-using Obrotro.Portica.Core.Extracts;
 
 namespace Obrotro.Portica
 {

@@ -29,19 +29,19 @@ namespace Obrotro.Portica
     /// <summary>
     /// Standard COM status codes.
     /// </summary>
-    internal enum COM_STATUS : uint
+    internal enum COM_STATUS : int
     {
         S_OK = 0x00000000,
         S_FALSE = 0x00000001,
-        E_UNEXPECTED = 0x8000FFFF,
-        E_NOTIMPL = 0x80004001,
-        E_NOINTERFACE = 0x80004002,
-        E_POINTER = 0x80004003,
-        E_ABORT = 0x80004004,
-        E_FAIL = 0x80004005,
-        E_ACCESSDENIED = 0x80070005,
-        E_HANDLE = 0x80070006,
-        E_OUTOFMEMORY = 0x8007000E,
-        E_INVALIDARG = 0x80070057
+        E_UNEXPECTED = unchecked((int)0x8000FFFF),
+        E_NOTIMPL = unchecked((int)0x80004001),
+        E_NOINTERFACE = unchecked((int)0x80004002),
+        E_POINTER = unchecked((int)0x80004003),
+        E_ABORT = unchecked((int)0x80004004),
+        E_FAIL = unchecked((int)0x80004005),
+        E_ACCESSDENIED = unchecked((int)0x80070005),
+        E_HANDLE = unchecked((int)0x80070006),
+        E_OUTOFMEMORY = unchecked((int)0x8007000E),
+        E_INVALIDARG = unchecked((int)0x80070057)
     }
 }

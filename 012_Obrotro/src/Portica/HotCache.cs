@@ -11,7 +11,6 @@ using Obrotro.Utils.Kernel32;
 using Obrotro.Utils.Advapi32;
 using CDE;
 using Obrotro.Utils.Diagnostics;
-using ConfigSystem = CDE.ConfigurationSystem;
 
 namespace Obrotro.Portica
 {
@@ -577,7 +576,7 @@ namespace Obrotro.Portica
         /// </summary>
         /// <param name="isIcaRunning">true if running, false otherwise.</param>
         /// <param name="icaSessionId">ICA Session ID of the current session.</param>
-        public void SetIsIcaSessionRunning(bool isIcaRunning, int icaSessionId)
+        public void SetIsIcaSessionRunning(bool isIcaRunning, int icaSessionId = -1)
         {
             FunctionTrace functionTrace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Trivial);
             functionTrace.Log("isIcaRunning={0}, icaSessionId={1}", isIcaRunning, icaSessionId);

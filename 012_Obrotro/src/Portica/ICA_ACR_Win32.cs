@@ -221,7 +221,7 @@ namespace Obrotro.Portica
 				}
 				else
 				{
-					Obrotro.Portica.EventLog.ObrotroProvider.EventWriteErrorAcrReconnectFailedBadCookie();
+					Obrotro.Portica.EventLog.ObrotroProvider.EventWriteErrorAcrReconnectFailedBadCookie("");
 				}
 			}
 			t.Exit("Return {0}", cookiesMatch);

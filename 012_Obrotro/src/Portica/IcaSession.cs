@@ -9,16 +9,13 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
-using Obrotro.ApplicationExamination;
-using Obrotro.Broker.Messages;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
-using Obrotro.CtxNsap;
-using Obrotro.Fmaui;
+using CtxNsapProv = Obrotro.GalretiaNsap.GalretiaNsapProv;
 using Obrotro.GroupPolicy.Accessors;
 using Obrotro.GroupPolicy.GpfxObjects;
 using Obrotro.Ica;
-using Obrotro.Isp;
+using Obrotro.ICA;
 using Obrotro.Portica.Base;
 using Obrotro.Portica.Configuration;
 using Obrotro.Portica.ICA;
@@ -26,7 +23,6 @@ using Obrotro.Portica.Interop;
 using Obrotro.StackControlCallback;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
-using CDE = Obrotro.Diagnostics.ObrotroEvents;
 
 namespace Obrotro.Portica
 {

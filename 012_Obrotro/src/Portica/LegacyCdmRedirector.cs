@@ -45,7 +45,7 @@ namespace Obrotro.Portica
 		{
 			FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
 
-            ConfigurationManager cfgMgr = ConfigurationManager.Instance;
+            ConfigurationManager cfgMgr = Singleton<ConfigurationManager>.Instance;
 
             // Declared without new, so every field must be assigned before AllocCopy, or the
             // compiler rejects the use.

@@ -1610,7 +1610,7 @@ namespace Obrotro.Portica
             }
 
             // Lastly, get properties from AD-based policy.
-            ICA.PicaSessionParametersAccessors picaSessionAccessors = new ICA.PicaSessionParametersAccessors(GroupPolicy.Accessors.LockSetting.None, GroupPolicy.Accessors.CacheSetting.Latch);
+            Obrotro.ICA.PicaSessionParametersAccessors picaSessionAccessors = new Obrotro.ICA.PicaSessionParametersAccessors(GroupPolicy.Accessors.LockSetting.None, GroupPolicy.Accessors.CacheSetting.Latch);
 
             traceLevel = picaSessionAccessors.FunctionTraceLevel;
             fileLogLevel = picaSessionAccessors.FileLogLevel;

@@ -7,7 +7,6 @@ namespace Obrotro.Portica
     using System.Security.Principal;
     using System.ServiceProcess;
     using Microsoft.Win32;
-    using PicaSessionParameters;
     using Utils.Advapi32;
 
     using Utils.Diagnostics;
@@ -17,6 +16,11 @@ namespace Obrotro.Portica
 
     internal class PrintManager
     {
+        internal static PrintManager Instance
+        {
+            get { return Singleton<PrintManager>.Instance; }
+        }
+
 
         /// <summary>
         /// This is a constant false, so the public notify methods always take the indirect path and
@@ -165,7 +169,7 @@ namespace Obrotro.Portica
                     Message replyMessage = messageContext.MessageToReceive;
                     // A reply with the wrong type is logged as an error but not treated as a
                     // failure; the method returns normally either way.
-                    if (replyMessage.MessageType == MessageType.MsgNotifyPrinterServiceRsp)
+                    if (replyMessage.MessageType == Message.MessageTypeNotifyPrinterServiceRsp)
                     {
                         if (replyMessage is MsgNotifyPrinterServiceRsp)
                         {
@@ -508,7 +512,7 @@ namespace Obrotro.Portica
         }
 
         /// <summary>
-        /// Any stack state other than Active is treated as a shutdown. Printers are disconnected
+        /// Any stack state other than Connected is treated as a shutdown. Printers are disconnected
         /// only when the state is Connected or Reconnected; other states just record the new stack
         /// state.
         /// </summary>
@@ -518,7 +522,7 @@ namespace Obrotro.Portica
 
             lock (_lock)
             {
-                if (newStackState != StackManager.StackState.Active)
+                if (newStackState != StackManager.StackState.Connected)
                 {
                     // If this is the case we're doing a session shutdown and must disconnect printers...
                     switch (_sessionState)

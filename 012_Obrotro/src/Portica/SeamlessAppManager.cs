@@ -112,7 +112,7 @@ namespace Obrotro.Portica
 
                 switch (msgNotifyAppEvent.NotificationType)
                 {
-                case AppEventNotificationType.ApplicationStarted:
+                case AppEventNotificationType.AppLaunch:
                     appEvt = AppEvent.AppEvent_AppLaunch;
                     // Broker failures are logged and swallowed so one bad notification does not
                     // stop message handling.
@@ -126,7 +126,7 @@ namespace Obrotro.Portica
                     }
                     break;
 
-                case AppEventNotificationType.ApplicationKilled:
+                case AppEventNotificationType.AppKilled:
                     appEvt = AppEvent.AppEvent_AppKilled;
                     try
                     {

@@ -1600,7 +1600,7 @@ namespace Obrotro.Portica
         }
 
         /// <summary>
-        /// Passes on only responses from RpcaUser to RpcaDenied inclusive. This depends on the enum
+        /// Passes on only responses from Error to Cancel inclusive. This depends on the enum
         /// keeping those five values next to each other in that order. Exceptions are rethrown.
         /// </summary>
         public void OnRpcaTakeoverControl(RpcaResponseType responseType, int sessionId)
@@ -1613,8 +1613,8 @@ namespace Obrotro.Portica
             {
                 // Handle all five ( User, Timeout, Adapter, Error, and Denied) except
                 // unknown one.
-                if ((responseType >= RpcaResponseType.RpcaUser)
-                        && (responseType <= RpcaResponseType.RpcaDenied))
+                if ((responseType >= RpcaResponseType.Error)
+                        && (responseType <= RpcaResponseType.Cancel))
                 {
                     NotifyRemotePCTakeover(sessionId, responseType);
                 }
@@ -2206,7 +2206,7 @@ namespace Obrotro.Portica
 
             if (consoleSessionFsm != null && consoleSessionFsm.DisplayingCancelReasonModalDialogToUser)
             {
-                consoleSessionFsm.DirectNotifySessionAgentOfDisconnect(SessionType.RemoteConsoleSession);
+                consoleSessionFsm.DirectNotifySessionAgentOfDisconnect(SessionType.SessionTypeRemoteConsole);
             }
             
             trace.Exit();

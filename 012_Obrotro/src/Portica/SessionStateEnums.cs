@@ -47,7 +47,10 @@ namespace Obrotro.Portica
         AutoLogonTimeoutCmd = 82,
         BrokeredRemoteSessionTicket = 90,
         RcgAuthentication = 91,
-        RemotePCTakeoverControl = 100
+        RemotePCTakeoverControl = 100,
+        SessionManagerTransportRelaunchDone = 110,
+        SessionManagerTransportPostRelaunchFailed = 111,
+        SessionManagerTransportTimeWaitUpdate = 112
     }
 
     /// <summary>

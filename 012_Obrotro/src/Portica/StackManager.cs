@@ -18,7 +18,6 @@ using Obrotro.Portica.ICA;
 using Obrotro.Portica.EventLog;
 using Obrotro.Diagnostics.Wmi;
 using Obrotro.ICA;
-using CDE = global::Obrotro.ICA.CDE;
 using System.Security.Cryptography;
 using Obrotro.Portica.Interop;
 using System.Text;
@@ -27,6 +26,11 @@ namespace Obrotro.Portica
 {
     internal class StackManager : SafeDispose
     {
+        internal static StackManager Instance
+        {
+            get { return Singleton<StackManager>.Instance; }
+        }
+
         private GCHandle gchSignPdCrypt3Packet;
 
         protected const uint DefaultShutdownTimeout = 2000;
@@ -5381,9 +5385,9 @@ namespace Obrotro.Portica
                 foreach (FsmEvent evt in EventsToArray()) {
                     int enumIndex = evt.EnumIndex;
 
-                    if ((enumIndex == (int) WinBaseFsm.EventIdsEnum.SessionManagerTransportRelaunchDone) ||
-                        (enumIndex == (int) WinBaseFsm.EventIdsEnum.SessionManagerTransportPostRelaunchFailed) ||
-                        (enumIndex == (int) WinBaseFsm.EventIdsEnum.SessionManagerTransportTimeWaitUpdate)) 
+                    if ((enumIndex == (int) Obrotro.Portica.EventIdsEnum.SessionManagerTransportRelaunchDone) ||
+                        (enumIndex == (int) Obrotro.Portica.EventIdsEnum.SessionManagerTransportPostRelaunchFailed) ||
+                        (enumIndex == (int) Obrotro.Portica.EventIdsEnum.SessionManagerTransportTimeWaitUpdate)) 
                     {
                         functionTrace.Log(FunctionTraceLevel.Info,
                             "Discarding queued event of type: {0}",

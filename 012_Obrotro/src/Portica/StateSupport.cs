@@ -47,6 +47,11 @@ namespace Obrotro.Portica
     /// </summary>
     class StateManager
     {
+        internal static StateManager Instance
+        {
+            get { return Singleton<StateManager>.Instance; }
+        }
+
         #region Members
 
         /// <summary>

@@ -4,7 +4,7 @@ using System.Threading;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
 using Obrotro.Portica.ICA;
-using Obrotro.Portica.ICA.Ioctl;
+using static Obrotro.Portica.ICA.Ioctl;
 
 namespace Obrotro.Portica
 {

@@ -1,9 +1,7 @@
 using Obrotro.Diagnostics;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Portica.Base;
-using PicaSessionParameters;
 using System.Reflection;
-using ICASettings;
 using System.Management;
 
 namespace Obrotro.Portica

@@ -11,9 +11,7 @@ using Obrotro.Portica.EventLog;
 using Obrotro.Portica.Base;
 using Obrotro.Portica.Interop;
 using Obrotro.Utils.Diagnostics;
-using Obrotro.Utils.CtxRegistry;
 using Obrotro.LaunchErrorReporter;
-using Obrotro.VDAProvision;
 
 namespace Obrotro.Portica
 {

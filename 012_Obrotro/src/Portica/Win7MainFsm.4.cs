@@ -7,7 +7,6 @@ using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
 using Obrotro.Diagnostics;
 using Obrotro.GroupPolicy.Accessors;
-using Obrotro.GroupPolicy.MsGpAccessors;
 using Obrotro.GroupPolicy.GpfxObjects;
 using Obrotro.GroupPolicy;
 using Obrotro.Portica.Base;
@@ -15,20 +14,8 @@ using Obrotro.Portica.ICA;
 using Obrotro.Portica.EventLog;
 using Obrotro.Ica;
 using Obrotro.Lic;
-using Obrotro.CDM.Accessors;
-using Obrotro.Multimedia.Accessors;
-using Obrotro.Graphics.Accessors;
-using Obrotro.ICA.ProductIds;
-using Obrotro.VirtualChannels;
 using Obrotro.ICA;
-using Obrotro.ICA.ApplicationStartup;
-using Obrotro.CDM;
-using Obrotro.CGP;
-using Obrotro.DisplayManager;
-using Obrotro.GraphicsUtils;
 using Obrotro.Utils;
-using Obrotro.SR;
-using Obrotro.Messaging.Events;
 
 namespace Obrotro.Portica
 {

@@ -7,18 +7,14 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 
-using Obrotro.Logging;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
-using Debug = Obrotro.Utils.Diagnostics.Debug;
 
 using Obrotro.Ica;
 using Obrotro.Portica;
 using Obrotro.Portica.Base;
-using Obrotro.Portica.ConfigStore;
 using Obrotro.Portica.EventLog;
 using Obrotro.Portica.Interop;
-using Obrotro.Portica.Win7;
 using Obrotro.StackControlCallback;
 
 namespace Obrotro.Portica

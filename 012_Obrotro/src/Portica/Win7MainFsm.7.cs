@@ -6,26 +6,12 @@ using System.Security.Principal;
 using System.ServiceProcess;
 using Obrotro.Diagnostics;
 using Obrotro.ICA;
-using Obrotro.ICA.AppsAdmin;
-using Obrotro.ICA.Policies;
 using Obrotro.Portica.Base;
-using Obrotro.Portica.GPOLoadCommand;
 using Obrotro.Portica.ICA;
 using Obrotro.Portica.Interop;
-using Obrotro.Portica.RedStack;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
-using Obrotro.Winstation.Core;
-using Obrotro.Winstation.Core.RemotePC;
-using Obrotro.Winstation.Emulated;
-using Obrotro.Winstation.Redirection;
-using Obrotro.Winstation.Settings;
-using Obrotro.Winstation.Settings.CDM;
-using IOSettings.Policies;
-using Obrotro.Winstation.Settings.Multimedia;
 using Obrotro.Ica;
-using Galretia;
-using Galretia.Utilities;
 
 namespace Obrotro.Portica
 {

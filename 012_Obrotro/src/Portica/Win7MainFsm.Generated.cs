@@ -36,7 +36,7 @@ namespace Obrotro.Portica
 		{
 			FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
 			PrintManager.Instance.NotifyUserLogoff(SessionId, UserTokenHandle);
-			Euem.Instance.RecordLogOff(SessionId);
+			Singleton<Euem>.Instance.RecordLogOff(SessionId);
 			transitionResult.SetSuccess();
 			trace.Exit();
 		}
@@ -84,7 +84,7 @@ namespace Obrotro.Portica
 				SessionParametersDestroySessionKey();
 
 				// Destroy the session
-				SessionManager.Instance.DestroyWinFsm(SessionId);
+				Singleton<SessionManager>.Instance.DestroyWinFsm(SessionId);
 			}
 
 			// Revoke access rights on communication channel so that the user agent cannot connect anymore
@@ -549,7 +549,7 @@ namespace Obrotro.Portica
 			// Destroy the SessionKey last!
 			SessionParametersDestroySessionKey();
 			// Destroy the session
-			SessionManager.Instance.DestroyWinFsm(SessionId);
+			Singleton<SessionManager>.Instance.DestroyWinFsm(SessionId);
 			trace.Exit();
 		}
 
@@ -619,7 +619,7 @@ namespace Obrotro.Portica
 		{
 			FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
 			PrintManager.Instance.NotifyUserLogoff(SessionId, UserTokenHandle);
-			Euem.Instance.RecordLogOff(SessionId);
+			Singleton<Euem>.Instance.RecordLogOff(SessionId);
 			transitionResult.SetSuccess();
 			trace.Exit();
 		}

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.GroupPolicy.Accessors;
 using Obrotro.Ica;
-using Obrotro.Software.Configuration;
 using Obrotro.Portica.Interop;
 using Obrotro.Portica.Base;
 using Obrotro.Utils.Advapi32;

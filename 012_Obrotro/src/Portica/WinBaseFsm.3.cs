@@ -104,7 +104,7 @@ namespace Obrotro.Portica
                         // A reply with the wrong message type, or with the right type but the
                         // wrong runtime class, is only traced. The lock request still counts as
                         // sent.
-                        if (receivedMsg.MessageType == MessageType.MsgLockWorkstationRsp)
+                        if (receivedMsg.MessageType == Message.MessageTypeLockWorkstationRsp)
                         {
                             // Check type and cast
                             var castedMsg = receivedMsg as MsgLockWorkstationRsp;
@@ -187,7 +187,7 @@ namespace Obrotro.Portica
                         var receivedMsg = sendReceiveContext.MessageToReceive;
                         // A mismatched reply is only traced; the caller receives no result either
                         // way.
-                        if (receivedMsg.MessageType == MessageType.MsgWtsDisconnectSessionRsp)
+                        if (receivedMsg.MessageType == Message.MessageTypeWtsDisconnectSessionRsp)
                         {
                             // Check type and cast
                             var castedMsg = receivedMsg as MsgWtsDisconnectSessionRsp;
@@ -259,7 +259,7 @@ namespace Obrotro.Portica
                     Singleton<SendReceiveManager>.Instance.LeaveSendReceiveContext(sendReceiveContext);
 
                     var receivedMsg = sendReceiveContext.MessageToReceive;
-                    if (receivedMsg.MessageType == MessageType.MsgGetLastInputInfoRsp)
+                    if (receivedMsg.MessageType == Message.MessageTypeGetLastInputInfoRsp)
                     {
                         // Check type and cast
                         var castedMsg = receivedMsg as MsgGetLastInputInfoRsp;
@@ -360,7 +360,7 @@ namespace Obrotro.Portica
                     Singleton<SendReceiveManager>.Instance.LeaveSendReceiveContext(sendReceiveContext);
 
                     var receivedMsg = sendReceiveContext.MessageToReceive;
-                    if (receivedMsg.MessageType == MessageType.MsgUserTokenHandleRsp)
+                    if (receivedMsg.MessageType == Message.MessageTypeUserTokenHandleRsp)
                     {
                         // Check type and cast
                         var castedMsg = receivedMsg as MsgUserTokenHandleRsp;

@@ -7,7 +7,7 @@ using Obrotro.ICA;
 using Obrotro.Portica.Base;
 using Obrotro.Portica.EventLog;
 using Obrotro.Portica.ICA;
-using Obrotro.Portica.ICA.Ioctl;
+using static Obrotro.Portica.ICA.Ioctl;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
 using Microsoft.Win32;
@@ -16,9 +16,7 @@ using System.Security.AccessControl;
 using System.Reflection.Emit;
 using System.Security.Principal;
 using System.Threading;
-using Obrotro.Diagnostics.Eventlog;
 using Obrotro.Diagnostics.Wmi;
-using Session = Obrotro.Portica.Base.Session;
 
 // disable compiler warning between obsolete statement and internal use
 #pragma warning disable 612
@@ -486,8 +484,8 @@ namespace Obrotro.Portica
 
             bool bAcrDecision = false;
 
-            // ACR transient listening is only considered when the caller allows it with AllowAcr.
-            if (EndSessionCaps.AllowAcr == (caps & EndSessionCaps.AllowAcr))
+            // ACR transient listening is only considered when the caller allows it with ProcessAcr.
+            if (EndSessionCaps.ProcessAcr == (caps & EndSessionCaps.ProcessAcr))
             {
                 bAcrDecision = Singleton<StackManager>.Instance.Acr.CheckForTransientListening(brokenReason);
             }

@@ -540,7 +540,7 @@ namespace Obrotro.Portica
       /// <param name="timeout">Timeout in milliseconds for the dialog to be displayed</param>
       /// <param name="optionalText">Text to replace the default text in the modal dialog, may be empty</param>
       /// <param name="optionalCaption">Caption to replace the default text in the modal dialog, may be empty</param>
-      protected void DisplayCancelReasonModalDialogToUser(ModalDialogTopic modalDialogTopic, int timeout, string optionalText, string optionalCaption)
+      protected void DisplayCancelReasonModalDialogToUser(ModalDialogTopic modalDialogTopic, int timeout, string optionalText = "", string optionalCaption = "")
       {
          FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
 
@@ -555,7 +555,7 @@ namespace Obrotro.Portica
 
             MsgDisplayModalDialogReq msgDisplayModalDialogReq =
                new MsgDisplayModalDialogReq(
-                  ModalDialogType.MDT_CANCELREASON,
+                  ModalDialogType.SwitchDesktop,
                   modalDialogTopic,
                   modalDialogFlags,
                   timeout);
@@ -601,7 +601,7 @@ namespace Obrotro.Portica
 
                Message responseMessage = requestResponseContext.MessageToReceive;
 
-               if ((int) MessageTypes.MessageType.MT_MSDISPLAYMODALDIALOGRSP == responseMessage.MessageType)
+               if (Message.MessageTypeDisplayModalDialogRsp == responseMessage.MessageType)
                {
                   MsgDisplayModalDialogRsp rsp = responseMessage as MsgDisplayModalDialogRsp;
 
@@ -705,7 +705,7 @@ namespace Obrotro.Portica
 
             MsgDisplayModalDialogReq msgDisplayModalDialogReq =
               new MsgDisplayModalDialogReq(
-                 ModalDialogType.MDT_SIMPLE,
+                 ModalDialogType.CurrentDesktop,
                  modalDialogTopic,
                  modalDialogFlags,
                  timeout);
@@ -798,7 +798,7 @@ namespace Obrotro.Portica
 
                Message responseMessage = requestResponseContext.MessageToReceive;
 
-               if ((int) MessageTypes.MessageType.MT_NOTIFY_SESSION_DISCONNECT_RSP == responseMessage.MessageType)
+               if (Message.MessageTypeNotifySessionDisconnectRsp == responseMessage.MessageType)
                {
                   MsgNotifySessionDisconnectRsp rsp = responseMessage as MsgNotifySessionDisconnectRsp;
 

@@ -12,7 +12,6 @@ using Obrotro.StackControlCallback;
 using Obrotro.Utils.Advapi32;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.Kernel32;
-using Obrotro.Portica.Base.Event;
 using Obrotro.Portica.EventLog;
 using Microsoft.Win32;
 

@@ -8,7 +8,7 @@ using Microsoft.Win32;
 using Obrotro.Portica.ICA;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Portica.Base;
-using Obrotro.CtxCeip;
+using Obrotro.GalretiaCeip;
 #endregion
 
 namespace Obrotro.Portica

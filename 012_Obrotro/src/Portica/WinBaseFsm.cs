@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading;
-using Obrotro.IcaCdeStress;
 
 namespace Obrotro.Portica
 {

@@ -9,6 +9,7 @@ namespace Obrotro.StackControlCallback
     public enum AppEvent
     {
         AppEvent_AppLaunch,
-        AppEvent_AppKilled
+        AppEvent_AppKilled,
+        AppEvent_AppExited = AppEvent_AppKilled
     }
 }

@@ -218,7 +218,7 @@ namespace Obrotro.Portica.ComServer
 
             // The library is registered while it loads. Its attributes are stored so that
             // unregistering later does not need the file.
-            ComCallHelpers.NativeMethods.LoadTypeLibEx(filePath, ComCallHelpers.NativeMethods.RegKind.RegKindRegister, out ITypeLib typeLib);
+            ComCallHelpers.NativeMethods.LoadTypeLibEx(filePath, ComCallHelpers.registerKindRegister, out ITypeLib typeLib);
 
             try
             {

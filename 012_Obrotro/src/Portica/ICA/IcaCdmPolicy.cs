@@ -5,7 +5,7 @@ using System;
 using System.Reflection;
 using Microsoft.Win32;
 using Obrotro.GroupPolicy.GpfxObjects;
-using Obrotro.CtxCeip;
+using Obrotro.GalretiaCeip;
 
 
 namespace Obrotro.Portica.ICA
