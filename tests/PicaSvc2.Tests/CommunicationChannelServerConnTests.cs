@@ -53,5 +53,33 @@ namespace PicaSvc2.Tests
                 Message.UnregisterMessageType(MessageTypes.PICA_MSG_WINLOGON_NOTIFICATION_REQ);
             }
         }
+
+        class EuemRelayPipe : EuemRelayServerConn
+        {
+            public Message Written;
+            public EuemRelayPipe() : base(Singleton<CommunicationChannelsFacade>.Instance) { }
+            public override void WriteMessage(Message message) { Written = message; }
+        }
+
+        [Fact]
+        public void EuemDataFromTheWinlogonHookIsRelayedToTheSessionsEuemRelay()
+        {
+            Message.RegisterMessageType(MessageTypes.PICA_MSG_VC_SEND_EUEM_DATA_REQ, new MsgEuemData());
+            try
+            {
+                var relay = new EuemRelayPipe();
+                PipeRead.Deliver(relay, new MsgClientIdentity(8, "relay"));
+                PipeRead.Deliver(new WinlogonHookServerConn(new CommunicationChannelsFacade()),
+                    new MsgEuemData(8, (int)EuemInfoType.CredentialAuthenticationDuration, 1500));
+
+                var record = Assert.IsType<MsgEuemRecordInfo>(relay.Written);
+                Assert.Equal((int)EuemInfoType.CredentialAuthenticationDuration, record.InfoType);
+                Assert.Equal("1500", record.Info);
+            }
+            finally
+            {
+                Message.UnregisterMessageType(MessageTypes.PICA_MSG_VC_SEND_EUEM_DATA_REQ);
+            }
+        }
     }
 }
