@@ -36,7 +36,7 @@ namespace Ralrelia.Guest.LayeringService.Services
             Log.Info("Registering for logon/logoff events.");
             // The struct size is passed so the native side can check the layout. A non-zero result
             // is only logged, so the service keeps running without logon events.
-            var resultValue = _nativeMethods.SysNotifyStartServer(ServiceName, System.Runtime.InteropServices.Marshal.SizeOf(typeof(SystemNotifyCallbacks)), ref _callbacks, IntPtr.Zero, ref _cookie);
+            var resultValue = _nativeMethods.SysNotifyStartServer(ServiceName, System.Runtime.InteropServices.Marshal.SizeOf(typeof(SystemNotifyCallbacks)), ref _callbacks, IntPtr.Zero, out _cookie);
 
             if (resultValue != 0)
             {

@@ -16,7 +16,13 @@ namespace Ralrelia.Guest.Core.Services
         Unknown = 0,
         ISO = 1,
         VHD = 2,
-        VHDX = 3
+        VHDX = 3,
+        /// <summary>
+        /// The format follows the file's extension.
+        /// </summary>
+        File = Unknown,
+        Vhd = VHD,
+        Vhdx = VHDX
     }
 
     // DOS-DEVICE NAMES

@@ -27,7 +27,12 @@ namespace Ralrelia.Guest.Core.Services.Interfaces
         /// <summary>
         /// Disabled for all volumes expect the System drive.
         /// </summary>
-        DisabledOnAllButSystemVolume = 3
+        DisabledOnAllButSystemVolume = 3,
+
+        /// <summary>
+        /// The mode in which a new volume takes the setting of the installation's volume.
+        /// </summary>
+        DISABLE_FOR_INSTALL_DIR = SetPerVolume
     }
 
     /// <summary>

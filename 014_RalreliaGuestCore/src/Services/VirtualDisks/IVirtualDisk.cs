@@ -10,14 +10,14 @@ namespace Ralrelia.Guest.Core.Services.VirtualDisks
         /// <summary>
         /// Attaches a specified virtual disk.
         /// </summary>
-        /// <param name="options"></param>
-        void Attach(VirtualDiskAttachOptions options);
+        /// <param name="options">Read-only when not given, as a disk opened with AttachReadOnly needs.</param>
+        void Attach(VirtualDiskAttachOptions options = VirtualDiskAttachOptions.ReadOnly);
 
         /// <summary>
         /// Detaches the specified virtual disk.
         /// </summary>
         /// <param name="options"></param>
-        void Detach(VirtualDiskDetachOptions options);
+        void Detach(VirtualDiskDetachOptions options = VirtualDiskDetachOptions.None);
 
         /// <summary>
         /// Compacts the virtual disk.

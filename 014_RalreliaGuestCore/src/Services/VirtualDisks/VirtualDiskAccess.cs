@@ -22,7 +22,12 @@ namespace Ralrelia.Guest.Core.Services.VirtualDisks
         /// <summary>
         /// Writable combines ReadWrite, Create and MetaOps.
         /// </summary>
-        Writable = 0x00320000
+        Writable = 0x00320000,
+        /// <summary>
+        /// With GetInfo, so the device path of the attached disk can be read.
+        /// </summary>
+        AttachReadOnly = ReadOnly | GetInfo,
+        DetachReadWrite = ReadWrite | Detach | GetInfo
         // ReSharper restore InconsistentNaming
     }
 }

@@ -32,5 +32,18 @@ namespace Ralrelia.Guest.Core.Services.VirtualDisks
         /// Separate bit so it can be combined with the other options.
         /// </summary>
         NoLocalHost = 8,
+
+        /// <summary>
+        /// Attaches the disk without a Plug and Play device, so it is neither mounted nor registered
+        /// with disk management.
+        /// </summary>
+        SkipMountingAndDiskManagmentRegistration = 0x40,
+
+        /// <summary>
+        /// Registers the disk's volume with the volume manager, so it is mounted.
+        /// </summary>
+        MountVolume = 0x200,
+
+        PersistWithoutDriveLetter = Permanent | NoDriveLetter,
     }
 }

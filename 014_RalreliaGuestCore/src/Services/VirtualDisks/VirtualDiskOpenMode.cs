@@ -15,6 +15,9 @@ namespace Ralrelia.Guest.Core.Services.VirtualDisks
         /// <summary>
         /// Opens the disk for compaction.
         /// </summary>
-        Compact
+        Compact,
+
+        Modify = ReadWrite,
+        ModifyNoSharing = Compact
     };
 }

@@ -49,7 +49,7 @@ namespace Ralrelia.Guest.LayeringService.Services.Assignments.Layers
                         long lastWriteTime = 0;
                         uint unused1 = 0, unused2 = 0, unused3 = 0, unused4 = 0, unused5 = 0, unused6 = 0, unused7 = 0;
                         // Only the last write time is wanted; every other out value is discarded.
-                        _nativeMethods.RegQueryInfoKey(key.Handle, null, ref classSize, IntPtr.Zero, ref unused1, ref unused2, ref unused3, ref unused4, ref unused5, ref unused6, ref unused7, ref lastWriteTime);
+                        _nativeMethods.RegQueryInfoKey(key.Handle, null, ref classSize, IntPtr.Zero, out unused1, out unused2, out unused3, out unused4, out unused5, out unused6, out unused7, out lastWriteTime);
                         // RegQueryInfoKey reports a FILETIME, so it is turned into a local
                         // DateTime here.
                         return DateTime.FromFileTime(lastWriteTime);

@@ -16,6 +16,8 @@ namespace Ralrelia.Guest.Core.Remote.Interfaces.Results
         None               = 0,
         Composited         = 1,
         ThisRequest        = 2,
-        RequestedVersion   = 4
+        RequestedVersion   = 4,
+        ShellRestartNeeded = 8,
+        RebootNeeded       = 16
     }
 }

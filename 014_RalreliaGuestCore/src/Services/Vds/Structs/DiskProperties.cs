@@ -10,6 +10,11 @@ namespace Ralrelia.Guest.Core.Services.Vds.Structs
     public struct DiskProperties
     {
         /// <summary>
+        /// The alignment, in bytes, of the partition of a new user layer.
+        /// </summary>
+        public const uint UserLayerAlignment = 1024 * 1024;
+
+        /// <summary>
         /// ID associated with the disk.
         /// </summary>
         public Guid Id;

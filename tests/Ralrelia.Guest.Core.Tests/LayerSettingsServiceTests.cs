@@ -1,0 +1,73 @@
+using System;
+using Microsoft.Win32;
+using Ralrelia.Guest.Core.LayerSettings;
+using Ralrelia.Guest.Core.Services;
+using Uni.Core.Contract.GuestServices;
+using Xunit;
+
+namespace Ralrelia.Guest.Core.Tests
+{
+    public class LayerSettingsServiceTests
+    {
+        [Fact]
+        public void SettingsTakeTheirDefaultsWithoutCreatingTheirKeys()
+        {
+            using (var root = new ScratchRegistryRoot())
+            {
+                var settings = new LayerSettingsService(root);
+
+                Assert.Equal("ShareAssignments.json", settings.ShareAssignmentFile);
+                Assert.Equal(TimeSpan.FromMinutes(5), settings.WaitForShellTimeout);
+                Assert.Equal(new CompositingPhaseSettings(CompositingPhase.Boot, CompositingPhase.All), settings.CompositingPhaseSettings);
+                Assert.True(settings.CollectExtendedDiags);
+                Assert.True(settings.ElasticLayersEnabled);
+                Assert.True(settings.ObrotroPolicyElasticLayerAssignmentDisabled);
+                Assert.Empty(settings.UserExclusions);
+                Assert.Null(settings.UplCustomizedUserLayerSizeInGb);
+                Assert.False(settings.FsLogixProfilesEnabled);
+                Assert.Equal(0, settings.ExtraUserFontsFound);
+                Assert.Empty(root.LocalMachine.GetSubKeyNames());
+            }
+        }
+
+        [Fact]
+        public void SettingsAreReadFromTheirKeysAndWrittenBack()
+        {
+            using (var root = new ScratchRegistryRoot())
+            {
+                var machine = root.LocalMachine;
+                using (var software = machine.CreateSubKey(GuestConstants.SoftwareRegistryKeyPath))
+                using (var service = machine.CreateSubKey(GuestConstants.ServiceRegistryKeyPath))
+                using (var studio = machine.CreateSubKey(GuestConstants.ObrotroStudioPoliciesSettingsPath))
+                {
+                    software.SetValue("RepositoryPath", @"\\server\repository");
+                    software.SetValue("AlternateElasticLayerRepositoryPath", @"\\server\layers");
+                    software.SetValue("EnableExtendedDiags", 0);
+                    service.SetValue("ElasticLayersEnabled", 0);
+                    studio.SetValue("RepositoryPath", @"\\server\%USERNAME%");
+                    studio.SetValue("UserExclusions", new[] { @"\Users\Public" }, RegistryValueKind.MultiString);
+                }
+                var settings = new LayerSettingsService(root);
+
+                Assert.Equal(@"\\server\repository", settings.LayerRepositoryPath);
+                Assert.Equal(@"\\server\repository", settings.JsonDataRepositoryPath);
+                Assert.Equal(@"\\server\layers", settings.ElasticLayerRepositoryPath);
+                Assert.Equal(@"\\server\%USERNAME%", settings.LayerRepositoryPathFromStudio);
+                Assert.Equal(new[] { @"\Users\Public" }, settings.UserExclusions);
+                Assert.False(settings.CollectExtendedDiags);
+                Assert.False(settings.ElasticLayersEnabled);
+
+                machine.OpenSubKey(GuestConstants.SoftwareRegistryKeyPath, true).DeleteValue("AlternateElasticLayerRepositoryPath");
+                Assert.Equal(@"\\server\repository", settings.ElasticLayerRepositoryPath);
+
+                settings.DomainLogon = (int)DomainLogon.LogonStartedPhase2;
+                settings.ExtraUserFontsFound = 3;
+                settings.SetClearedVolumesState(true);
+                Assert.Equal(2, machine.OpenSubKey(GuestConstants.ServiceRegistryKeyPath).GetValue("DomainLogon"));
+                Assert.Equal(3, settings.ExtraUserFontsFound);
+                Assert.True(settings.HaveVolumesBeenCleared());
+                Assert.Equal(1, machine.OpenSubKey(GuestConstants.VolatileSettingsRegistryKeyPath).GetValue("ClearedVolumes"));
+            }
+        }
+    }
+}
