@@ -9,6 +9,7 @@ namespace Ralrelia.Guest.LayeringService.CmdLine
 
     using CLAP;
     using Castle.MicroKernel.Registration;
+    using Component = Castle.MicroKernel.Registration.Component;
     using Castle.Windsor;
     using Uni.Core.Base;
     using Uni.Core.Base.Extensions;

@@ -10,7 +10,6 @@ using log4net.Appender;
 using Ralrelia.Guest.Core.Services;
 using Ralrelia.Guest.LayeringService.Interfaces;
 using Uni.Core.Interfaces;
-using Uni.Core.Utils;
 
 namespace Ralrelia.Guest.LayeringService.Services
 {

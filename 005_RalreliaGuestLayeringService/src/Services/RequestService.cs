@@ -6,7 +6,6 @@ using Uni.Core.Base;
 using Uni.Core.Base.Interfaces;
 using Uni.Core.Interfaces;
 using Ralrelia.Guest.Core.Services;
-using Ralrelia.Guest.Core.Services.Extensions;
 using log4net;
 
 namespace Ralrelia.Guest.LayeringService.Services

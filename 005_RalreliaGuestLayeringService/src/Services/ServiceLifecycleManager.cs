@@ -9,10 +9,9 @@ using Uni.Core.Base.Extensions;
 using static Uni.Core.Contract.GuestServices.LayerWinServices;
 using Uni.Core.EventManager.Interfaces;
 using Uni.Core.Interfaces;
-using Uni.Core.Models;
 using Ralrelia.Guest.LayeringService.Interfaces;
+using Ralrelia.Guest.Core.Services;
 using Ralrelia.Guest.Core.Services.Interfaces;
-using Ralrelia.Guest.LayeringService.Interfaces.Model;
 using log4net.Util;
 
 namespace Ralrelia.Guest.LayeringService.Services

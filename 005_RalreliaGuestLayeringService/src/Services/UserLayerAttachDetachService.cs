@@ -18,10 +18,8 @@ using Ralrelia.Guest.Core.Services.VirtualDisks;
 using Ralrelia.Guest.Core.Utilities;
 using Ralrelia.Guest.LayeringService.Interfaces;
 using Ralrelia.Guest.LayeringService.Services.OemDrivers;
-using Ralrelia.Guest.Utilities;
 using Uni.Core.Resources;
 using Uni.Core.ResourceManagement;
-using Ralrelia.Guest.LayeringService.Exceptions;
 using Ralrelia.Guest.LayeringService.Resources;
 
 namespace Ralrelia.Guest.LayeringService.Services

@@ -16,7 +16,6 @@ using Ralrelia.Guest.Core.Services.Interfaces;
 using Ralrelia.Guest.Core.Services.VirtualDisks;
 using Ralrelia.Guest.Core.Utilities;
 using Ralrelia.Guest.LayeringService.Interfaces;
-using Ralrelia.Guest.LayeringService.PipeConnections;
 using Ralrelia.Guest.LayeringService.RegistryServices;
 using Uni.Core.Base;
 using Uni.Core.Contract;
@@ -24,7 +23,6 @@ using Uni.Core.Contract.GuestServices;
 using Uni.Core.Contract.Results;
 using Uni.Core.Interfaces;
 using Uni.Core.LayerAnalysis;
-using Ralrelia.Guest.LayeringService.SharedLayers;
 
 using log4net;
 using System.Reflection;

@@ -13,8 +13,6 @@ using Ralrelia.Guest.Core.Services.Interfaces;
 using Ralrelia.Guest.LayeringService.Interfaces;
 using Ralrelia.Guest.LayeringService.Services.Assignments.Interfaces;
 using Ralrelia.Guest.LayeringService.Services.Assignments.Layers;
-using Ralrelia.Guest.LayeringService.Services.Backup;
-using Ralrelia.Guest.LayeringService.Services.Registry;
 using Uni.Core.LayerAnalysis;
 
 namespace Ralrelia.Guest.LayeringService.Services

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
-using Castle.Core.Internal;
+using Uni.Core.Base.Extensions;
 using Microsoft.Win32;
 using Uni.Core.Interfaces;
 using Ralrelia.Guest.Core.Services;

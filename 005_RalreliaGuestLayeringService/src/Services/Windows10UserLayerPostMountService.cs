@@ -16,7 +16,6 @@ using Ralrelia.Guest.Core.Registry;
 using System.Security.Cryptography;
 using Ralrelia.Guest.Core.Services;
 using Microsoft.Win32;
-using Ralrelia.Guest.Core.Registry;
 using Ralrelia.Guest.LayeringService.Interfaces;
 using Ralrelia.Guest.LayeringService.RegistryServices;
 using Ralrelia.Guest.LayeringService.Services;

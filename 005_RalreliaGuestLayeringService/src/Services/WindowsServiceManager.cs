@@ -10,7 +10,6 @@ using static Uni.Core.Contract.GuestServices.LayerWinServices;
 using Uni.Core.Services;
 using Ralrelia.Guest.Core.Services.Interfaces;
 using Ralrelia.Guest.LayeringService.Interfaces;
-using Ralrelia.Guest.LayeringService.Services.TaskScheduleServiceSupport;
 
 #endregion
 

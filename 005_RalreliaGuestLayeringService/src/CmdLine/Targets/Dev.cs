@@ -19,7 +19,6 @@ using Ralrelia.Guest.LayeringService.Extensions;
 using Ralrelia.Guest.LayeringService.Interfaces;
 using Ralrelia.Guest.LayeringService.Services;
 using Uni.Core.Base.Extensions;
-using Uni.Core.Base.Extensions.Linq;
 using Uni.Core.Contract.GuestServices;
 using Uni.Core.Interfaces;
 using Uni.Core.Lifecycle;
@@ -151,7 +150,7 @@ namespace Ralrelia.Guest.LayeringService.CmdLine.Targets
             // With a user name, the request runs under a FakeWindowsId whose SID is the name with
             // " SID" appended. With no name, it runs as the calling account. The request context
             // is disposed once the disk check returns.
-            using (var ctx = _requestService.Start(user != null ? new FakeWindowsId(user, user+" SID") : _windowsPassthroughService.GetCurrentId()))
+            using (var ctx = _requestService.Start(user != null ? new FakeWindowsId(user, user+" SID", null) : _windowsPassthroughService.GetCurrentId()))
                 _userLayerService.EnsureUserLayerDiskExists(ctx.Value);
         }
 

@@ -10,7 +10,6 @@ using Ralrelia.Guest.Core.Services.VirtualDisks;
 using Ralrelia.Guest.Core.Services.Vds.Enums;
 using Ralrelia.Guest.Core.Services.Vds.Interfaces;
 using Uni.Core.Base.Extensions;
-using Uni.Core.Base.Extensions.Linq;
 
 
 namespace Ralrelia.Guest.LayeringService.CmdLine.Targets

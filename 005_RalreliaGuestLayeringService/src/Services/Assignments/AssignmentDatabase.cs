@@ -70,7 +70,7 @@ namespace Ralrelia.Guest.LayeringService.Services.Assignments
                 new
                 {
                     Source = AssignmentSource.UserInherited,
-                    Sids = user.GroupSids
+                    Sids = user.GroupSids.AsEnumerable()
                 },
                 new
                 {

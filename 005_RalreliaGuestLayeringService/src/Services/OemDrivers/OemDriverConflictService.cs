@@ -8,7 +8,6 @@ using Uni.Core.Contract;
 using Uni.Core.Lifecycle;
 using Ralrelia.Guest.Core.Services;
 using Ralrelia.Guest.LayeringService.Installers.MachineIdentity;
-using Ralrelia.Guest.LayeringService.Installers.MachineIdentity.Core;
 using Ralrelia.Guest.LayeringService.Interfaces;
 
 namespace Ralrelia.Guest.LayeringService.Services.OemDrivers

@@ -41,7 +41,7 @@ namespace Uni.Core.Base.Extensions
             return items.Where(x => seen.Add(key(x)));
         }
 
-        public static T AtMost<T>(this T value, T maximum) where T : IComparable<T>
+        public static T AtMost<T>(this T value, T maximum) where T : IComparable
         {
             return value.CompareTo(maximum) > 0 ? maximum : value;
         }

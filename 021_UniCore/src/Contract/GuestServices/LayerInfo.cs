@@ -85,7 +85,7 @@ namespace Uni.Core.Contract.GuestServices
 
         public class UserLayerRepairLayerRevision
         {
-            public long Id { get; set; }
+            public ulong Id { get; set; }
 
             public string Name { get; set; }
 

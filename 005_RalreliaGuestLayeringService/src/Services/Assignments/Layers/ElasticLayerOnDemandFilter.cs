@@ -41,13 +41,13 @@ namespace Ralrelia.Guest.LayeringService.Services.Assignments.Layers
          // activation they are excluded and every other layer passes.
          if (current == null)
          {
-            return assignments.Where(x => x.Item?.CompositingPhase != int.MaxValue);
+            return assignments.Where(x => x.Item?.CompositingPhase != Uni.Core.Contract.GuestServices.CompositingPhase.MaxValue);
          }
          else
          {
             // During an activation only on-demand layers whose id is in the activated list
             // survive, so ordinary layers are dropped.
-            return assignments.Where(x => x.Item?.CompositingPhase == int.MaxValue && current.Contains(x.ItemId));
+            return assignments.Where(x => x.Item?.CompositingPhase == Uni.Core.Contract.GuestServices.CompositingPhase.MaxValue && current.Contains(x.ItemId));
          }
       }
 

@@ -1,0 +1,9 @@
+namespace Ralrelia.Guest.LayeringService.Interfaces
+{
+    /// <summary>
+    /// A user of the domain.
+    /// </summary>
+    public interface IAdUserPrincipal : IAdPrincipal
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Uni.Core.Lifecycle;
+
+namespace Ralrelia.Guest.LayeringService.Interfaces
+{
+    public interface IMoveFilesDatabaseServiceFactory : IRelease
+    {
+    }
+}
