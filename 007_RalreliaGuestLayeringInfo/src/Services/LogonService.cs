@@ -54,7 +54,7 @@ namespace Ralrelia.Guest.LayeringInfo.Services
         Exception error = e is ApplicationErrorException
           ? e
           : GlobalizedErrorException.Create<UnexpectedFailureCategory>(ErrorMessageId.LogonStatusFailed, new UnexpectedFailureCategory(), e);
-        _viewManager.Show(error, category: "Detail");
+        _viewManager.Show(error, viewCategory: "Detail");
         // Returns the original exception's HResult, not the wrapper's.
         return e.HResult;
       }

@@ -79,10 +79,19 @@ namespace Ralrelia.Guest.LayeringInfo.Services
       Log.InfoFormat("Waiting for Shell");
       var timeout = _layerSettingsService.WaitForShellTimeout;
       // Polls for the shell window every 100 ms until it exists or the configured timeout ends.
-      var hwnd = _executionService.Repeat(() => _nativeMethods.GetShellWindow())
+      IntPtr hwnd;
+      try
+      {
+        hwnd = _executionService.Repeat(() => _nativeMethods.GetShellWindow())
         .Until(w => w != IntPtr.Zero)
         .Every(TimeSpan.FromSeconds(0.1))
         .For(timeout).Execute();
+      }
+      catch (TimeoutException)
+      {
+        // The wait gives up with a TimeoutException when the time runs out.
+        hwnd = IntPtr.Zero;
+      }
       // A timeout is logged only; the callers still refresh the shell.
       if (hwnd == IntPtr.Zero)
       {

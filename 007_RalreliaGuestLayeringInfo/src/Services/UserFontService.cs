@@ -12,6 +12,7 @@ using Ralrelia.Guest.LayeringInfo.Services.Interfaces;
 using log4net;
 using Uni.Core.Base.Extensions;
 using Uni.Core.Interfaces;
+using Uni.Core.Lifecycle;
 
 namespace Ralrelia.Guest.LayeringInfo.Services
 {
