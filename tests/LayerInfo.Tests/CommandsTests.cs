@@ -51,6 +51,7 @@ namespace LayerInfo.Tests
         public CommandsTests()
         {
             NativeCalls.Clear();
+            NativeMethods.ShellWindow = new IntPtr(1);
             ShownViews.Clear();
             _windsor.AddFacility<TypedFactoryFacility>();
             _windsor.Install(new TaskInstaller());
@@ -115,6 +116,21 @@ namespace LayerInfo.Tests
             Assert.Equal("The user personalization layer could not be loaded.", shown.Message);
             Assert.Equal("No layer disk.", shown.Details);
             Assert.Equal(new[] { "GetShellWindow" }.Concat(ShellAndEnvironmentRefresh), NativeCalls);
+        }
+
+        [Fact]
+        public void CompleteLogonStillRefreshesWhenTheShellNeverComes()
+        {
+            using (var software = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Ralrelia\ULayer"))
+            {
+                software.SetValue("WaitForShellTimeout", "00:00:00.3");
+            }
+            NativeMethods.ShellWindow = IntPtr.Zero;
+
+            Run();
+
+            Assert.True(NativeCalls.TakeWhile(c => c == "GetShellWindow").Count() > 1);
+            Assert.Equal(ShellAndEnvironmentRefresh, NativeCalls.SkipWhile(c => c == "GetShellWindow"));
         }
 
         [Fact]
@@ -201,11 +217,12 @@ namespace LayerInfo.Tests
         }
 
         /// <summary>
-        /// The Win32 calls of LayerInfoNativeMethods, each recorded; the shell window exists and
-        /// each call succeeds.
+        /// The Win32 calls of LayerInfoNativeMethods, each recorded; each call succeeds.
         /// </summary>
         public static class NativeMethods
         {
+            public static IntPtr ShellWindow;
+
             public static int GetDialogBaseUnits() => 0x00100008;
 
             public static void SHChangeNotify(ShChangeNotifyEvents eventId, ShChangeNotifyFlags flags, IntPtr item1, IntPtr item2) => NativeCalls.Add("SHChangeNotify " + eventId);
@@ -236,7 +253,7 @@ namespace LayerInfo.Tests
             public static IntPtr GetShellWindow()
             {
                 NativeCalls.Add("GetShellWindow");
-                return new IntPtr(1);
+                return ShellWindow;
             }
 
             public static int AddFontResource(string lpFileName)
