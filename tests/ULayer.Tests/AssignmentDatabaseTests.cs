@@ -7,7 +7,6 @@ using Castle.Windsor;
 using Microsoft.Win32;
 using Ralrelia.Guest.Core;
 using Ralrelia.Guest.Core.Installers;
-using Ralrelia.Guest.Core.Services;
 using Ralrelia.Guest.LayeringService.Installers;
 using Ralrelia.Guest.LayeringService.Interfaces;
 using Ralrelia.Guest.LayeringService.Services;
@@ -16,9 +15,6 @@ using Ralrelia.Guest.LayeringService.Services.Assignments.Layers;
 using Ralrelia.Guest.LayeringService.Services.Assignments.Shares;
 using Uni.Core.Adapters.ioc.Castle.Facilities;
 using Uni.Core.Contract.GuestServices;
-using Uni.Core.Interfaces;
-using Uni.Core.Services;
-using Uni.Core.Services.Win32Registry;
 using Xunit;
 
 namespace ULayer.Tests
@@ -27,6 +23,7 @@ namespace ULayer.Tests
     /// The assignment database as the service's installers register it, on JSON files in a
     /// repository folder and the policy key of Mono's registry (MONO_REGISTRY_PATH).
     /// </summary>
+    [Collection("Registry")]
     public class AssignmentDatabaseTests : IDisposable
     {
         private const string UserSid = "S-1-5-21-7-1001";
@@ -38,18 +35,7 @@ namespace ULayer.Tests
         private readonly IWindowsId _user = new FakeWindowsId(@"DOM\jdoe", UserSid, null, GroupSid, EveryoneSid);
         private readonly WindsorContainer _container = new WindsorContainer();
 
-        static AssignmentDatabaseTests()
-        {
-            // Mono has no System.DirectoryServices.AccountManagement: the first look at the type
-            // whose field is one of its types throws, and the installers' scans then pass it by.
-            try
-            {
-                typeof(IDisposable).IsAssignableFrom(typeof(AdPrincipalContext));
-            }
-            catch (TypeLoadException)
-            {
-            }
-        }
+        static AssignmentDatabaseTests() => ServiceParts.PassMissingAccountManagement();
 
         public AssignmentDatabaseTests()
         {
@@ -68,11 +54,8 @@ namespace ULayer.Tests
             _container.Kernel.Resolver.AddSubResolver(new CollectionResolver(_container.Kernel));
             _container.AddFacility<ContextFacility>();
             _container.Install(new GuestCoreInstaller(), new DataSourceInstaller(), new AssignmentsInstaller());
+            _container.Register(ServiceParts.SettingsAndFiles());
             _container.Register(
-                Component.For<IRegistryRoot>().ImplementedBy<RegistryRoot>(),
-                Component.For<ILayerSettingsService>().ImplementedBy<LayerSettingsService>(),
-                Component.For<IFileService>().ImplementedBy<FileService>(),
-                Component.For<IJsonConverter>().ImplementedBy<JsonConverter>(),
                 Component.For<IUserInfoService>().ImplementedBy<UserInfoService>(),
                 Component.For<IMachineIdentityService>().Instance(new FixedMachineIdentity
                 {

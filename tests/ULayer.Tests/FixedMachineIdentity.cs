@@ -5,8 +5,8 @@ using Uni.Core.Contract;
 namespace ULayer.Tests
 {
     /// <summary>
-    /// A machine whose identity the test sets, in place of MachineIdentityService (which waits for
-    /// the impersonator and the machine association service).
+    /// A machine whose identity the test sets, in place of MachineIdentityService (which reads it
+    /// from the registry and the image's files).
     /// </summary>
     internal sealed class FixedMachineIdentity : IMachineIdentityService
     {
