@@ -35,8 +35,6 @@ namespace ULayer.Tests
         private readonly IWindowsId _user = new FakeWindowsId(@"DOM\jdoe", UserSid, null, GroupSid, EveryoneSid);
         private readonly WindsorContainer _container = new WindsorContainer();
 
-        static AssignmentDatabaseTests() => ServiceParts.PassMissingAccountManagement();
-
         public AssignmentDatabaseTests()
         {
             Registry.LocalMachine.DeleteSubKeyTree(GuestConstants.SoftwareRegistryKeyPath, false);

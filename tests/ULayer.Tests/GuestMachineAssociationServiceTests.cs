@@ -21,8 +21,6 @@ namespace ULayer.Tests
         private readonly string _repository = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
         private readonly WindsorContainer _container = new WindsorContainer();
 
-        static GuestMachineAssociationServiceTests() => ServiceParts.PassMissingAccountManagement();
-
         public GuestMachineAssociationServiceTests()
         {
             using (var software = Registry.LocalMachine.CreateSubKey(GuestConstants.SoftwareRegistryKeyPath))

@@ -32,8 +32,6 @@ namespace ULayer.Tests
         private readonly IWindowsIdentity _caller = new FakeWindowsId(@"DOM\jdoe", "S-1-5-21-7-1001", null);
         private readonly WindsorContainer _container = new WindsorContainer();
 
-        static RemoteLayeringServiceTests() => ServiceParts.PassMissingAccountManagement();
-
         public RemoteLayeringServiceTests()
         {
             _container.AddFacility<ContextFacility>();

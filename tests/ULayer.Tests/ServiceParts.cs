@@ -1,7 +1,5 @@
-using System;
 using Castle.MicroKernel.Registration;
 using Ralrelia.Guest.Core.Services;
-using Ralrelia.Guest.LayeringService.Services;
 using Uni.Core.Interfaces;
 using Uni.Core.Services;
 using Uni.Core.Services.Win32Registry;
@@ -13,21 +11,6 @@ namespace ULayer.Tests
     /// </summary>
     internal static class ServiceParts
     {
-        /// <summary>
-        /// Mono has no System.DirectoryServices.AccountManagement: the first look at the type
-        /// whose field is one of its types throws, and the scans of the assembly then pass it by.
-        /// </summary>
-        public static void PassMissingAccountManagement()
-        {
-            try
-            {
-                typeof(IDisposable).IsAssignableFrom(typeof(AdPrincipalContext));
-            }
-            catch (TypeLoadException)
-            {
-            }
-        }
-
         /// <summary>
         /// The layer settings, on Mono's registry (MONO_REGISTRY_PATH), and the files and JSON
         /// they lead to.

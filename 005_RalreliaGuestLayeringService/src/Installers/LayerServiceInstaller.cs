@@ -76,7 +76,7 @@ namespace Ralrelia.Guest.LayeringService.Installers
                 Component.For<RpcRequestInterceptor>(),
                 Component.For<IRequestService>().ImplementedBy<RequestService>(),
                 Component.For<IImpersonator>().ImplementedBy<Impersonator>().DependsOn(
-                    Dependency.OnValue<IWindowsIdentity>(new WindowsId(WindowsIdentity.GetCurrent(false)))),
+                    Dependency.OnValue<IWindowsIdentity>(new WindowsId(WindowsIdentity.GetCurrent()))),
                 Component.For<IUserLayerMetadataService>().AsStub<IUserLayerMetadataService>(),
                 Component.For<IUserLayerMetadataService>().ImplementedBy<UserLayerMetadataService>(),
                 Component.For<INativeFileStreamFactory>().ImplementedBy<NativeFileStreamFactory>(),
