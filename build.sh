@@ -17,23 +17,35 @@ fi
 
 dotnet build LayeringAndPortica.sln -nologo -v:q
 
-# The advapi32 stand-in (stubs/native) goes beside upl-support.exe, wherever it was built or copied.
+# The stand-ins for Windows DLLs (stubs/native, one file per DLL) go beside the exes that reach
+# them, wherever they were built or copied.
 mkdir -p stubs/native/obj
-gcc -shared -fPIC -o stubs/native/obj/libadvapi32.so stubs/native/advapi32.c
-for exe in */bin/*/*/upl-support.exe tests/*/bin/*/*/upl-support.exe; do
-  if [ -f "$exe" ]; then cp stubs/native/obj/libadvapi32.so "$(dirname "$exe")/"; fi
+for c in stubs/native/*.c; do
+  gcc -shared -fPIC -o "stubs/native/obj/lib$(basename "$c" .c).so" "$c"
 done
+beside() {
+  local exe=$1; shift
+  for path in */bin/*/*/"$exe" tests/*/bin/*/*/"$exe"; do
+    if [ -f "$path" ]; then for dll in "$@"; do cp "stubs/native/obj/lib$dll.so" "$(dirname "$path")/"; done; fi
+  done
+}
+beside upl-support.exe advapi32
+beside ULayer.exe ole32 sysntfy
 
 [ "${1:-}" = "test" ] || exit 0
 
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 scratch=$(mktemp -d)
-export MONO_REGISTRY_PATH="$scratch/registry" MONO_IOMAP=all
+export MONO_IOMAP=all
 passed=0; failed=0; status=0
 for proj in tests/*/*.csproj; do
   name=$(basename "$proj" .csproj)
   dll="$(dirname "$proj")/bin/Debug/net48/$name.dll"
-  mono "$runner" "$dll" -noshadow -nologo -xml "$scratch/$name.xml" || status=1
+  # Each test assembly has a registry of its own: Mono's cannot delete a tree that another left
+  # volatile keys in. Mono looks for the stand-ins of its own Windows calls (ole32) on the
+  # library path.
+  MONO_REGISTRY_PATH="$scratch/$name.registry" LD_LIBRARY_PATH="$PWD/$(dirname "$dll")" \
+    mono "$runner" "$dll" -noshadow -nologo -xml "$scratch/$name.xml" || status=1
   if [ -f "$scratch/$name.xml" ]; then
     p=$(grep -o 'passed="[0-9]*"' "$scratch/$name.xml" | head -1 | tr -dc 0-9)
     f=$(grep -o 'failed="[0-9]*"' "$scratch/$name.xml" | head -1 | tr -dc 0-9)

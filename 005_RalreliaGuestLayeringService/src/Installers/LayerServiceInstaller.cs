@@ -90,7 +90,7 @@ namespace Ralrelia.Guest.LayeringService.Installers
                 Component.For<ISessionEventRegistrar>().ImplementedBy<SessionEventRegistrar>(),
                 Component.For<ISessionEventHandler>()
                     .ImplementedBy<SessionEventHandler>()
-                    .Interceptors<RpcRequestInterceptor>()
+                    .Interceptors<RpcRequestInterceptor>().SelectInterceptorsWith(new RpcCallbackSelector())
                     .LifeStyle.Singleton,
                 Component.For<ILogonInfoService>().ImplementedBy<LogonInfoService>(),
                 Component.For<Uni.Core.Interfaces.IExecutionService>().ImplementedBy<Uni.Core.Services.ExecutionService>().LifeStyle.Singleton,

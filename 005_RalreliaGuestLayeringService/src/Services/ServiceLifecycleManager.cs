@@ -141,8 +141,8 @@ namespace Ralrelia.Guest.LayeringService.Services
         }
 
         /// <summary>
-        /// StartNew with an async lambda returns Task&lt;Task&gt;, so the returned task completes
-        /// at the first await rather than when shutdown finishes. Stop does nothing if Start was
+        /// StartNew with an async lambda returns Task&lt;Task&gt;, unwrapped so the returned task
+        /// completes when shutdown finishes. Stop does nothing if Start was
         /// never called. Otherwise it waits for startup, then stops components in reverse order of
         /// their start.
         /// </summary>
@@ -161,7 +161,7 @@ namespace Ralrelia.Guest.LayeringService.Services
 
                     _scheduler.Stop();
                 }
-            });
+            }).Unwrap();
         }
 
         private void CatchAndLog(Action action, bool rethrow, Level logLevel, string logFormat)
