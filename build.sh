@@ -43,9 +43,9 @@ for proj in tests/*/*.csproj; do
   dll="$(dirname "$proj")/bin/Debug/net48/$name.dll"
   # Each test assembly has a registry of its own: Mono's cannot delete a tree that another left
   # volatile keys in. Mono looks for the stand-ins of its own Windows calls (ole32) on the
-  # library path.
+  # library path. A run that hangs (Mono unloading a test domain) fails after 15 minutes.
   MONO_REGISTRY_PATH="$scratch/$name.registry" LD_LIBRARY_PATH="$PWD/$(dirname "$dll")" \
-    mono "$runner" "$dll" -noshadow -nologo -xml "$scratch/$name.xml" || status=1
+    timeout 900 mono "$runner" "$dll" -noshadow -nologo -xml "$scratch/$name.xml" || status=1
   if [ -f "$scratch/$name.xml" ]; then
     p=$(grep -o 'passed="[0-9]*"' "$scratch/$name.xml" | head -1 | tr -dc 0-9)
     f=$(grep -o 'failed="[0-9]*"' "$scratch/$name.xml" | head -1 | tr -dc 0-9)
