@@ -57,16 +57,16 @@ namespace Ralrelia.Guest.Core.Tests
                 Assert.False(settings.CollectExtendedDiags);
                 Assert.False(settings.ElasticLayersEnabled);
 
-                machine.OpenSubKey(GuestConstants.SoftwareRegistryKeyPath, true).DeleteValue("AlternateElasticLayerRepositoryPath");
+                machine.OpenSubKey(GuestConstants.SoftwareRegistryKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree).DeleteValue("AlternateElasticLayerRepositoryPath", true);
                 Assert.Equal(@"\\server\repository", settings.ElasticLayerRepositoryPath);
 
                 settings.DomainLogon = (int)DomainLogon.LogonStartedPhase2;
                 settings.ExtraUserFontsFound = 3;
                 settings.SetClearedVolumesState(true);
-                Assert.Equal(2, machine.OpenSubKey(GuestConstants.ServiceRegistryKeyPath).GetValue("DomainLogon"));
+                Assert.Equal(2, machine.OpenSubKey(GuestConstants.ServiceRegistryKeyPath, RegistryKeyPermissionCheck.ReadSubTree).GetValue("DomainLogon"));
                 Assert.Equal(3, settings.ExtraUserFontsFound);
                 Assert.True(settings.HaveVolumesBeenCleared());
-                Assert.Equal(1, machine.OpenSubKey(GuestConstants.VolatileSettingsRegistryKeyPath).GetValue("ClearedVolumes"));
+                Assert.Equal(1, machine.OpenSubKey(GuestConstants.VolatileSettingsRegistryKeyPath, RegistryKeyPermissionCheck.ReadSubTree).GetValue("ClearedVolumes"));
             }
         }
     }

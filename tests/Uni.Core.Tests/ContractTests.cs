@@ -26,9 +26,9 @@ namespace Uni.Core.Tests
 
             // A user layer error shows the resource its category names, or the share's own message.
             var named = GlobalizedErrorException.Create(ErrorMessageId.UserLayerError,
-                new DriversNotSignedCategory { MessageResourceId = nameof(ErrorMessages.ULayerUserLayerRepairFailureMessage) });
+                new DriversNotSignedCategory { MessageResourceId = nameof(ErrorMessages.ULayerUserLayerInUseDefaultMessage) });
             Assert.True(named is IApplicationError<UserLayerErrorCategory>);
-            Assert.Equal(ErrorMessages.ULayerUserLayerRepairFailureMessage, named.GetError().ToString());
+            Assert.Equal(ErrorMessages.ULayerUserLayerInUseDefaultMessage, named.GetError().ToString());
             var custom = GlobalizedErrorException.Create(ErrorMessageId.UserLayerError,
                 new UserLayerErrorCategory { MessageResourceId = new FormattableResource("Arg0", "Call the help desk: 555").ToString() });
             Assert.Equal("Call the help desk: 555", custom.Message);

@@ -39,12 +39,10 @@ namespace Ralrelia.Guest.Core.Registry
             _nativeMethods = nativeMethods;
         }
 
-        public new IRegKey OpenSubKey(string name) => OpenSubKey(name, false);
-
         /// <summary>
         /// Null when the sub-key does not exist.
         /// </summary>
-        public new IRegKey OpenSubKey(string name, bool writable)
+        private IRegKey OpenSubKey(string name, bool writable)
         {
             var error = _nativeMethods.RegOpenKeyEx(Handle, name, NativeRegistryOptions.BackupRestore, writable ? KeyAllAccess : KeyRead, out var handle);
             if (error == ErrorFileNotFound)

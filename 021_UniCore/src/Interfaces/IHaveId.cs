@@ -2,7 +2,6 @@ namespace Uni.Core.Interfaces
 {
     public interface IHaveId<out TId>
     {
-        TId Id { get; }
     }
 
     /// <summary>
@@ -10,10 +9,6 @@ namespace Uni.Core.Interfaces
     /// </summary>
     public interface IAssignment<out TId>
     {
-        string Sid { get; }
-
         TId ItemId { get; }
-
-        string Name { get; }
     }
 }

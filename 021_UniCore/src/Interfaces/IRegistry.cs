@@ -19,13 +19,10 @@ namespace Uni.Core.Interfaces
     {
         string Name { get; }
         SafeRegistryHandle Handle { get; }
-        IRegKey OpenSubKey(string name);
-        IRegKey OpenSubKey(string name, bool writable);
         IRegKey OpenSubKey(string name, RegistryKeyPermissionCheck permissionCheck);
         IRegKey CreateSubKey(string name);
         IRegKey CreateSubKey(string name, RegistryKeyPermissionCheck permissionCheck);
         IRegKey CreateSubKey(string name, RegistryKeyPermissionCheck permissionCheck, RegistryOptions options);
-        void DeleteSubKeyTree(string name);
         void DeleteSubKeyTree(string name, bool throwOnMissingSubKey);
 
         /// <summary>
@@ -40,7 +37,6 @@ namespace Uni.Core.Interfaces
         RegistryValueKind GetValueKind(string name);
         void SetValue(string name, object value);
         void SetValue(string name, object value, RegistryValueKind kind);
-        void DeleteValue(string name);
         void DeleteValue(string name, bool throwOnMissingValue);
     }
 }

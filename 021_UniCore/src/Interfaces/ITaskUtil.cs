@@ -13,7 +13,6 @@ namespace Uni.Core.Interfaces
         Task<T> FromResult<T>(T result);
         Task Run(Action action);
         Task Run(Func<Task> action);
-        Task<T> Run<T>(Func<Task<T>> function);
         void WaitAll(params Task[] tasks);
         Task WhenAll(IEnumerable<Task> tasks);
         Task<Task> WhenAny(IEnumerable<Task> tasks);

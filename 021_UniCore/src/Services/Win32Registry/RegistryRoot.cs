@@ -29,10 +29,6 @@ namespace Uni.Core.Services.Win32Registry
 
         public SafeRegistryHandle Handle => _key.Handle;
 
-        public IRegKey OpenSubKey(string name) => Wrap(_key.OpenSubKey(name), false);
-
-        public IRegKey OpenSubKey(string name, bool writable) => Wrap(_key.OpenSubKey(name, writable), writable);
-
         public IRegKey OpenSubKey(string name, RegistryKeyPermissionCheck permissionCheck) =>
             Wrap(_key.OpenSubKey(name, permissionCheck), Writable(permissionCheck));
 
@@ -43,8 +39,6 @@ namespace Uni.Core.Services.Win32Registry
 
         public IRegKey CreateSubKey(string name, RegistryKeyPermissionCheck permissionCheck, RegistryOptions options) =>
             Wrap(_key.CreateSubKey(name, permissionCheck, options), Writable(permissionCheck));
-
-        public void DeleteSubKeyTree(string name) => _key.DeleteSubKeyTree(name);
 
         public void DeleteSubKeyTree(string name, bool throwOnMissingSubKey) => _key.DeleteSubKeyTree(name, throwOnMissingSubKey);
 
@@ -65,8 +59,6 @@ namespace Uni.Core.Services.Win32Registry
         public void SetValue(string name, object value) => _key.SetValue(name, value);
 
         public void SetValue(string name, object value, RegistryValueKind kind) => _key.SetValue(name, value, kind);
-
-        public void DeleteValue(string name) => _key.DeleteValue(name);
 
         public void DeleteValue(string name, bool throwOnMissingValue) => _key.DeleteValue(name, throwOnMissingValue);
 

@@ -6,8 +6,5 @@ namespace Uni.Core.Contract.Results.Interfaces
     /// </summary>
     public interface IApplicationError<out TCategory>
     {
-        TCategory CategoryData { get; }
-
-        ApplicationError GetError();
     }
 }
