@@ -162,12 +162,5 @@ namespace Ralrelia.Guest.LayeringService.Services.TaskScheduleServiceSupport
     /// <summary>TASK_LOGON_TYPE.</summary>
     public enum TaskLogonType
     {
-        None = 0,
-        Password = 1,
-        S4U = 2,
-        InteractiveToken = 3,
-        Group = 4,
-        ServiceAccount = 5,
-        InteractiveTokenOrPassword = 6,
     }
 }

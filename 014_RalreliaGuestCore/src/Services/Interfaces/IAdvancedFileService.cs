@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 
 namespace Ralrelia.Guest.Core.Services.Interfaces
@@ -14,8 +13,6 @@ namespace Ralrelia.Guest.Core.Services.Interfaces
         /// same directory under templateRoot where that exists. Returns the full path created.
         /// </summary>
         string CreateDirectory(string templateRoot, string destRoot, string relativePath);
-
-        IEnumerable<string> EnumerateFileSystemEntryNames(string dirPath);
 
         /// <summary>
         /// True when a handle with no read or write access can be opened, so locked files count.

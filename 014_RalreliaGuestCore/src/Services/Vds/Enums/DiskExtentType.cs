@@ -5,13 +5,10 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     /// </summary>
     public enum DiskExtentType
     {
-        Unknown = 0,
         Free = 1,
         Data = 2,
         Oem = 3,
         Esp = 4,
         Msr = 5,
-        Ldm = 6,
-        Unusable = 0x7fff
     }
 }

@@ -5,12 +5,6 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     /// </summary>
     public enum DiskStatus
     {
-        Unknown = 0,
-        Online = 1,
-        NotReady = 2,
-        NoMedia = 3,
         Offline = 4,
-        Failed = 5,
-        Missing = 6
     }
 }

@@ -8,7 +8,5 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     [Flags]
     public enum DriveLetterFlags : uint
     {
-        None = 0,
-        NonPersistent = 0x1
     }
 }

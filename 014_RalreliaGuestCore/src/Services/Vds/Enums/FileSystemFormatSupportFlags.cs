@@ -8,7 +8,5 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     [Flags]
     public enum FileSystemFormatSupportFlags : uint
     {
-        Default = 0x1,
-        PreviousRevision = 0x2
     }
 }

@@ -8,10 +8,7 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     [Flags]
     public enum FormatOptions : uint
     {
-        None = 0,
         ForceFormat = 0x1,
         QuickFormat = 0x2,
-        Compression = 0x4,
-        DuplicateMetadata = 0x8
     }
 }

@@ -8,9 +8,5 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     [Flags]
     public enum PackFlags : uint
     {
-        Newest = 0x1,
-        Oldest = 0x2,
-        Skipped = 0x4,
-        OnlineError = 0x8
     }
 }

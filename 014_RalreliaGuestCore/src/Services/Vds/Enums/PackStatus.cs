@@ -5,8 +5,5 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     /// </summary>
     public enum PackStatus
     {
-        Unknown = 0,
-        Online = 1,
-        Offline = 4
     }
 }

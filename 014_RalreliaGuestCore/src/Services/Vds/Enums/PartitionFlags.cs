@@ -8,7 +8,5 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     [Flags]
     public enum PartitionFlags : uint
     {
-        None = 0,
-        System = 0x1
     }
 }

@@ -8,10 +8,5 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     [Flags]
     public enum ProviderFlags : uint
     {
-        Dynamic = 0x1,
-        InternalHardwareProvider = 0x2,
-        OneDiskOnlyPerPack = 0x4,
-        OnePackOnlineOnly = 0x8,
-        VolumeSpaceMustBeContiguous = 0x10
     }
 }

@@ -10,7 +10,6 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     public enum ProviderType : uint
     {
         Software = 0x1,
-        Hardware = 0x2,
         Virtualdisk = 0x4
     }
 }

@@ -5,8 +5,5 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     /// </summary>
     public enum RecoverAction
     {
-        Unknown = 0,
-        Refresh = 1,
-        Restart = 2
     }
 }

@@ -5,8 +5,5 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     /// </summary>
     public enum StorageMediaType
     {
-        Unknown = 0,
-        RemovableMedia = 11,
-        FixedMedia = 12
     }
 }

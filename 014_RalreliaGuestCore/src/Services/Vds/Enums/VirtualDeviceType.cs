@@ -5,9 +5,5 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     /// </summary>
     public enum VirtualDeviceType
     {
-        Unknown = 0,
-        Iso = 1,
-        Vhd = 2,
-        Vhdx = 3
     }
 }

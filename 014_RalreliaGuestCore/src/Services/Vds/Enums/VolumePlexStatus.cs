@@ -5,9 +5,5 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     /// </summary>
     public enum VolumePlexStatus
     {
-        Unknown = 0,
-        Online = 1,
-        NoMedia = 3,
-        Failed = 5
     }
 }

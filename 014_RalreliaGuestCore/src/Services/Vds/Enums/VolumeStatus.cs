@@ -5,10 +5,7 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     /// </summary>
     public enum VolumeStatus
     {
-        Unknown = 0,
         Online = 1,
-        NoMedia = 3,
         Offline = 4,
-        Failed = 5
     }
 }

@@ -5,11 +5,6 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     /// </summary>
     public enum VolumeType
     {
-        Unknown = 0,
         Simple = 10,
-        Span = 11,
-        Stripe = 12,
-        Mirror = 13,
-        Parity = 14
     }
 }
