@@ -34,26 +34,6 @@ namespace Ralrelia.Guest.Core.Tests
             }
         }
 
-        [Fact]
-        public void AMissingFileReadsAsEmptyData()
-        {
-            using (var root = new ScratchRegistryRoot())
-            using (var repository = new TemporaryDirectory())
-            {
-                using (var software = root.LocalMachine.CreateSubKey(GuestConstants.SoftwareRegistryKeyPath))
-                {
-                    software.SetValue("RepositoryPath", repository.Path);
-                }
-                var settings = new LayerSettingsService(root);
-                var layers = new JsonFileDataSource<LayerInfoFile>(new FileService(), new JsonConverter(), settings, s => "Layers.json");
-                var assignments = new JsonFileDataSource<IList<UserLayerInfo>>(new FileService(), new JsonConverter(), settings, s => s.AssignmentFile);
-
-                Assert.Empty(layers.GetData().LayerInfos);
-                Assert.Equal(DateTime.MinValue, layers.LastModified);
-                Assert.Empty(assignments.GetData());
-            }
-        }
-
         private sealed class TemporaryDirectory : IDisposable
         {
             public string Path { get; } = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;

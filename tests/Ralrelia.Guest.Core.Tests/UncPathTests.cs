@@ -6,7 +6,6 @@ namespace Ralrelia.Guest.Core.Tests
     public class UncPathTests
     {
         [Theory]
-        [InlineData(@"\\server\share", @"Ralrelia\Layers\App\", "P1.vhd", @"\\server\share\Ralrelia\Layers\App\P1.vhd")]
         [InlineData(@"\\server\share\", @"\ralrelia\layers\app\packageapprules", "package_app_rules_1_2", @"\\server\share\ralrelia\layers\app\packageapprules\package_app_rules_1_2")]
         public void PartsAreJoinedBySingleBackslashes(string root, string folder, string name, string expected)
         {

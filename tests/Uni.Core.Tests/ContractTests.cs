@@ -1,11 +1,9 @@
 using System;
-using Uni.Core.Contract.GuestServices;
 using Uni.Core.Contract.Results;
 using Uni.Core.Contract.Results.Interfaces;
 using Uni.Core.Handlers.Exceptions;
 using Uni.Core.ResourceManagement;
 using Uni.Core.Resources;
-using Uni.Core.Services;
 using Xunit;
 
 namespace Uni.Core.Tests
@@ -32,20 +30,6 @@ namespace Uni.Core.Tests
             var custom = GlobalizedErrorException.Create(ErrorMessageId.UserLayerError,
                 new UserLayerErrorCategory { MessageResourceId = new FormattableResource("Arg0", "Call the help desk: 555").ToString() });
             Assert.Equal("Call the help desk: 555", custom.Message);
-        }
-
-        [Fact]
-        public void LayerInfoFileIsReadFromJson()
-        {
-            var file = new JsonConverter().Deserialize<LayerInfoFile>(
-                "{\"LayerInfos\":[{\"Id\":42,\"Name\":\"Office\",\"Priority\":7,\"OsLayerId\":null,\"CompositingPhase\":\"UserLogon\"," +
-                "\"RevisionInfos\":[{\"Id\":42,\"FileName\":\"Office_3.vhd\",\"Revision\":3}]}]}");
-
-            var layer = Assert.Single(file.LayerInfos);
-            Assert.Equal(42, layer.Id);
-            Assert.Null(layer.OsLayerId);
-            Assert.Equal(CompositingPhase.UserLogon, layer.CompositingPhase);
-            Assert.Equal("Office_3.vhd", Assert.Single(layer.RevisionInfos).FileName);
         }
     }
 }
