@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Microsoft.Win32;
 using Obrotro.GroupPolicy.Accessors;
+using Obrotro.GroupPolicy.GpfxObjects;
 using Obrotro.ICA;
 using Xunit;
 
@@ -16,6 +17,25 @@ namespace Obrotro.Ica.Tests
         {
             foreach (string key in new[] { @"SOFTWARE\Policies\Obrotro", @"SOFTWARE\Obrotro" })
                 Registry.LocalMachine.DeleteSubKeyTree(key, false);
+        }
+
+        [Fact]
+        public void IcaPolicyIsReadInItsTypeAndFallsBackToItsDefault()
+        {
+            var policy = new IcaMiscellaneaAccessors(LockSetting.CachedPolicy, CacheSetting.BypassCache);
+            Assert.Equal(SecureHDXEnum.SECURE_HDX_DISABLED, policy.SecureHDX);
+            Assert.Equal(1494, policy.IcaListenerPortNumber);
+            Assert.True(policy.AllowAutoClientReconnect);
+
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\Obrotro\ICAPolicies"))
+            {
+                key.SetValue("SecureHDX", 2);
+                key.SetValue("IcaListenerPortNumber", 1600);
+                key.SetValue("AllowAutoClientReconnect", 0);
+            }
+            Assert.Equal(SecureHDXEnum.SECURE_HDX_REQUIRED, policy.SecureHDX);
+            Assert.Equal(1600, policy.IcaListenerPortNumber);
+            Assert.False(policy.AllowAutoClientReconnect);
         }
 
         [Fact]
