@@ -1,4 +1,6 @@
 using System.IO;
+using Microsoft.Win32;
+using Ralrelia.Guest.Core;
 using Ralrelia.Guest.LayeringService;
 using Uni.Core.Base;
 using Xunit;
@@ -66,6 +68,25 @@ namespace ULayer.Tests
             Assert.Equal(1, run.ExitCode);
             Assert.Contains("revision", run.Error);
             Assert.StartsWith("Usage:", run.Output);
+        }
+
+        [Fact]
+        public void CreateUserLayerGivesTheUserItsDataAndGoesOnToLookForTheLayerDisk()
+        {
+            var repository = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            Registry.LocalMachine.DeleteSubKeyTree(GuestConstants.SoftwareRegistryKeyPath, false);
+            using (var software = Registry.LocalMachine.CreateSubKey(GuestConstants.SoftwareRegistryKeyPath))
+            {
+                software.SetValue("RepositoryPath", repository);
+            }
+
+            var run = Run("shazam", "dev.createuserlayer", @"-user=DOM\alice");
+            Directory.Delete(repository, true);
+
+            // Past the share lookup and the user's data, the search for an existing disk opens it
+            // with kernel32's CreateFileW, which this machine lacks.
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("CreateFileW", run.Error);
         }
     }
 }

@@ -48,6 +48,7 @@ namespace Ralrelia.Guest.LayeringService.CmdLine.Targets
         private readonly ILayerSettingsService _settings;
         private readonly Services.Assignments.Interfaces.IAssignmentDatabase<ShareInfo> _shareAssignmentDatabase;
         private readonly IRequestService _requestService;
+        private readonly IUserInfoService _userInfoService;
 
         public Dev(
 			IUserLayerService userLayerService, 
@@ -67,7 +68,8 @@ namespace Ralrelia.Guest.LayeringService.CmdLine.Targets
             IGuestFileProducerConsumer guestFileProducer,
             ILayerSettingsService settings,
             Services.Assignments.Interfaces.IAssignmentDatabase<ShareInfo> shareAssignmentDatabase,
-            IRequestService requestService
+            IRequestService requestService,
+            IUserInfoService userInfoService
 			)
 		{
 		    _virtualDiskFactory = virtualDiskFactory;
@@ -88,6 +90,7 @@ namespace Ralrelia.Guest.LayeringService.CmdLine.Targets
 		    _settings = settings;
 		    _shareAssignmentDatabase = shareAssignmentDatabase;
 		    _requestService = requestService;
+		    _userInfoService = userInfoService;
 		}
 
         /// <summary>
@@ -149,9 +152,12 @@ namespace Ralrelia.Guest.LayeringService.CmdLine.Targets
             }
             // With a user name, the request runs under a FakeWindowsId whose SID is the name with
             // " SID" appended. With no name, it runs as the calling account. The request context
-            // is disposed once the disk check returns.
+            // is disposed once the disk check returns. The user gets its data first, as at logon.
             using (var ctx = _requestService.Start(user != null ? new FakeWindowsId(user, user+" SID", null) : _windowsPassthroughService.GetCurrentId()))
+            {
+                _userInfoService.Add(ctx.Value.User, new UserData());
                 _userLayerService.EnsureUserLayerDiskExists(ctx.Value);
+            }
         }
 
         [Verb] 
