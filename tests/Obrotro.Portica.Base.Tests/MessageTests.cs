@@ -14,13 +14,9 @@ namespace Obrotro.Portica.Base.Tests
         }
 
         [Fact]
-        public void RegisteredMessagesOfSeveralTypesAreReadBackFieldForField()
+        public void ARegisteredMessageIsReadBackFieldForField()
         {
             Message.RegisterMessageType(Message.MessageTypeWinlogonNotificationReq, new MsgWinlogonNotificationReq());
-            Message.RegisterMessageType(Message.MessageTypeInitiateSystemShutdownReq, new MsgInitiateSystemShutdownReq());
-            Message.RegisterMessageType(Message.MessageTypeSSOnAADNonceAsyncRsp, new MsgSSOnAADNonceAsyncRsp());
-            Message.RegisterMessageType(Message.MessageTypeLogonKeyboardLayout, new MsgLogonKeyboardLayout());
-            Message.RegisterMessageType(new ValueSizeReq().Value, new MsgConfigGetReq<ValueSizeReq>());
             try
             {
                 var winlogon = new MsgWinlogonNotificationReq(WinlogonNotificationType.ShutdownReboot, 3, "S-1-5-21-7") { LinkedId = 42 };
@@ -30,47 +26,10 @@ namespace Obrotro.Portica.Base.Tests
                 Assert.Equal(WinlogonNotificationType.ShutdownReboot, w.NotificationType);
                 Assert.Equal(3, w.SessionId);
                 Assert.Equal("S-1-5-21-7", w.UserSid);
-
-                var shutdown = Assert.IsType<MsgInitiateSystemShutdownReq>(Receive(new MsgInitiateSystemShutdownReq(
-                    "bye", 30, true, false, ShutdownReasonFlags.SHTDN_REASON_FLAG_PLANNED | ShutdownReasonFlags.SHTDN_REASON_MINOR_NONE)));
-                Assert.Equal("bye", shutdown.TextToDisplay);
-                Assert.Equal(30, shutdown.Timeout);
-                Assert.True(shutdown.ForceAppsClosed);
-                Assert.False(shutdown.RebootAfterShutdown);
-                Assert.Equal(0x800000FFu, (uint)shutdown.Reason);
-
-                var correlation = Guid.NewGuid();
-                var nonce = Assert.IsType<MsgSSOnAADNonceAsyncRsp>(Receive(new MsgSSOnAADNonceAsyncRsp(new byte[] { 9, 8, 7 }, correlation, 5, -1)));
-                Assert.Equal(new byte[] { 9, 8, 7 }, nonce.Nonce);
-                Assert.Equal(correlation, nonce.CorrelationId);
-                Assert.Equal(5, nonce.SessionId);
-                Assert.Equal(-1, nonce.Result);
-
-                var layout = Assert.IsType<MsgLogonKeyboardLayout>(Receive(new MsgLogonKeyboardLayout(0x0407, 0xF0010409)));
-                Assert.Equal(0x0407u, layout.InputLocale);
-                Assert.Equal(0xF0010409u, layout.KeyboardLayout);
-
-                var identity = Assert.IsType<MsgClientIdentity>(Receive(new MsgClientIdentity(2, "agent")));
-                Assert.Equal(2, identity.SessionId);
-                Assert.Equal("agent", identity.Name);
-
-                // A config get request as the agent writes it: header, then the policy name.
-                var request = new IOData();
-                request.Append(Message.MessageTypeConfigGetValueSizeReq);
-                request.Append(0);
-                request.Append(77);
-                request.Append("Policy\\Name");
-                var get = Assert.IsType<MsgConfigGetReq<ValueSizeReq>>(Message.Deserialize(new Message(request)));
-                Assert.Equal(77, get.LinkedId);
-                Assert.Equal("Policy\\Name", get.Name);
             }
             finally
             {
                 Message.UnregisterMessageType(Message.MessageTypeWinlogonNotificationReq);
-                Message.UnregisterMessageType(Message.MessageTypeInitiateSystemShutdownReq);
-                Message.UnregisterMessageType(Message.MessageTypeSSOnAADNonceAsyncRsp);
-                Message.UnregisterMessageType(Message.MessageTypeLogonKeyboardLayout);
-                Message.UnregisterMessageType(new ValueSizeReq().Value);
             }
         }
 

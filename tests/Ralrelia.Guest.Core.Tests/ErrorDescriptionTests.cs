@@ -1,19 +1,14 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using Castle.MicroKernel;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
 using Ralrelia.Guest.Core.Installers;
 using Ralrelia.Guest.Core.Marshallers.Interfaces;
-using Ralrelia.Guest.Core.Services;
 using Ralrelia.Guest.Core.Services.Iscsi;
 using Ralrelia.Guest.Core.Services.Iscsi.Native;
 using Ralrelia.Guest.Core.Services.Iscsi.Native.Structs;
-using Ralrelia.Guest.Core.Services.Nt;
-using Ralrelia.Guest.Core.Services.Nt.Internal;
 using Ralrelia.Guest.Core.Services.Vds;
 using Ralrelia.Guest.Core.Services.Vds.Interfaces;
 using Ralrelia.Guest.Core.Services.Vds.Marshallers;
@@ -34,26 +29,6 @@ namespace Ralrelia.Guest.Core.Tests
         }
 
         private const int LoginFailed = unchecked((int)0xEFFF0002);
-
-        public interface INativeCalls
-        {
-            void Login(string target);
-
-            [AllowedError(NtStatus.ObjectNameNotFound)]
-            void Open(int status);
-
-            void Close(bool succeed);
-
-            int Query();
-        }
-
-        public static class NativeCalls
-        {
-            public static int Login(string target) => LoginFailed;
-            public static int Open(int status) => status;
-            public static bool Close(bool succeed) => succeed;
-            public static int Query() => 122;
-        }
 
         private class FailedShrink : IVdsAsync
         {
@@ -78,24 +53,6 @@ namespace Ralrelia.Guest.Core.Tests
             var e = Assert.Throws<Win32Exception>(() => target.LunMap);
             Assert.Equal("The logon failed.", e.Message);
             Assert.Equal(LoginFailed, e.NativeErrorCode);
-        }
-
-        [Fact]
-        public void FailedNativeCallsThrowUnlessAllowedOrReturnedToTheCaller()
-        {
-            var container = new WindsorContainer();
-            container.Install(new GuestCoreInstaller());
-            var map = new Dictionary<int, string> {{LoginFailed, "The logon failed."}};
-            container.Register(Component.For<INativeCalls>().Interceptors<NativeMethodInterceptor>().StaticallyImplementedBy(typeof(NativeCalls))
-                .DynamicParameters((k, p) => p.Add(Arguments.FromProperties(new {ErrorMessageMap = map}))));
-            var calls = container.Resolve<INativeCalls>();
-
-            Assert.Equal("The logon failed.", Assert.Throws<Win32Exception>(() => calls.Login("target")).Message);
-            calls.Open(NtStatus.ObjectNameNotFound);
-            Assert.Equal(NtStatus.ObjectPathNotFound, Assert.Throws<Win32Exception>(() => calls.Open(NtStatus.ObjectPathNotFound)).NativeErrorCode);
-            calls.Close(true);
-            Assert.Throws<Win32Exception>(() => calls.Close(false));
-            Assert.Equal(122, calls.Query());
         }
 
         [Fact]

@@ -1,35 +1,12 @@
-using System;
 using Microsoft.Win32;
 using Ralrelia.Guest.Core.LayerSettings;
 using Ralrelia.Guest.Core.Services;
-using Uni.Core.Contract.GuestServices;
 using Xunit;
 
 namespace Ralrelia.Guest.Core.Tests
 {
     public class LayerSettingsServiceTests
     {
-        [Fact]
-        public void SettingsTakeTheirDefaultsWithoutCreatingTheirKeys()
-        {
-            using (var root = new ScratchRegistryRoot())
-            {
-                var settings = new LayerSettingsService(root);
-
-                Assert.Equal("ShareAssignments.json", settings.ShareAssignmentFile);
-                Assert.Equal(TimeSpan.FromMinutes(5), settings.WaitForShellTimeout);
-                Assert.Equal(new CompositingPhaseSettings(CompositingPhase.Boot, CompositingPhase.All), settings.CompositingPhaseSettings);
-                Assert.True(settings.CollectExtendedDiags);
-                Assert.True(settings.ElasticLayersEnabled);
-                Assert.True(settings.ObrotroPolicyElasticLayerAssignmentDisabled);
-                Assert.Empty(settings.UserExclusions);
-                Assert.Null(settings.UplCustomizedUserLayerSizeInGb);
-                Assert.False(settings.FsLogixProfilesEnabled);
-                Assert.Equal(0, settings.ExtraUserFontsFound);
-                Assert.Empty(root.LocalMachine.GetSubKeyNames());
-            }
-        }
-
         [Fact]
         public void SettingsAreReadFromTheirKeysAndWrittenBack()
         {

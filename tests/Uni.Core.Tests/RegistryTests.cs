@@ -1,12 +1,11 @@
 using System;
-using System.ComponentModel;
 using System.Linq;
 using Microsoft.Win32;
 using Ralrelia.Guest.Core.RegistryDefinitions;
 using Ralrelia.Guest.Core.Services;
-using Uni.Core.Contract;
+using Ralrelia.Guest.LayeringService.Services;
+using Ralrelia.Guest.LayeringService.Services.Assignments.Layers;
 using Uni.Core.Contract.GuestServices;
-using Uni.Core.Converters;
 using Uni.Core.Interfaces;
 using Uni.Core.Services.Win32Registry;
 using Xunit;
@@ -15,13 +14,6 @@ namespace Uni.Core.Tests
 {
     public class RegistryTests
     {
-        public interface IImageKey : IDisposable
-        {
-            [RegistryValue(RegistryValueKind.String)]
-            [TypeConverter(typeof(JsonConverter<ImageInfo>))]
-            ImageInfo Image { get; set; }
-        }
-
         [Fact]
         public void RegistryDefinitionsAreReadAndWrittenThroughTypedViews()
         {
@@ -50,10 +42,11 @@ namespace Uni.Core.Tests
                     key.SetValue("UplCustomizedUserLayerSizeInGb", "ten");
                     Assert.ThrowsAny<Exception>(() => key.As<IObrotroStudioPoliciesSettings>(false).UplCustomizedUserLayerSizeInGb);
 
-                    var image = key.As<IImageKey>(false);
-                    image.Image = new ImageInfo { OsLayerId = 42, OsLayerName = "Win10" };
-                    Assert.Contains("\"OsLayerName\":\"Win10\"", (string)key.GetValue("Image"));
-                    Assert.Equal(42, image.Image.OsLayerId);
+                    // The layer a volatile config key keeps, as LayerConfigService stores it.
+                    var config = key.As<LayerConfigService.ILayerConfigKey>(false);
+                    config.Layer = new ElasticLayer { FileName = "Office.vhdx" };
+                    Assert.Contains("\"FileName\":\"Office.vhdx\"", (string)key.GetValue("Layer"));
+                    Assert.Equal("Office.vhdx", config.Layer.FileName);
                 }
 
                 using (var unikc = machine.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree).As<IUnikcdrvKey>())
