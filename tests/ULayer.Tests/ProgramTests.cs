@@ -47,6 +47,7 @@ namespace ULayer.Tests
         {
             var help = Run("-?");
             var all = Run("shazam", "help");
+            var bare = Run("shazam");
 
             Assert.Equal(0, help.ExitCode);
             Assert.Contains("about.version", help.Output);
@@ -58,6 +59,7 @@ namespace ULayer.Tests
             {
                 Assert.Contains(verb, all.Output);
             }
+            Assert.Equal((0, all.Output), (bare.ExitCode, bare.Output));
         }
 
         [Fact]

@@ -102,7 +102,7 @@ namespace Ralrelia.Guest.LayeringService.CmdLine
         public int Run()
         {
             // early exit for help
-            if (HelpCommands.Contains(_cmdArgs[0]))
+            if (_cmdArgs.Length == 0 || HelpCommands.Contains(_cmdArgs[0]))
             {
                 DisplayCmdLineHelp(_parser.GetHelpString());
                 return 0;
