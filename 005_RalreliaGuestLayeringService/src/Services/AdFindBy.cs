@@ -84,7 +84,7 @@ namespace Ralrelia.Guest.LayeringService.Services
 
         public Dictionary<string, System.Collections.ICollection> GetAdAttributes()
         {
-            return GetAdAttributes(SearchScope.Subtree);
+            return GetAdAttributes(SearchScope.Base);
         }
 
         /// <summary>
