@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using log4net;
 using Uni.Core.Base;
@@ -41,6 +42,7 @@ namespace Ralrelia.Guest.LayeringService.Services
         private readonly IUserLayerProfileCompatService _userLayerProfileCompatService;
         private readonly IUserLogonScriptService _userLogonScriptService;
         private readonly IPerfMonService _perfMonService;
+        private readonly ConditionalWeakTable<Exception, object> _reportedFailures = new ConditionalWeakTable<Exception, object>();
 
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static readonly ILog EventLog = LogManager.GetLogger("Event." + MethodBase.GetCurrentMethod().DeclaringType);
@@ -244,6 +246,14 @@ namespace Ralrelia.Guest.LayeringService.Services
             {
                 foreach (var exception in e.InnerExceptions)
                 {
+                    lock (_reportedFailures)
+                    {
+                        if (_reportedFailures.TryGetValue(exception, out _))
+                        {
+                            continue;
+                        }
+                        _reportedFailures.Add(exception, new object());
+                    }
                     // Each inner exception is expected to carry its layer config as attached data.
                     // That is the only way a failure is matched back to its layer.
                     var layer = exception.GetData<ILayerConfig>().Layer;
