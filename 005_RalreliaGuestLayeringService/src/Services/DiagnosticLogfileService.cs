@@ -378,10 +378,11 @@ namespace Ralrelia.Guest.LayeringService.Services
                         }
                     }
 
-                    // This enumeration is not guarded by an existence check, so a missing folder
-                    // reaches the outer catch and ends the collection of later sources.
-                    var exclusionFile = _fileService.DirectoryEnumerateFiles(@"C:\Program Files\Ralrelia\Uniservice\UserExclusions", "*.txt", SearchOption.TopDirectoryOnly);
-                    logFetchers.AddRange(exclusionFile.Select(exclusion => new LogFetcher(exclusion)));
+                    if (_fileService.DirectoryExists(@"C:\Program Files\Ralrelia\Uniservice\UserExclusions"))
+                    {
+                        var exclusionFile = _fileService.DirectoryEnumerateFiles(@"C:\Program Files\Ralrelia\Uniservice\UserExclusions", "*.txt", SearchOption.TopDirectoryOnly);
+                        logFetchers.AddRange(exclusionFile.Select(exclusion => new LogFetcher(exclusion)));
+                    }
 
                     logFetchers.Add(new LogFetcher(@"c:\Windows\setup\scripts\kmsdir\PerfGenRecompile.log", filter));
                     logFetchers.Add(new LogFetcher(@"C:\Windows\Setup\Scripts\Kmsdir\kmssetup.log", filter));
