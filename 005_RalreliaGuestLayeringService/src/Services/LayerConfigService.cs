@@ -337,7 +337,7 @@ namespace Ralrelia.Guest.LayeringService.Services
 				// Start a new attach only when none has run, the last one faulted or was canceled,
 				// or the volume was marked lost or detached; a running or successful attach is
 				// reused so concurrent callers share one task.
-				if (config.AttachTask == null || (config.AttachTask.IsCompleted && config.AttachTask.Status != TaskStatus.RanToCompletion || config.ReattachNeeded))
+				if (config.AttachTask == null || (config.AttachTask.IsCompleted && (config.AttachTask.Status != TaskStatus.RanToCompletion || config.ReattachNeeded)))
 				{
 					config.AttachTask = _taskFactory.StartNew(() =>
 					{
@@ -364,7 +364,7 @@ namespace Ralrelia.Guest.LayeringService.Services
 				// priority, so reordering changes every application layer's priority.
 				foreach (var config in _configs
 											.Select(i => new {kvp= i, c = i.Value})
-											.Where(i => i.c.AttachTask.Status == TaskStatus.RanToCompletion && ( layersToConfig.Contains(i.c) || i.c.ConfigNumber.HasValue))
+											.Where(i => i.c.AttachTask != null && i.c.AttachTask.Status == TaskStatus.RanToCompletion && ( layersToConfig.Contains(i.c) || i.c.ConfigNumber.HasValue))
 											.OrderBy(i => i.c.Layer.Priority)
 											.ThenBy(i => i.c.Layer.Id.RevisionNumber)
 											.Select(i => i.c))
