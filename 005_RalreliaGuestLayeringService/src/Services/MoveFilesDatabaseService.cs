@@ -474,9 +474,9 @@ namespace Ralrelia.Guest.LayeringService.Services
 
             private string ReadFullPath(int pathLength)
             {
-                // This check sees the full pathLength, with its terminator, while GetNextRecord
-                // checked it without the terminator.
-                if (pathLength < MinFileNameLen || pathLength > MaxFileNameLen)
+                // This check applies the same bounds as GetNextRecord, to the path without its
+                // terminator.
+                if (pathLength < 2 || pathLength - 2 < MinFileNameLen || pathLength - 2 > MaxFileNameLen)
                 {
                     Log.ErrorFormat("ReadFullPath: Invalid pathLength {0}!", pathLength);
                     return null;
