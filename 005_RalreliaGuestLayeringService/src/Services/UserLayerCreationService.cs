@@ -106,7 +106,7 @@ namespace Ralrelia.Guest.LayeringService.Services
                 Style = PartitionStyle.Mbr,
                 Mbr = new MbrPartitionCreateParameters()
                 {
-                    Type = MbrPartitionType.Extended
+                    Type = MbrPartitionType.Ifs
                 }
             };
 

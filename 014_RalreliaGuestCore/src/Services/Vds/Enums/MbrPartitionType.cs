@@ -5,6 +5,6 @@ namespace Ralrelia.Guest.Core.Services.Vds.Enums
     /// </summary>
     public enum MbrPartitionType : byte
     {
-        Extended = 0x05,
+        Ifs = 0x07,
     }
 }
