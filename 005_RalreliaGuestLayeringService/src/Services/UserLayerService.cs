@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Microsoft.Win32;
 using Uni.Core.Contract.GuestServices;
 using Uni.Core.Interfaces;
@@ -233,10 +234,11 @@ namespace Ralrelia.Guest.LayeringService.Services
             }
             else                                                             // Create one new
             {
-                // The increment and TryAdd are separate steps, so two concurrent calls for new
-                // SIDs can race on the addend.
-                layerId = SessionHostLayerIdBase + _sessionHostLayerIdAddend++;
-                _userLayerIds.TryAdd(windowsId.Sid, layerId);
+                // The increment is atomic, and a SID added meanwhile by another call keeps
+                // the id already stored for it.
+                layerId = SessionHostLayerIdBase + Interlocked.Increment(ref _sessionHostLayerIdAddend) - 1;
+                if (!_userLayerIds.TryAdd(windowsId.Sid, layerId))
+                    layerId = _userLayerIds[windowsId.Sid];
                 Log.InfoFormat("Generated new LayerId 0x{0:X} ({1})", layerId, layerId);
 
                 // Record the new context in Volatile data
