@@ -117,7 +117,7 @@ namespace Ralrelia.Guest.LayeringService.Services
                 // use is turned off.
                 return !created
                     ? ( _layerSettingsService.UseQuotaIfAvailable ? _quotaService.GetQuotaInBytesFor(directory) : null )
-                    : _executionService.Repeat(() => _quotaService.GetQuotaInBytesFor(directory))
+                    : _executionService.Repeat(() => _layerSettingsService.UseQuotaIfAvailable ? _quotaService.GetQuotaInBytesFor(directory) : null)
                         .Until(r => r != null || !_layerSettingsService.UseQuotaIfAvailable)
                         .Every(QuotaQueryInterval)
                         .For(TimeSpan.FromMilliseconds(_layerSettingsService.QuotaQuerySleepMS))
