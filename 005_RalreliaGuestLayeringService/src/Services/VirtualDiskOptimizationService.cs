@@ -72,7 +72,7 @@ namespace Ralrelia.Guest.LayeringService.Services
                     Log.InfoFormat("Beginning volume optimization for the volume: {0}", volume.Path);
                     var result = _shellRunService.Create(
                         "Powershell",
-                        "-command \\\"Optimize-Volume -Defrag -Analyze -SlabConsolidate -Retrim -Path \"{0}\\\"\"", path
+                        "-command \"Optimize-Volume -Defrag -Analyze -SlabConsolidate -Retrim -Path \\\"{0}\\\"\"", path
                     ).WaitForExit(true).Run();
 
                     // Any nonzero exit code counts as failure, and stdout and stderr are joined
