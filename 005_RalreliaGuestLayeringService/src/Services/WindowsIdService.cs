@@ -46,8 +46,20 @@ namespace Ralrelia.Guest.LayeringService.Services
         public string[] GroupSids => _windowsIdentity.Groups?.Select(g => g.Translate(typeof(SecurityIdentifier)))
             .Where(sid => sid != null).Select(sid => sid.Value).ToArray();
 
-        public string[] Groups => _windowsIdentity.Groups?.Select(g => g.Translate(typeof(NTAccount)))
+        public string[] Groups => _windowsIdentity.Groups?.Select(g => TryTranslate(g, typeof(NTAccount)))
             .Where(sid => sid != null).Select(sid => sid.Value).ToArray();
+
+        private static IdentityReference TryTranslate(IdentityReference reference, Type targetType)
+        {
+            try
+            {
+                return reference.Translate(targetType);
+            }
+            catch (IdentityNotMappedException)
+            {
+                return null;
+            }
+        }
 
         public T Execute<T>(Func<T> func)
         {
@@ -93,8 +105,9 @@ namespace Ralrelia.Guest.LayeringService.Services
         public IWindowsIdentity GetCurrentId(bool ifImpersonating)
         {
             // With ifImpersonating set to true, GetCurrent returns null when the thread is not
-            // impersonating. The WindowsId then holds null and fails on its first member access.
-            return new WindowsId(WindowsIdentity.GetCurrent(ifImpersonating));
+            // impersonating. In that case this method returns null.
+            var identity = WindowsIdentity.GetCurrent(ifImpersonating);
+            return identity == null ? null : new WindowsId(identity);
         }
 
         public string GetMachineName()
