@@ -23,7 +23,7 @@ namespace Ralrelia.Guest.LayeringInfo.Framework.Converters
             // Value and parameter must be convertible to double. For example, 10 with parameter
             // "1.5" gives 15, then converts to targetType.
             var number = System.Convert.ToDouble(value);
-            var scale = System.Convert.ToDouble(parameter);
+            var scale = System.Convert.ToDouble(parameter, System.Globalization.CultureInfo.InvariantCulture);
 
             return System.Convert.ChangeType(number * scale, targetType);
         }
@@ -41,7 +41,7 @@ namespace Ralrelia.Guest.LayeringInfo.Framework.Converters
             }
 
             var number = System.Convert.ToDouble(value);
-            var scale = System.Convert.ToDouble(parameter);
+            var scale = System.Convert.ToDouble(parameter, System.Globalization.CultureInfo.InvariantCulture);
 
             // Inverse of Convert: 15 with "1.5" gives 10. A zero scale yields infinity or NaN,
             // which ChangeType rejects for integral targets.
