@@ -148,10 +148,10 @@ namespace LayerInfo.Tests
         }
 
         [Fact]
-        public void DeliverWithShellRestartNeededRefreshesAndRunsTheCommandWhenRebootIsNeeded()
+        public void DeliverWithShellRestartNeededRefreshesAndRunsTheCommandWhenNoRebootIsNeeded()
         {
             var done = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            _remote.Disposition = CompositeLayerDisposition.Composited | CompositeLayerDisposition.ShellRestartNeeded | CompositeLayerDisposition.RebootNeeded;
+            _remote.Disposition = CompositeLayerDisposition.Composited | CompositeLayerDisposition.ShellRestartNeeded;
 
             Run("deliver", "-id=42", "-rev=3", "-cmd=/bin/sh", $"-args=-c \"echo delivered > {done}\"");
 

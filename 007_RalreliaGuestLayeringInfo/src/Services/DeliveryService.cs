@@ -44,9 +44,9 @@ namespace Ralrelia.Guest.LayeringInfo.Services
         _refreshShellService.RefreshEnvironment();
       }
 
-      // The command runs only when one is given and the disposition has RebootNeeded set;
+      // The command runs only when one is given and the disposition does not have RebootNeeded set;
       // otherwise it is skipped without a log entry.
-      if (!string.IsNullOrEmpty(cmd) && disposition.HasFlag(CompositeLayerDisposition.RebootNeeded))
+      if (!string.IsNullOrEmpty(cmd) && !disposition.HasFlag(CompositeLayerDisposition.RebootNeeded))
       {
         _runService.Run(null, cmd, cmdArgs, null, true, false, false, false);
       }
