@@ -419,8 +419,8 @@ namespace Obrotro.Utils.Kernel32
                     Error err = Error.Last;
                     // IO_PENDING is the normal reply to an overlapped connect, and PIPE_LISTENING
                     // comes from a pipe in nonblocking mode. In both cases the code waits for the
-                    // event.
-                    if (err.Code == ERROR_CODE.IO_PENDING || err.Code == ERROR_CODE.PIPE_LISTENING)
+                    // event when the handle was opened for overlapped I/O.
+                    if ((err.Code == ERROR_CODE.IO_PENDING || err.Code == ERROR_CODE.PIPE_LISTENING) && Overlapped != null)
                     {
                         err.Reset(0);
                         SafeOverlapped.WaitResult res = Overlapped.Wait(timeout, cancelEvent);
