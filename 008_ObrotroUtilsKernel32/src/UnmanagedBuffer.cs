@@ -153,7 +153,7 @@ namespace Obrotro.Utils.Kernel32
             uint msgSize = (uint)Marshal.SizeOf<T>(msg);
             // Bounds are checked against Length, not Size, so data must be marked as filled (by
             // ToPtr, AllocCopy or Length) before it can be read.
-            uint sizeIndexRemaining = this._length - index;
+            uint sizeIndexRemaining = index > this._length ? 0 : this._length - index;
             if (msgSize > sizeIndexRemaining)
             {
                 trace.Log(FunctionTraceLevel.ERROR, "Error, Allocate buffer too small - size={0}, space={1}, source={2}", msgSize, sizeIndexRemaining, _source);
@@ -182,7 +182,7 @@ namespace Obrotro.Utils.Kernel32
             // Writes are bounded by Size. Length becomes the end of this write, so writing at a
             // lower index after a higher one shortens it. Example: a 4-byte struct at index 8 sets
             // Length to 12.
-            uint sizeIndexRemaining = this._size - index;
+            uint sizeIndexRemaining = index > this._size ? 0 : this._size - index;
             if (msgSize > sizeIndexRemaining)
             {
                 trace.Log("Error Buffer too small - size={0}, space={1}, source={2}", msgSize, sizeIndexRemaining, _source);

@@ -41,8 +41,10 @@ namespace Obrotro.Utils.Kernel32.Tests
                 Assert.True(buffer.ToPtr(new Info { Id = 9 }, 8));
                 Assert.Equal(16u, buffer.Length);
                 Assert.False(buffer.ToPtr(new Info(), 9));
+                Assert.False(buffer.ToPtr(new Info(), 17));
                 Assert.True(buffer.ToStructure(8, ref read));
                 Assert.Equal(9, read.Id);
+                Assert.False(buffer.ToStructure(17, ref read));
 
                 buffer.Length = 100;
                 Assert.Equal(16u, buffer.Length);
