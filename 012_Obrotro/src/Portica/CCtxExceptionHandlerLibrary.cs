@@ -144,9 +144,9 @@ namespace Obrotro.Portica
                         FileInfo info = new FileInfo(strPath);
                         if (info.Exists)
                         {
-                            // The DLL is picked by operating-system bitness, not by the bitness of
-                            // this process.
-                            fileInfoExceptionHandler = new FileInfo(Path.Combine(info.Directory.FullName, Environment.Is64BitOperatingSystem ? "CCtxExceptionHandler64.dll" : "CCtxExceptionHandler.dll"));
+                            // The DLL is picked by the bitness of this process, not by the
+                            // bitness of the operating system.
+                            fileInfoExceptionHandler = new FileInfo(Path.Combine(info.Directory.FullName, Environment.Is64BitProcess ? "CCtxExceptionHandler64.dll" : "CCtxExceptionHandler.dll"));
                             if (fileInfoExceptionHandler.Exists)
                             {
                                 return fileInfoExceptionHandler;
