@@ -171,7 +171,7 @@ namespace Obrotro.Portica.ComServer
             // Maps the executable name, under APPID, back to the AppID GUID.
             using (RegistryKey appKey = Registry.ClassesRoot.CreateSubKey(_appIdRegistryPath + filename))
             {
-                appKey?.SetValue("", serviceName);
+                if (serviceName != null) appKey?.SetValue("", serviceName);
                 appKey?.SetValue("AppID", GuidToRegistryString(appGuid));
             }
 
