@@ -28,6 +28,19 @@ namespace PicaSvc2.Tests
             }
         }
 
+        [Fact]
+        public void AnEarlierPipeOfTheSessionUnregisteringLeavesTheNewerOneRegistered()
+        {
+            var facade = new CommunicationChannelsFacade();
+            SSOnCpServerConn earlier = new SSOnCpServerConn(facade), newer = new SSOnCpServerConn(facade);
+            PipeRead.Deliver(earlier, new MsgClientIdentity(6, "helper"));
+            PipeRead.Deliver(newer, new MsgClientIdentity(6, "helper"));
+
+            facade.AuthenticatorUnregister(earlier);
+
+            Assert.True(facade.AuthenticatorIsRegistered(6));
+        }
+
         class WinlogonHookPipe : WinlogonHookServerConn
         {
             public Message Written;

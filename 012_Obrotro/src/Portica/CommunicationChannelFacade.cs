@@ -163,8 +163,8 @@ namespace Obrotro.Portica
                 lock (_sessionId2ConnectionsLock)
                 {
                     // A second identity for the same session replaces the earlier connection. The
-                    // earlier connection keeps its SessionId, so when it later unregisters it
-                    // removes the newer entry and flips the events for the session.
+                    // earlier connection keeps its SessionId, but when it later unregisters it
+                    // leaves the newer entry and the events for the session untouched.
                     if (_sessionId2Connections.ContainsKey(sessionId))
                     {
                         ftrace.Log(FunctionTraceLevel.Info, "Found duplicate connection sessionId: {0} => remove prior connection", sessionId);
@@ -251,14 +251,16 @@ namespace Obrotro.Portica
                 _connections.Remove(connection);
                 ftrace.Log("Number of registered connections (after removing): {0}", _connections.Count);
             }
+            bool isCurrent = false;
             lock (_sessionId2ConnectionsLock)
             {
                 var sessionId = connection.SessionId;
                 if (sessionId != Constants.InvalidSessionId)
                 {
-                    if (_sessionId2Connections.ContainsKey(sessionId))
+                    if (_sessionId2Connections.TryGetValue(sessionId, out var current) && ReferenceEquals(current, connection))
                     {
                         _sessionId2Connections.Remove(sessionId);
+                        isCurrent = true;
                     }
                     else
                     {                        
@@ -275,7 +277,7 @@ namespace Obrotro.Portica
                 var sessionId = connection.SessionId;
                 if (sessionId != Constants.InvalidSessionId)
                 {
-                    if (_sessionId2RegisteredEvents.ContainsKey(sessionId))
+                    if (isCurrent && _sessionId2RegisteredEvents.ContainsKey(sessionId))
                     {
                         // Reset, not removed: handles already returned to waiters stay valid and
                         // block again until the next identity arrives.
@@ -296,7 +298,7 @@ namespace Obrotro.Portica
                 var sessionId = connection.SessionId;
                 if (sessionId != Constants.InvalidSessionId)
                 {
-                    if (_sessionId2UnregisteredEvents.ContainsKey(sessionId))
+                    if (isCurrent && _sessionId2UnregisteredEvents.ContainsKey(sessionId))
                     {
                         // If no unregistered event exists yet, nothing is created here; a later
                         // GetUnregisteredWaitHandle creates one signalled, since the session is no
