@@ -91,7 +91,7 @@ namespace Obrotro.Portica.Configuration
         public static extern int RegDeleteKey(RegistryHandle hkey, string subKey);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern int RegQueryInfoKey(RegistryHandle hkey, out StringBuilder lpClass,
+        public static extern int RegQueryInfoKey(RegistryHandle hkey, StringBuilder lpClass,
             ref uint lpcbClass, IntPtr reserved, out uint lpcSubKeys, out uint lpcbMaxSubKeyLen,
             out uint lpcbMaxClassLen,
             out uint lpcValues, out uint lpcbMaxValueNameLen, out uint lpcbMaxValueLen,
@@ -185,7 +185,7 @@ namespace Obrotro.Portica.Configuration
                 var lpClass = new StringBuilder();
                 uint size = 0;
 
-                result = RegQueryInfoKey(regiHandle, out lpClass, ref size, IntPtr.Zero, out var numSubKeys,
+                result = RegQueryInfoKey(regiHandle, lpClass, ref size, IntPtr.Zero, out var numSubKeys,
                     out var maxSubKeyNameSize, out var maxClassLength, out var numValues, out var maxValueNameSize,
                     out var valuesMaxSize,
                     out var securityDescSize, IntPtr.Zero);
