@@ -188,7 +188,7 @@ namespace Obrotro.Portica
             uncInfo.Size = (uint)Marshal.SizeOf(uncInfo);
                         
             // The prefix from the provider replaces "Client" only when the call returns 0.
-            if( GetUncInfo(ref uncInfo) == 0)
+            if( GetUncInfo(ref uncInfo) == 0 && uncInfo.Prefix != null)
             {
                 cfg.UncPrefix = uncInfo.Prefix;
             }
