@@ -112,6 +112,7 @@ namespace Obrotro.Portica
             new Guid("3dd6bec0-8193-4ffe-ae25-e08e39ea4063"), // Built-in Local User Interface Credential
             new Guid("5B340FA8-5C3F-45de-87C8-487ABE91013E"), // Remote Desktop Services Credential Provider
             new Guid("600e7adb-da3e-41a4-9225-3c0399e88c0c"), // Microsoft username and password credential Provider
+            new Guid("6f45dc1e-5384-457a-bc13-2cd81b0d28ed"), // ICA Authentication Provider
             new Guid("60b78e88-ead8-445c-9cfd-0b87f74ea6cd"), // PIN Logon Credential Provider
             new Guid("6D050C58-74E0-40f0-87F6-FDD115B589F8"), // Local Fast User Switching Credential Provider
             new Guid("E9D39484-2C27-48C2-AC74-3744075A8E43"), // Microsoft Account Credential Provider (API)
