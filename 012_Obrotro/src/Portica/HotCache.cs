@@ -392,7 +392,7 @@ namespace Obrotro.Portica
             _SessionId = 0xBADF00D;
             _icaSessionId = 0xBADBEEF;
             _ResultantSdkState = IcaStackStateEnum.Offline;
-            _SessionLoggedOn = false;
+            _SessionLoggedOn = true;
 
             // With the cached flag preset to true, this call takes the "stopped running" branch.
             // That branch raises the disconnect events and writes the preset ICA id as
@@ -406,9 +406,9 @@ namespace Obrotro.Portica
             IsIcaSessionDisconnecting = false;
             SessionId = 0;
             ResultantSdkState = IcaStackStateEnum.Available;
-            // SessionLoggedOn is preset to false, so setting it to true here takes the logged-on
-            // path and also records a logon time.
-            SessionLoggedOn = true;
+            // SessionLoggedOn is preset to true, so setting it to false here writes the default
+            // without recording a logon time.
+            SessionLoggedOn = false;
         }
 
         /// <summary>
