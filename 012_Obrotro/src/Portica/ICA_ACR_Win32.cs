@@ -205,7 +205,7 @@ namespace Obrotro.Portica
 		{
 			bool cookiesMatch = false;
 			FunctionTrace t = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
-			if (_acrCookie.Equals(cookie))
+			if (!_acrCookie.Equals(new ACRCOOKIE()) && _acrCookie.Equals(cookie))
 			{
 				t.Log("Cookies are equal!");
 				cookiesMatch = true;
