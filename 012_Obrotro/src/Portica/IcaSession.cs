@@ -1057,6 +1057,10 @@ namespace Obrotro.Portica
                         _sessionTimer.Start();
                     }
                 }
+                else if (_sessionTimerActive)
+                {
+                    _sessionTimer.Start();
+                }
             }
         }
 
@@ -1576,7 +1580,7 @@ namespace Obrotro.Portica
                     {
                         _credentials = tempCred;
                         outcome = true;
-                        if (_credentials != null)
+                        if (_credentials != null && _credentials.Ticket != null)
                         {
                             Singleton<CtxNsapProv>.Instance.NsapSetStringValue("Base Channel", _SessionID, "logonTicket", _credentials.Ticket.ToString(), null);
                         }
@@ -1674,7 +1678,7 @@ namespace Obrotro.Portica
                     int offset = initialProgram.IndexOf(CTX_APP_DELIMITER_LFN, 2);
                     if (offset > 2)
                     {
-                        shortname = initialProgram.Substring(2, offset - 1);
+                        shortname = initialProgram.Substring(2, offset - 2);
                     }
                     else
                     {
