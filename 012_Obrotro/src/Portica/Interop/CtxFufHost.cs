@@ -173,7 +173,8 @@ namespace Obrotro.Portica.Interop
             {
                 // Declared outside the loop so the exit log after the loop can check which wait
                 // finished.
-                Task CtxFufMonitorThreadStopTask;
+                // Created once so that a single waiter observes the stop event across restarts.
+                Task CtxFufMonitorThreadStopTask = System.Threading.Tasks.Task.Run(() => StopMonitorThread.WaitOne());
 
                 //
                 // The CtxFuf.exe process is to be started and monitor
@@ -214,10 +215,7 @@ namespace Obrotro.Portica.Interop
                     // Wait for the process to exit OR the event to stop monitoring. 
                     //
                     Task processExitTask = Task.Run(() => _ctxFufProcess.WaitForExit());
-                    // Waits on the field rather than the parameter, so it observes whichever event
-                    // the most recent Start created. The worker stays blocked until the event is
-                    // set, and one is added on every restart.
-                    CtxFufMonitorThreadStopTask = System.Threading.Tasks.Task.Run(() => _ctxFufMonitorThreadStopEvent.WaitOne());
+                    // The stop wait created before the loop is reused on every restart.
 
                     await Task.WhenAny(processExitTask, CtxFufMonitorThreadStopTask);
 
