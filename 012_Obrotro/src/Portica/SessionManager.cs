@@ -783,7 +783,7 @@ namespace Obrotro.Portica
             var wtsConsoleSessionId = Wtsapi32.WTSGetActiveConsoleSessionId();
 
             // quickly detect and postpone processing of console connection until winfsm and wtsapi have consistent console session ids
-            if ((_operatingSystemMajorVersion >= 6) && (_operatingSystemMinorVersion > 2)) // >= Windows 8.1 
+            if ((_operatingSystemMajorVersion > 6) || ((_operatingSystemMajorVersion == 6) && (_operatingSystemMinorVersion > 2))) // >= Windows 8.1 
             {
                 var count = 1;
                 trace.Log(FunctionTraceLevel.FunctionTraceAlert, "Win8.1: checking for correct console session");
