@@ -4488,6 +4488,13 @@ namespace Obrotro.Portica
                 ushort min = 55000;
                 ushort max = 55250;
                 _owner.GetHdxDirectPortRange(ref min, ref max);
+                lock (_owner._lock)
+                {
+                    if (_owner._icaListeners == null)
+                    {
+                        _owner._icaListeners = new List<IcaListener>();
+                    }
+                }
                 ushort hdxDirectListenerPort = _owner.GetHdxDirectListenerPort(min, max);
                 functionTrace.Log(FunctionTraceLevel.Info,
                         "HDX Direct Listener Port: {0}", hdxDirectListenerPort);
