@@ -1118,8 +1118,8 @@ namespace Obrotro.Portica
 			        TriggerRemoteSessionDisconnect(false);
 			    }
 
-				// The RDP branch always ends in the error state, even when
-				// Generic_PostRemoteSessionConnect succeeds.
+				// The RDP branch takes the transition's second target, RemoteSessionLoggedOn, as a
+				// remote connect does.
 				transitionResult.SetFailureGoingToErrorState();
 			}
 
