@@ -625,9 +625,9 @@ namespace Obrotro.Portica
             FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
             IntPtr userToken = IntPtr.Zero;
 
-            // This dereferences _clientCredentials before any null check. With no credentials
-            // owned, it throws outside the try.
-            if (_clientCredentials.IsDefaultCredentialsType)
+            // This logs the user and domain only when credentials are owned and of the default
+            // type.
+            if (_clientCredentials != null && _clientCredentials.IsDefaultCredentialsType)
             {
                 ft.Log(FunctionTraceLevel.Diagnostic, "_clientCredentials.UserName {0}, _clientCredentials.DomainName {1}", 
                     _clientCredentials.UserName, _clientCredentials.DomainName);
