@@ -1,3 +1,4 @@
+using System;
 using Obrotro.Portica;
 using Obrotro.Portica.Base;
 using Obrotro.Portica.Interop;
@@ -38,6 +39,18 @@ namespace PicaSvc2.Tests
         public void ExistingSessionStartsInTheStateItsStationAndStateGive(string winStationName, int state, string expected)
         {
             Assert.Equal(expected, Existing(5, winStationName, (WTS_CONNECTSTATE_CLASS)state).CurrentStateName);
+        }
+
+        class DirectAccessCheck : Win7MainFsm
+        {
+            public DirectAccessCheck() : base(6, false) { }
+            public bool IsDirectAccessUser(IntPtr token) => IsUserPartOfDirectAccessUsersGroup(token);
+        }
+
+        [Fact]
+        public void NoUserIsADirectAccessUserWhileNoGroupIsConfigured()
+        {
+            Assert.False(new DirectAccessCheck().IsDirectAccessUser(new IntPtr(1)));
         }
     }
 }

@@ -24,7 +24,7 @@ namespace Obrotro.Portica
             {
                 throw new System.ArgumentException("userTokenHandle == IntPtr.Zero");
             }
-            bool result = true;
+            bool result = false;
             try
             {
                 string daGroupSidString = string.Empty;
@@ -338,20 +338,20 @@ namespace Obrotro.Portica
                 uint nCountVc = MaxCount;
                 if( IntPtr.Size == 8 )
                 {
-                    if( iRc == CtxSmcOpenSessionHandle64( (uint)SessionId, out SmcHandle ) )
+                    if( 0 == (iRc = CtxSmcOpenSessionHandle64( (uint)SessionId, out SmcHandle )) )
                     {
                         ft.Log(FunctionTraceLevel.Verbose, "Open Smc handle.");
-                        CtxSmcGetSessionDataV2_64(  SmcHandle, CtxSmcSessionDataV2.SizeOf * 4, vcSessionBuffer,
+                        iRc = CtxSmcGetSessionDataV2_64(  SmcHandle, CtxSmcSessionDataV2.SizeOf * 4, vcSessionBuffer,
                             CtxSmcSessionVcDataV2.SizeOf*MaxCount, vcDataBuffer, ref nCountVc );
                         CtxSmcCloseSessionHandle64( SmcHandle );
                     }
                 }
                 else
                 {
-                    if( iRc == CtxSmcOpenSessionHandle32( (uint)SessionId , out SmcHandle) )
+                    if( 0 == (iRc = CtxSmcOpenSessionHandle32( (uint)SessionId , out SmcHandle)) )
                     {
                         ft.Log(FunctionTraceLevel.Verbose, "Open Smc handle.");
-                        CtxSmcGetSessionDataV2_32(  SmcHandle, CtxSmcSessionDataV2.SizeOf*4, vcSessionBuffer,
+                        iRc = CtxSmcGetSessionDataV2_32(  SmcHandle, CtxSmcSessionDataV2.SizeOf*4, vcSessionBuffer,
                             CtxSmcSessionVcDataV2.SizeOf*MaxCount, vcDataBuffer, ref nCountVc );
                         CtxSmcCloseSessionHandle32( SmcHandle );
                     }
@@ -359,6 +359,7 @@ namespace Obrotro.Portica
                 if( iRc == 0 )
                 {
                     ft.Log(FunctionTraceLevel.Verbose, "Ceip list.");
+                    sessDataObj = (CtxSmcSessionDataV2)Marshal.PtrToStructure(vcSessionBuffer, typeof(CtxSmcSessionDataV2));
                     Singleton<CtxCeipProv>.Instance.CeipSetNumericValue("HDXHC_WS", SessionKey.ToString(), "Average Latency", sessDataObj.AverageClientLatency , CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE , ClientProductId);
                     Singleton<CtxCeipProv>.Instance.CeipSetNumericValue("HDXHC_WS", SessionKey.ToString(), "Bandwidth (Rx)", sessDataObj.BandwidthReceivedBitsPerSecond , CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE , ClientProductId);
                     Singleton<CtxCeipProv>.Instance.CeipSetNumericValue("HDXHC_WS", SessionKey.ToString(), "Bandwidth (Tx)", sessDataObj.BandwidthSentBitsPerSecond , CEIP_GROUPING.CEIP_GROUP_BY_CLIENT_TYPE , ClientProductId);
