@@ -389,8 +389,8 @@ namespace Obrotro.Portica
                     throw new ArgumentNullException("clearTextPassword == null");
                 }
 
-                // The caller's buffer must hold at least 528 bytes, because decryption below
-                // always works on 528 bytes.
+                // The caller's buffer must hold at least 528 bytes, the password buffer size, and
+                // no less than the stored size.
                 if (clearTextPassword.Size < 528)
                 {
                     throw new ArgumentException("clearTextPassword.Size < ICA.ICA_CONST.PASSWORD_ENCRYPTED_SIZE");
@@ -399,6 +399,11 @@ namespace Obrotro.Portica
                 if (!IsPassValid())
                 {
                     throw new InvalidOperationException("!IsPassValid()");
+                }
+
+                if (clearTextPassword.Size < _passSize)
+                {
+                    throw new ArgumentException("clearTextPassword.Size < PassSize");
                 }
 
                 // Asks the caller's buffer to zero itself when released, because it is about to
@@ -411,8 +416,8 @@ namespace Obrotro.Portica
                 // buffer. The stored copy stays encrypted.
                 Memory.CopyMemory(clearTextPassword.Address, _passData, _passSize);
 
-                // Decrypts a fixed 528 bytes, the password buffer size, whatever _passSize is.
-                status = Advapi32.DecryptMemory(clearTextPassword.Address, 528, 1);
+                // Decrypts exactly the stored size, _passSize bytes.
+                status = Advapi32.DecryptMemory(clearTextPassword.Address, _passSize, 1);
 
                 if (0 != status)
                 {
