@@ -68,7 +68,7 @@ namespace Obrotro.Portica
 
             // The connection object passed here is a template. The NPServer calls Clone on it to
             // make one connection per pipe instance.
-            _npServer = new NPServer(iocp, new AppProtectionSvcServerConn(Base.Singleton<CommunicationChannelsFacade>.Instance), "CtxAppProtectionSvc ", ckSDDL);
+            _npServer = new NPServer(iocp, new AppProtectionSvcServerConn(Base.Singleton<CommunicationChannelsFacade>.Instance), "CtxAppProtectionSvc", ckSDDL);
 
             ft.Exit();
         }
