@@ -51,8 +51,8 @@ namespace Ralrelia.Guest.Core.BlockDevices
                 .CanceledBy(ct)
                 .Execute();
 
-            // The unlock runs synchronously on disposal, using the token given to Lock.
-            return ScopedAction.Create(ct, c => Unlock(c).GetAwaiter().GetResult());
+            // The unlock runs synchronously on disposal, and is not cancelable so the dismount always runs.
+            return ScopedAction.Create(ct, c => Unlock(default).GetAwaiter().GetResult());
         }
 
         public Task<uint> Write(IntPtr buffer, long offset, uint size, CancellationToken ct)
