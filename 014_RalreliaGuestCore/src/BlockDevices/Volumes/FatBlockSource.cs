@@ -90,9 +90,9 @@ namespace Ralrelia.Guest.Core.BlockDevices.Volumes
                 if (sectorsPerTable == 0)
                     sectorsPerTable = data.ReadUnsignedInt(Offsets.SectorsPerTableEx);
 
-                // Each root directory entry is 32 bytes. Integer division drops any partial last
+                // Each root directory entry is 32 bytes. A partial last sector counts as a whole
                 // sector.
-                return reservedSectorCount + tableCount*sectorsPerTable + (32*rootDirEntryCount)/bytesPerSector;
+                return reservedSectorCount + tableCount*sectorsPerTable + (32*rootDirEntryCount + bytesPerSector - 1)/bytesPerSector;
             }
         }
 
