@@ -78,15 +78,28 @@ namespace Ralrelia.Guest.Core.Components
         public int SynchronousIoctl(uint code, IntPtr inBuffer, uint inBufferSize, IntPtr outBuffer,
             uint outBufferSize, out uint bytesReturned)
         {
-            return _nativeMethods.DeviceIoControl(
-                _handle,
-                code,
+            var task = StartOverlapped(
+                (SafeHandle ptr, IntPtr buffer, uint bytes, out uint actualBytes, IntPtr o) =>
+                    _nativeMethods.DeviceIoControl(ptr, code, buffer, bytes, outBuffer, outBufferSize, out actualBytes, o),
                 inBuffer,
                 inBufferSize,
-                outBuffer,
-                outBufferSize,
-                out bytesReturned,
-                IntPtr.Zero);
+                new Overlapped(),
+                CancellationToken.None);
+            try
+            {
+                bytesReturned = task.GetAwaiter().GetResult();
+                return 0;
+            }
+            catch (Win32Exception ex)
+            {
+                bytesReturned = 0;
+                return ex.NativeErrorCode;
+            }
+            catch (OperationCanceledException)
+            {
+                bytesReturned = 0;
+                return 995 /* UnsafeNativeMethods.ERROR_OPERATION_ABORTED */;
+            }
         }
 
         private Task<uint> StartOverlapped(
@@ -123,6 +136,11 @@ namespace Ralrelia.Guest.Core.Components
             // The registration exists only after Pack, so the callback captures the variable, not
             // a default copy.
             cancelRegistration = cancellationToken.Register(() => { _nativeMethods.CancelIoEx(_handle, new IntPtr(native)); });
+            if (cancellationToken.IsCancellationRequested)
+            {
+                CompleteOverlapped(tcs, cancelRegistration, 995 /* UnsafeNativeMethods.ERROR_OPERATION_ABORTED */, 0, native);
+                return tcs.Task;
+            }
 
             var result = operation(_handle, buffer, numBytes, out var actualBytes, new IntPtr(native));
             switch (result)
@@ -134,6 +152,10 @@ namespace Ralrelia.Guest.Core.Components
                     break;
                 case 997 /* UnsafeNativeMethods.ERROR_IO_PENDING */:
                     // Operation is proceeding asynchronously
+                    break;
+                case Win32ErrorCodes.ErrorMoreData:
+                    // A warning such as more data still queues a completion, which carries the
+                    // error code to the callback.
                     break;
                 default:
                     // Any other result means no completion will be queued, so the task is finished
