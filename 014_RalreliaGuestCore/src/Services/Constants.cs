@@ -130,7 +130,7 @@ namespace Ralrelia.Guest.Core.Services
 
     /// <summary>
     /// Version selects which union member the native call fills. With GetVirtualDiskInfoSize the
-    /// four UInt64 fields receive the virtual, physical, block and sector sizes in that order.
+    /// four size fields receive the virtual, physical, block and sector sizes in that order.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct GetVirtualDiskInfo  
@@ -138,8 +138,8 @@ namespace Ralrelia.Guest.Core.Services
        public GetVirtualDiskInfoVersion Version;   
        public UInt64 VirtualSize;   
        public UInt64 PhysicalSize;   
-       public UInt64 BlockSize;   
-       public UInt64 SectorSize; 
+       public UInt32 BlockSize;   
+       public UInt32 SectorSize; 
    }
 
     /// <summary>
