@@ -14,6 +14,6 @@ namespace Ralrelia.Guest.Core.Services.Nt.Internal
         /// <summary>
         /// Type information.
         /// </summary>
-        Type = 1
+        Type = 2
     }
 }
