@@ -330,24 +330,45 @@ namespace Ralrelia.Guest.Core.Services.Vds
       var props2 = volume.GetProperties2();
       var volumeName = props2.Name;
       var savedPaths = new Stack<string>();
-      foreach (var path in volume.EnumerateAccessPaths())
+      try
       {
-        Log.InfoFormat("Deleting access path '{0}' for volume '{1}'", path, volumeName);
-        volume.DeleteAccessPath(path, true);
-        // Paths are pushed as they are removed so that restoring pops them in reverse order.
-        savedPaths.Push(path);
-      }
+        foreach (var path in volume.EnumerateAccessPaths())
+        {
+          Log.InfoFormat("Deleting access path '{0}' for volume '{1}'", path, volumeName);
+          volume.DeleteAccessPath(path, true);
+          // Paths are pushed as they are removed so that restoring pops them in reverse order.
+          savedPaths.Push(path);
+        }
 
-      if (!props2.Flags.HasFlag(VolumeFlags.PermanentlyDismounted))
-      {
-        Log.InfoFormat("Dismounting volume '{0}'", volumeName);
-        volume.Dismount(true, true);
-      }
+        if (!props2.Flags.HasFlag(VolumeFlags.PermanentlyDismounted))
+        {
+          Log.InfoFormat("Dismounting volume '{0}'", volumeName);
+          volume.Dismount(true, true);
+        }
 
-      if (props2.Status != VolumeStatus.Offline)
+        if (props2.Status != VolumeStatus.Offline)
+        {
+          Log.InfoFormat("Offlining volume '{0}'", volumeName);
+          volume.OfflineVolume();
+        }
+      }
+      catch
       {
-        Log.InfoFormat("Offlining volume '{0}'", volumeName);
-        volume.OfflineVolume();
+        // Access paths already removed are put back before the failure propagates.
+        while (savedPaths.Count > 0)
+        {
+          var path = savedPaths.Pop();
+          try
+          {
+            volume.AddAccessPath(path);
+          }
+          catch (Exception ex)
+          {
+            Log.WarnFormat("Failed to restore access path '{0}' for volume '{1}': {2}", path, volumeName, ex);
+          }
+        }
+
+        throw;
       }
 
       return savedPaths;
