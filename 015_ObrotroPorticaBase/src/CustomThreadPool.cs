@@ -443,6 +443,13 @@ namespace Obrotro.Portica.Base
                 {
                     item = _backlog.Dequeue();
                 }
+                else
+                {
+                    // The idle state and the busy count change together here, mirroring the two
+                    // increments in DispatchWorkitem.
+                    Interlocked.Exchange(ref threadInfo.ThreadState, (int)ThreadState.Idle);
+                    Interlocked.Decrement(ref _busyThreadCount);
+                }
             }
 
             // A backlog item runs on the same thread, which stays Busy and keeps its share of the
@@ -456,11 +463,6 @@ namespace Obrotro.Portica.Base
             else
             {
                 trace.Log("Backlog not found => thread pool thread now idle");
-
-                // The idle state and the busy count change together here, mirroring the two
-                // increments in DispatchWorkitem.
-                Interlocked.Exchange(ref threadInfo.ThreadState, (int)ThreadState.Idle);
-                Interlocked.Decrement(ref _busyThreadCount);
             }
 
             trace.Exit();
@@ -719,11 +721,30 @@ namespace Obrotro.Portica.Base
                 // max threads reached.   put this item into the backlog.
                 trace.Log("No idle thread and max thread reached => queue work item to backlogs");
 
-                lock (_backlog)
+                lock (_threads)
                 {
-                    // Backlog items are only taken when a worker finishes a work item
-                    // (WorkItemComplete); nothing else starts them.
-                    _backlog.Enqueue(item);
+                    lock (_backlog)
+                    {
+                        foreach (ThreadPoolThread threadInfo in _threads)
+                        {
+                            if (threadInfo.ThreadState == (int)ThreadState.Idle)
+                            {
+                                Interlocked.Exchange(ref threadInfo.ThreadState, (int)ThreadState.Busy);
+                                threadInfo.WorkerThread.ExecuteWorkItem(item.ExecuteMethod, item.Parameter);
+                                _previousMovingAverage = Math.Max(Interlocked.Increment(ref _busyThreadCount), _previousMovingAverage);
+
+                                itemQueued = true;
+                                break;
+                            }
+                        }
+
+                        if (!itemQueued)
+                        {
+                            // Backlog items are only taken when a worker finishes a work item
+                            // (WorkItemComplete); nothing else starts them.
+                            _backlog.Enqueue(item);
+                        }
+                    }
                 }
             }
 
