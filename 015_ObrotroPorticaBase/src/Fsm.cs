@@ -319,9 +319,8 @@ namespace Obrotro.Portica.Base
 				// to set result to fail and the Fsm wiill go to the error state.
 				try
 				{
-					// An unknown current index throws here, and the catch below then calls
-					// state.ToString() on a null state, raising NullReferenceException instead of
-					// the original error.
+					// An unknown current index throws here, and the catch below logs the index in
+					// place of the missing state and rethrows the original error.
 					state = _states[_currentStateEnumIndex];
 					nextState = state.ProcessEvent(evt, transitionResult);
 				}
@@ -329,7 +328,8 @@ namespace Obrotro.Portica.Base
 				{
 					// We want to protect ourselves from a problem with a state transition function.
 					// Log an error message, and then rethrow the exception.
-					ft.Log(FormatTransition(state.ToString(), state.ToString(), "ProcessEvent raised exception."));
+					string stateText = (state != null) ? state.ToString() : _currentStateEnumIndex.ToString();
+					ft.Log(FormatTransition(stateText, stateText, "ProcessEvent raised exception."));
 					ft.Log(e.ToString());
 
 					// if the event needs to be signaled notify the waiting thread of this problem
