@@ -324,9 +324,9 @@ namespace Obrotro.Portica.Base
             lock (_eventsQueueLock)
             {
                 // 7.) Remove all events from the queue
-                while (_eventsQueue.Count > 0)
+                while (_eventsQueue.Count > 0 && _eventsSemaphore.WaitOne(0))
                 {
-                    FsmWaitableEvent evt = GetQueuedEvent() as FsmWaitableEvent;
+                    FsmWaitableEvent evt = _eventsQueue.Dequeue() as FsmWaitableEvent;
 
                     // 8.) Notify the waiting party
                     if (evt != null)
