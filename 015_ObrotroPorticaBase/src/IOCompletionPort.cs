@@ -67,8 +67,8 @@ namespace Obrotro.Portica.Base
         }
 
         /// <summary>
-        /// Each call adds a new set of workers to _workerThreads without clearing it, while Stop
-        /// only posts and waits for _numberOfWorkerThreads entries.
+        /// Each call adds a new set of workers to _workerThreads; Stop posts for and waits on every
+        /// entry, then clears the list once they have all stopped.
         /// </summary>
         public void Start()
         {
@@ -117,23 +117,27 @@ namespace Obrotro.Portica.Base
             // also posted per worker below.
             _stopRequested = true;
 
-            var events = new WaitHandle[_numberOfWorkerThreads];
-            for ( var i = 0; i < _numberOfWorkerThreads; ++i )
+            var events = new WaitHandle[_workerThreads.Count];
+            for ( var i = 0; i < _workerThreads.Count; ++i )
             {
                 // Each stop context is taken by exactly one worker, which breaks out of its loop;
                 // N contexts end N workers however they share the queue.
                 var ioContext = new IOContext( IOType.IOStop, CompletionKeyStopRequested );
                 PostQueuedCompletionStatus( ioContext, CompletionKeyStopRequested );
-                // Indexes the first N entries of _workerThreads, so Start must have run once
-                // before, or this throws.
+                // Covers every entry of _workerThreads, including workers from earlier Start calls.
                 events[i] = _workerThreads[i].StoppedEvent;
             }
 
             // Ensure all worker threads have stopped
-            var status = WaitHandle.WaitAll( events, 30000 );
+            var status = WaitForAllEvents( events, 30000 );
             if ( !status )
             {
                 functionTrace.Log( FunctionTraceLevel.Warn, "Failed to wait for all worker threads to be signaled" );
+            }
+            else
+            {
+                _workerThreads.Clear();
+                RemoveLeftoverStopContexts();
             }
 
             functionTrace.Exit();
@@ -264,6 +268,45 @@ namespace Obrotro.Portica.Base
         #endregion
 
         #region Private Methods
+        private static bool WaitForAllEvents( WaitHandle[] events, int millisecondsTimeout )
+        {
+            var deadline = unchecked( Environment.TickCount + millisecondsTimeout );
+            foreach ( var waitHandle in events )
+            {
+                var remaining = Math.Max( 0, unchecked( deadline - Environment.TickCount ) );
+                if ( !waitHandle.WaitOne( remaining ) )
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        private void RemoveLeftoverStopContexts()
+        {
+            lock ( _ioContextsQueueLock )
+            {
+                var remainingContexts = new Queue<IOContext>();
+                var removed = 0;
+                foreach ( var queued in _ioContextsQueue )
+                {
+                    if ( queued.CompletionKey == CompletionKeyStopRequested )
+                    {
+                        ++removed;
+                    }
+                    else
+                    {
+                        remainingContexts.Enqueue( queued );
+                    }
+                }
+                _ioContextsQueue = remainingContexts;
+                for ( var i = 0; i < removed; ++i )
+                {
+                    _ioContextsSemaphore.WaitOne();
+                }
+            }
+        }
+
         /// <summary>
         /// Takes keys in rising order from the shared counter and skips any still in the in-use
         /// set. A long value never wraps in practice, so the loop always ends.

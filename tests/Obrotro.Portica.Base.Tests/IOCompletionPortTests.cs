@@ -37,5 +37,14 @@ namespace Obrotro.Portica.Base.Tests
             port.Stop();
             Assert.True(port.IsStopRequested);
         }
+
+        [Fact]
+        public void StopEndsMoreWorkersThanOneWaitCanHold()
+        {
+            var port = new IOCompletionPort(65);
+            port.Start();
+            port.Stop();
+            Assert.True(port.IsStopRequested);
+        }
     }
 }
