@@ -313,10 +313,10 @@ namespace Obrotro.Portica.Base
                 int maxBufferSize = TransportConfig.Instance.GrowLimitIODataBufferSize;
                 // Capped at the configured limit. Example: 1000 bytes times 4 is 4000; with a
                 // limit of 3000 the buffer becomes 3000 plus the header. A buffer already above
-                // the limit shrinks to it.
+                // the limit keeps its current size.
                 if ( newBufferSize >= maxBufferSize )
                 {
-                    newBufferSize = maxBufferSize;
+                    newBufferSize = Math.Max( maxBufferSize, currentBufferSize );
                 }
                 Array.Resize( ref _array, newBufferSize + _headerSize );
             }
@@ -392,10 +392,9 @@ namespace Obrotro.Portica.Base
             {
                 ptr = Marshal.AllocHGlobal( sizeOfType );
 
-                // With fDeleteOld set to true this frees old contents at ptr, but freshly
-                // allocated memory holds none. For blittable types that is harmless; types with
-                // reference fields need care.
-                Marshal.StructureToPtr( value, ptr, true );
+                // fDeleteOld is false because freshly allocated memory holds no old contents to
+                // free; types with reference fields need care.
+                Marshal.StructureToPtr( value, ptr, false );
                 Marshal.Copy( ptr, data, 0, sizeOfType );
             }
             finally
