@@ -29,15 +29,18 @@ namespace Obrotro.Portica.Base
 
         public LockedItem<T> GetLockedItem()
         {
-            // Checked without the lock, so a concurrent SetItem(null) may still let a LockedItem
-            // carry the old reference.
-            if ( _item == null )
+            // Checked under the lock, so a concurrent SetItem cannot change the item before the
+            // LockedItem takes it.
+            lock ( _lock )
             {
-                return null;
+                if ( _item == null )
+                {
+                    return null;
+                }
+                // The caller must dispose the result, from the same thread, to release the lock;
+                // SetItem blocks until then.
+                return new LockedItem<T>( _item, _lock );
             }
-            // The caller must dispose the result, from the same thread, to release the lock;
-            // SetItem blocks until then.
-            return new LockedItem<T>( _item, _lock );
         }
 
         public bool IsEmpty()
@@ -79,10 +82,12 @@ namespace Obrotro.Portica.Base
         {
             if ( !_alreadyDisposed )
             {
-                // Also runs from the finalizer, on the finalizer thread, where Monitor.Exit throws
-                // because that thread never took the lock; only explicit disposal releases it
-                // correctly.
-                Monitor.Exit( _lockObject );
+                // Also runs from the finalizer, on the finalizer thread, which never took the lock
+                // and cannot release it; only explicit disposal releases it correctly.
+                if ( disposing )
+                {
+                    Monitor.Exit( _lockObject );
+                }
                 _alreadyDisposed = true;
             }
         }
