@@ -274,6 +274,14 @@ namespace Obrotro.Portica.Base
 					IOContext ioContext = new IOContext(IOType.IORead, this.CompletionKey);
 					ioContext.IOData = new IOData();
 					this.AsyncReadIODataRaw(ioContext);
+
+                    // The state turns disconnected before the stream is closed, so the failed read
+                    // completion does not post a disconnect of its own; it is posted here once.
+                    if(State == StateConnected)
+                    {
+						this.SetState(StateDisconnected);
+						_iocp.PostDisconnectIO(new IOContext(IOType.IODisconnect, this.CompletionKey, ioContext), this.CompletionKey);
+                    }
                 }
 
                 // If not yet disposed close NamedPipeClientStream
@@ -283,8 +291,7 @@ namespace Obrotro.Portica.Base
 					_npClientStream.Close();
                 }
 
-				// The disconnected event is set here under the connection lock, after the stream
-				// is closed.
+				// The disconnected event is set here under the connection lock.
 				this.SetState(StateDisconnected);
 			}
 
@@ -1183,21 +1190,19 @@ namespace Obrotro.Portica.Base
             // Recheck if further ReadIODataRaw calls are to be performed
             lock(AsyncReadIOQueueLock)
             {
-				int recheckedAsyncReadIOQueueCount = AsyncReadIOQueue.Count;
-
                 // Rearm ReadIODataRaw operation if there was at least one queued ReadIODataRaw call
 
                 if(AsyncReadIOQueue.Count > 0)
                 {
-                    // If the queue was empty after the removal and now holds exactly one entry,
-                    // AsyncReadIOData saw an empty queue and already started that read itself.
-                    // Starting it again would issue the same read twice.
-                    if(!(recheckedAsyncReadIOQueueCount == 1 && asyncReadIOQueueCount == 0))
+                    // If the queue was empty after the removal, AsyncReadIOData saw an empty queue
+                    // and already started the new head itself. Starting it again would issue the
+                    // same read twice.
+                    if(asyncReadIOQueueCount > 0)
                     {
 						trace.Log(FunctionTraceLevel.Debug, "Found queued ReadIO (queue size: {0}) => executing ReadIO", AsyncReadIOQueue.Count);
 
-                        // Immediately dequeue next ReadIO
-						deQueued_IOContext = AsyncReadIOQueue.Dequeue();
+                        // The next ReadIO stays at the head of the queue while it is in progress
+						deQueued_IOContext = AsyncReadIOQueue.Peek();
                     }
                 }
             }
