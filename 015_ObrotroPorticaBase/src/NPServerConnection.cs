@@ -1095,21 +1095,17 @@ namespace Obrotro.Portica.Base
                 // other completion queue, which will jack count =1 but the first queue didn't
                 // read from the same bytes/socket again.
                 // ------------------------------------------------------------------------
-                int count_new = AsyncReadIOQueue.Count;
                 if (AsyncReadIOQueue.Count > 0)
                 {
-                    // Skip the dequeue when the queue was empty after the first dequeue and now
-                    // holds exactly one entry. That entry was added by ReadIOData() during
-                    // OnReadMessage(). ReadIOData() found the queue empty, so it already called
-                    // ReadIODataRaw() for it. Dequeuing and starting it here too would issue a
-                    // second BeginRead for the same context. For example, count 0 and count_new 1
-                    // means no dequeue; count 1 and count_new 1 means the entry at the head is
-                    // dequeued and started.
-                    if ((count_new != 1) || (count != 0))
+                    // If the queue was empty after the removal, ReadIOData() saw an empty queue
+                    // during OnReadMessage() and already started the new head itself; starting it
+                    // here too would issue a second BeginRead. The head stays queued until its
+                    // completion removes it.
+                    if (count != 0)
                     {
                         functionTrace.Log(FunctionTraceLevel.Debug, "Found queued ReadIO (queue size: {0}) => executing ReadIO", AsyncReadIOQueue.Count);
 
-                        nextIOContext = AsyncReadIOQueue.Dequeue();
+                        nextIOContext = AsyncReadIOQueue.Peek();
                     }
                 }
             }
