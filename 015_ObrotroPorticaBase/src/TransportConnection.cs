@@ -57,9 +57,9 @@ namespace Obrotro.Portica.Base
         {
             get
             {
-                // Exchanging the field with itself is an interlocked read that returns its current
+                // A compare-exchange of zero with zero is an interlocked read that returns its current
                 // value.
-                return System.Threading.Interlocked.Exchange(ref _state, _state);
+                return System.Threading.Interlocked.CompareExchange(ref _state, 0, 0);
             }
         }
 
