@@ -32,9 +32,9 @@ namespace Obrotro.Portica.Base
             }
 
             trace.Exit(@"Result: {0}", elapsedTime);
-            // One millisecond is 10000 ticks of 100 ns; the uint product is widened to long, so it
-            // does not overflow.
-            return new TimeSpan(elapsedTime * 10000);
+            // One millisecond is 10000 ticks of 100 ns; the value is widened to long before multiplying,
+            // so it does not overflow.
+            return new TimeSpan((long)elapsedTime * 10000);
         }
     }
 }
