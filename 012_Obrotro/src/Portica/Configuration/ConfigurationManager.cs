@@ -1367,7 +1367,7 @@ namespace Obrotro.Portica.Configuration
             _rwLock.AcquireWriterLock(LockTimeouts.Write);
 
             // if you were not the first update, return. The first update has already happened. Do not override
-            if (sequence != Interlocked.Exchange(ref _sequence, _sequence))
+            if (sequence != Interlocked.CompareExchange(ref _sequence, 0, 0))
             {
                throw new ConfigurationException(ConfigurationException.ReasonEnum.OutOfSequenceUpdateRejected);
             }
