@@ -138,7 +138,7 @@ namespace Obrotro.Portica
 
             
 
-            if (HdxDirectTriggered)
+            if (HdxDirectTriggered && _icaListeners != null)
             {
                 lock (_lock)
                 {
