@@ -103,9 +103,9 @@ namespace Obrotro.Portica
 		{
 			FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
 		    bool isRcgSSOn = false;
-		    bool useSmartCard = false;
-		    bool isAcceptTransferAtReconnect = false;
-		    bool isAlwaysGetCredentialsEnabled = false;
+		    bool bAcrConnection = false;
+		    bool bAcrEnabled = false;
+		    bool bAcrRequiresReauthentication = false;
 
             // Not enough to check UserInfo. User may have just hit cancel
             using (LockedItem<IcaSession> icaSession = Singleton<LockedContainer<IcaSession>>.Instance.GetLockedItem())
@@ -114,7 +114,7 @@ namespace Obrotro.Portica
                 // used after the lock is released.
                 isRcgSSOn = icaSession.Item.ClientConfig.IsRcgSSOn;
             }
-            RetrieveAcrDecisionBooleans(out isAcceptTransferAtReconnect, out useSmartCard, out isAlwaysGetCredentialsEnabled);
+            RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
             // First check if we have the Windows Credentials 
             if ((ValidDefaultCredentials || ValidOtherCredentials))
@@ -124,9 +124,9 @@ namespace Obrotro.Portica
                 // IsSmartCard to be true.
                 if (!Singleton<HotCache>.Instance.IsSmartCard)
                 {
-                    // This is the same as !(useSmartCard && isAlwaysGetCredentialsEnabled).
+                    // This is the same as !(bAcrConnection && bAcrRequiresReauthentication).
                     // Credentials are withheld only when both are set.
-                    if (((!useSmartCard) || (useSmartCard && !isAlwaysGetCredentialsEnabled)))
+                    if (((!bAcrConnection) || (bAcrConnection && !bAcrRequiresReauthentication)))
                     {
                         if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                         {
@@ -136,7 +136,7 @@ namespace Obrotro.Portica
                     }
 
                     // Determine if we need to keep the credentials or not
-                    if (!isAcceptTransferAtReconnect)
+                    if (!bAcrEnabled)
                     {
                         // Windows credentials are kept only when transfer at reconnect is
                         // accepted, whether or not they were sent. This applies only on the non
@@ -150,7 +150,7 @@ namespace Obrotro.Portica
 		    // kinds can be sent for one registration.
 		    if (isRcgSSOn && ValidRcgCredentials)
             {
-                if (((!useSmartCard) || (useSmartCard && !isAlwaysGetCredentialsEnabled)))
+                if (((!bAcrConnection) || (bAcrConnection && !bAcrRequiresReauthentication)))
                 {
                     if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                     {
@@ -173,13 +173,13 @@ namespace Obrotro.Portica
 
             if (ValidDefaultCredentials && Singleton<HotCache>.Instance.IsSmartCard)
             {
-                bool isAcceptTransferAtReconnect = false;
-                bool useSmartCard = false;
-                bool isAlwaysGetCredentialsEnabled = false;
+                bool bAcrEnabled = false;
+                bool bAcrConnection = false;
+                bool bAcrRequiresReauthentication = false;
 
-                RetrieveAcrDecisionBooleans(out isAcceptTransferAtReconnect, out useSmartCard, out isAlwaysGetCredentialsEnabled);
+                RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
-                if ((!useSmartCard) || (useSmartCard && !isAlwaysGetCredentialsEnabled))
+                if ((!bAcrConnection) || (bAcrConnection && !bAcrRequiresReauthentication))
                 {
                     if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                     {
@@ -188,7 +188,7 @@ namespace Obrotro.Portica
                 }
 
                 // Determine if we need to keep the credentials or not
-                if (!isAcceptTransferAtReconnect)
+                if (!bAcrEnabled)
                 {
                     ClearCredentials();
                 }
@@ -204,20 +204,20 @@ namespace Obrotro.Portica
 
             if (ValidAADCredentials)
             {
-                bool isAcceptTransferAtReconnect = false;
-                bool useSmartCard = false;
-                bool isAlwaysGetCredentialsEnabled = false;
+                bool bAcrEnabled = false;
+                bool bAcrConnection = false;
+                bool bAcrRequiresReauthentication = false;
 
-                RetrieveAcrDecisionBooleans(out isAcceptTransferAtReconnect, out useSmartCard, out isAlwaysGetCredentialsEnabled);
+                RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
                 // Regardless of the user actual answer, we send back the ssonflag in case the client requires it
-                if (!useSmartCard && !AlwaysPromptForCredentials() && !KeepLockOnReconnect())
+                if (!bAcrConnection && !AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                 {
                     SendSSOnAADCredentials();
                 }
 
                 // Determine if we need to keep the credentials or not
-                if (!isAcceptTransferAtReconnect)
+                if (!bAcrEnabled)
                 {
                     ClearCredentials();
                 }
@@ -481,13 +481,13 @@ namespace Obrotro.Portica
                 if (ValidRcgCredentials)
                 {
                     
-                    bool isAcceptTransferAtReconnect = false;
-                    bool useSmartCard = false;
-                    bool isAlwaysGetCredentialsEnabled = false;
+                    bool bAcrEnabled = false;
+                    bool bAcrConnection = false;
+                    bool bAcrRequiresReauthentication = false;
 
-                    RetrieveAcrDecisionBooleans(out isAcceptTransferAtReconnect, out useSmartCard, out isAlwaysGetCredentialsEnabled);
+                    RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
-                    if ((!useSmartCard) || (useSmartCard && !isAlwaysGetCredentialsEnabled))
+                    if ((!bAcrConnection) || (bAcrConnection && !bAcrRequiresReauthentication))
                     {   
                         if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                         {

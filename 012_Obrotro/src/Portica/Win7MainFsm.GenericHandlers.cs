@@ -266,16 +266,16 @@ namespace Obrotro.Portica
                 // Retrieve and consume related AcrDecisions
                 InitializeAcrDecisionBooleans();
 
-                bool sharedConnection;
-                bool reconnectCondition;
-                bool doNotInterfereWithSessionLock;
-                RetrieveAcrDecisionBooleans(out sharedConnection, out reconnectCondition, out doNotInterfereWithSessionLock);
+                bool bAcrEnabled;
+                bool bAcrConnection;
+                bool bAcrRequiresReauthentication;
+                RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
                 StackControlCallback.ValidationResult4 result = new StackControlCallback.ValidationResult4();
 
                 // On a reconnect the broker is not asked to validate, and no credentials are
                 // taken, so credentialsTaken stays false for the cleanup path.
-                if (!reconnectCondition)
+                if (!bAcrConnection)
                 {
                     TakeOwnershipOfCredentials();
                     credentialsTaken = true;
@@ -383,7 +383,7 @@ namespace Obrotro.Portica
                 bool validCreds = Credentials.IsPasswordCredentialType();
                 // Client credentials are checked only for a fresh, non-smartcard connection that
                 // carries password credentials.
-                if ((!reconnectCondition && !isSmartcard) && validCreds && ValidDefaultCredentials)
+                if ((!bAcrConnection && !isSmartcard) && validCreds && ValidDefaultCredentials)
                 {
                     VerifyClientCredentials();
 
@@ -409,7 +409,7 @@ namespace Obrotro.Portica
                         {
                             // Credentials are sent on a new connection, or on a reconnect unless
                             // the ACR decision says to leave the session lock alone.
-                            if (!reconnectCondition || (reconnectCondition && !doNotInterfereWithSessionLock))
+                            if (!bAcrConnection || (bAcrConnection && !bAcrRequiresReauthentication))
                             {
                                 if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                                 {
@@ -418,7 +418,7 @@ namespace Obrotro.Portica
                             }
                             // On a shared connection the credentials are kept for the other
                             // participant; otherwise they are cleared once used.
-                            if (!sharedConnection)
+                            if (!bAcrEnabled)
                             {
                                 ClearCredentials();
                             }
@@ -432,14 +432,14 @@ namespace Obrotro.Portica
                     {
                         if (ValidDefaultCredentials) // sessionKey end up not in the session keys generated, to be checked
                         {
-                            if (!reconnectCondition || (reconnectCondition && !doNotInterfereWithSessionLock))
+                            if (!bAcrConnection || (bAcrConnection && !bAcrRequiresReauthentication))
                             {
                                 if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                                 {
                                     SendSSOnSCardCredentials();
                                 }
                             }
-                            if (!sharedConnection)
+                            if (!bAcrEnabled)
                             {
                                 ClearCredentials();
                             }
@@ -449,7 +449,7 @@ namespace Obrotro.Portica
 
                 if (AADAuthenticatorIsRegistered && ValidAADCredentials)
                 {
-                    if (!reconnectCondition && !AlwaysPromptForCredentials() && !KeepLockOnReconnect())
+                    if (!bAcrConnection && !AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                     {
                         SendSSOnAADCredentials();
                     }
@@ -462,7 +462,7 @@ namespace Obrotro.Portica
 
                 // result stays default-constructed on a reconnect, so AppProtection data is only
                 // handled when the broker actually validated this connection.
-                if (!reconnectCondition && !String.IsNullOrEmpty(result.AppProtectionData))
+                if (!bAcrConnection && !String.IsNullOrEmpty(result.AppProtectionData))
                 {
                     _appProtectionData = result.AppProtectionData;
                     // Braces are swapped for brackets before logging, presumably so the trace
@@ -490,16 +490,16 @@ namespace Obrotro.Portica
 
                 if (LogonUIKbLayoutIsRegistered)
                 {
-                    if (!reconnectCondition || (reconnectCondition && !doNotInterfereWithSessionLock))
+                    if (!bAcrConnection || (bAcrConnection && !bAcrRequiresReauthentication))
                     {
                         SendLogonKeyboardLayout();
                     }
                 }
 
-                CeipLogConnectEvent(reconnectCondition);
+                CeipLogConnectEvent(bAcrConnection);
                 CeipLogConnectionState();
-                CeipLogSessionStartEvent(reconnectCondition);
-                CeipLogReceiverVersion(reconnectCondition);
+                CeipLogSessionStartEvent(bAcrConnection);
+                CeipLogReceiverVersion(bAcrConnection);
 
                 transitionResult.SetSuccess();
             }
@@ -574,13 +574,13 @@ namespace Obrotro.Portica
                 // Retrieve and consume related AcrDecisions
                 InitializeAcrDecisionBooleans();
 
-                bool sharedConnection;
-                bool reconnectCondition;
-                bool doNotInterfereWithSessionLock;
-                RetrieveAcrDecisionBooleans(out sharedConnection, out reconnectCondition, out doNotInterfereWithSessionLock);
+                bool bAcrEnabled;
+                bool bAcrConnection;
+                bool bAcrRequiresReauthentication;
+                RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
                 // Get any credentials which may already be owned and set in KVM
-                if (sharedConnection && !reconnectCondition)
+                if (bAcrEnabled && !bAcrConnection)
                 {
                     TakeOwnershipOfCredentials();
                 }

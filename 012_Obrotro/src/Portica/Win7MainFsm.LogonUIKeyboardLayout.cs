@@ -22,14 +22,15 @@ namespace Obrotro.Portica
         private void Generic_OnLogonUIKbLayoutRegistered(FsmEvent evt, FsmTransitionResult transitionResult)
         {
             FunctionTrace LOGFUNC = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
-            bool wfNote = false;
-            bool euroSignEnabled = false;
-            bool euroSignOrConvOverride = false;
+            bool bAcrEnabled = false;
+            bool bAcrConnection = false;
+            bool bAcrRequiresReauthentication = false;
             // The out parameters overwrite these initial false values.
-            RetrieveAcrDecisionBooleans(out wfNote, out euroSignEnabled, out euroSignOrConvOverride);
-            // Equivalent to !(euroSignEnabled && euroSignOrConvOverride), so the layout is skipped
-            // only when both flags are true; euroSignOrConvOverride alone never suppresses it.
-            if ((!euroSignEnabled) || (euroSignEnabled && !euroSignOrConvOverride))
+            RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
+            // Equivalent to !(bAcrConnection && bAcrRequiresReauthentication), so the layout is
+            // skipped only when both flags are true; bAcrRequiresReauthentication alone never
+            // suppresses it.
+            if ((!bAcrConnection) || (bAcrConnection && !bAcrRequiresReauthentication))
             {
                 SendLogonKeyboardLayout();
             }

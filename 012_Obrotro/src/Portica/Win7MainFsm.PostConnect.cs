@@ -54,9 +54,9 @@ namespace Obrotro.Portica
             FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
 
             // ACR-related declarations.
-            bool bAcrInSessionHidEnabled = false;
-            bool bBlockNtlmChallenges = false;
-            bool bSetSetupForUser = false;
+            bool bAcrEnabled = false;
+            bool bAcrConnection = false;
+            bool bAcrRequiresReauthentication = false;
 
             string brokerTransacionId = string.Empty;
             try
@@ -71,10 +71,10 @@ namespace Obrotro.Portica
 
 
                 // Apply ACR policy and in-session-HID parameters.
-                RetrieveAcrDecisionBooleans(out bAcrInSessionHidEnabled, out bBlockNtlmChallenges, out bSetSetupForUser);
+                RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
                 // Stack Manager Signal Client Connection.
-                if (bAcrInSessionHidEnabled)
+                if (bAcrEnabled)
                 {
                     StackManager.Instance.SignalConnectedWithAcrEnabled(true);
                 }
@@ -172,7 +172,7 @@ namespace Obrotro.Portica
                 }
 
                 // Evaluate the resultant set of policy for this user.
-                if (!bBlockNtlmChallenges)
+                if (!bAcrConnection)
                 {
                     EvaluateResultantSetOfPolicyForUser(UserTokenHandle, brokerTransacionId);
                 }
@@ -210,7 +210,7 @@ namespace Obrotro.Portica
                 trace.Log(FunctionTraceLevel.INFO, "HDX Enlightened Data Transport over UDP = {0}", hdxAdaptiveTransport);
 
                 //If the policy "Allow real-time transport over UDP" is disabled, stop listener.
-                if ( false == bIsCgpUsed && false == bAcrInSessionHidEnabled && hdxAdaptiveTransport == HdxDataTransportEnum.TCP_ONLY)
+                if ( false == bIsCgpUsed && false == bAcrEnabled && hdxAdaptiveTransport == HdxDataTransportEnum.TCP_ONLY)
                 {
                     trace.Log(FunctionTraceLevel.INFO, "Non-CGP/Non-SR connection, ACR is not enabled, and HDX Enlightened Data Transport over UDP is not enabled => stop listener(s) MsiEnabled: {0} Timeout: {1}", MsInfo.Enabled, (MsInfo.Timeout != 0) ? MsInfo.Timeout : 7u);
 
@@ -290,7 +290,7 @@ namespace Obrotro.Portica
                 }
                 PicaSessionParametersAccessors picaSessionSettings = new PicaSessionParametersAccessors();
                 trace.Log(FunctionTraceLevel.INFO, "picaSessionSettings.IsPublishedApp: {0}", picaSessionSettings.IsPublishedApp);
-                if (bAcrInSessionHidEnabled)
+                if (bAcrEnabled)
                 {
                     StackManager.Instance.Acr.SetupForUser(Domain, Username);
                 }
@@ -361,7 +361,7 @@ namespace Obrotro.Portica
                 this.StartConnectionAndIdleTimers();
 
                 // Report network type data
-                if (!bBlockNtlmChallenges)
+                if (!bAcrConnection)
                 {
                     this.ReportCtxFufData(this.SessionId);
                 }

@@ -600,16 +600,16 @@ namespace Obrotro.Portica
 
             if (isRcgEnabled && ValidRcgCredentials)
             {
-                bool usedWindowsCredentials = false;
-                bool sessionRoamed = false;
-                bool sessionTranferred = false;
+                bool bAcrEnabled = false;
+                bool bAcrConnection = false;
+                bool bAcrRequiresReauthentication = false;
 
-                RetrieveAcrDecisionBooleans(out usedWindowsCredentials, out sessionRoamed, out sessionTranferred);
+                RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
                     // SSO credentials are sent when the session did not roam, or roamed without
                     // being transferred. A transferred session gets SSO later in the
                     // RemoteSessionConnect handling, so sending here too would log on twice.
-                    if (!sessionRoamed || (sessionRoamed && !sessionTranferred))
+                    if (!bAcrConnection || (bAcrConnection && !bAcrRequiresReauthentication))
                     {
                         // Session not roamed (same user/same device) or, session roamed but device not roamed,
                         // hence sending the credentials for SSO. If session gets transferred, SSO would happen
@@ -642,13 +642,13 @@ namespace Obrotro.Portica
 
             if (isRcgEnabled && ValidRcgCredentials)
             {
-                bool usedWindowsCredentials = false;
-                bool sessionRoamed = false;
-                bool sessionTranferred = false;
+                bool bAcrEnabled = false;
+                bool bAcrConnection = false;
+                bool bAcrRequiresReauthentication = false;
 
-                RetrieveAcrDecisionBooleans(out usedWindowsCredentials, out sessionRoamed, out sessionTranferred);
+                RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
-                    if (!sessionRoamed || (sessionRoamed && !sessionTranferred))
+                    if (!bAcrConnection || (bAcrConnection && !bAcrRequiresReauthentication))
                     {
                         // Session not roamed (same user/same device) or, session roamed but device not roamed,
                         // hence sending the credentials for SSO. If session gets transferred, SSO would happen

@@ -378,11 +378,11 @@ namespace Obrotro.Portica
                 rcgIsOn = lockedItem.Item.ClientConfig.IsRcgSSOn;
 
             //By default do not keep credentials
-            bool keepCredentials = false;
+            bool bAcrEnabled = false;
             //By default ask for credentials
-            bool alwaysPromptForCredentials = true;
-            bool alwaysPromptForCredentialsForFirstLogon = true;
-            RetrieveAcrDecisionBooleans(out keepCredentials, out alwaysPromptForCredentials, out alwaysPromptForCredentialsForFirstLogon);
+            bool bAcrConnection = true;
+            bool bAcrRequiresReauthentication = true;
+            RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
             // Non-smart-card credentials are handled here; smart-card credentials are handled in
             // RemoteConsoleLoggedOut_OnSCardAuthenticatorRegistered.
@@ -394,7 +394,7 @@ namespace Obrotro.Portica
                     //If AlwaysPrompt is set for First SignOn (but not for subsequents) and a previous LOGON has already occurred, we need to clear the caps, otherwise we send it
                     //If AlwaysPrompt is set (but not for subsequents) and a previous LOGON has already occurred, we need to clear the caps, otherwise we send it
                     //If AlwaysPrompt is not even set and KeepLockReconnect is OFF, we need to send SSON
-                    if (!alwaysPromptForCredentials || (alwaysPromptForCredentials && !alwaysPromptForCredentialsForFirstLogon))
+                    if (!bAcrConnection || (bAcrConnection && !bAcrRequiresReauthentication))
                     {
                         if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                         {
@@ -403,7 +403,7 @@ namespace Obrotro.Portica
                     }
                     // Credentials are kept only when the ACR decision asks for it; otherwise they
                     // are cleared whether or not they were sent.
-                    if (!keepCredentials)
+                    if (!bAcrEnabled)
                     {
                         ClearCredentials();
                     }
@@ -415,7 +415,7 @@ namespace Obrotro.Portica
                 //If AlwaysPrompt is set for First SignOn (but not for subsequents) and a previous LOGON has already occurred, we need to clear the caps, otherwise we send it
                 //If AlwaysPrompt is set (but not for subsequents) and a previous LOGON has already occurred, we need to clear the caps, otherwise we send it
                 //If AlwaysPrompt is not even set and KeepLockReconnect is OFF, we need to send SSON
-                if (!alwaysPromptForCredentials || (alwaysPromptForCredentials && !alwaysPromptForCredentialsForFirstLogon))
+                if (!bAcrConnection || (bAcrConnection && !bAcrRequiresReauthentication))
                 {
                     if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                     {
@@ -440,24 +440,24 @@ namespace Obrotro.Portica
             if (ValidDefaultCredentials && Singleton<HotCache>.Instance.IsSmartCard)
             {
                 //By default do not keep credentials
-                bool keepCredentials = false;
+                bool bAcrEnabled = false;
                 //By default ask for credentials
-                bool alwaysPromptForCredentials = true;
-                bool alwaysPromptForCredentialsFirstLogon = true;
-                RetrieveAcrDecisionBooleans(out keepCredentials, out alwaysPromptForCredentials, out alwaysPromptForCredentialsFirstLogon);
+                bool bAcrConnection = true;
+                bool bAcrRequiresReauthentication = true;
+                RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
                 //There is no case where we will not send SSOn credentials
                 //If AlwaysPrompt is set for First SignOn (but not for subsequents) and a previous LOGON has already occurred, we need to clear the caps, otherwise we send it
                 //If AlwaysPrompt is set (but not for subsequents) and a previous LOGON has already occurred, we need to clear the caps, otherwise we send it
                 //If AlwaysPrompt is not even set and KeepLockReconnect is OFF, we need to send SSON
-                if (!alwaysPromptForCredentials || (alwaysPromptForCredentials && !alwaysPromptForCredentialsFirstLogon))
+                if (!bAcrConnection || (bAcrConnection && !bAcrRequiresReauthentication))
                 {
                     if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                     {
                         SendSSOnSCardCredentials();
                     }
                 }
-                if (!keepCredentials)
+                if (!bAcrEnabled)
                 {
                     ClearCredentials();
                 }
@@ -475,14 +475,14 @@ namespace Obrotro.Portica
             if (ValidAADCredentials)
             {
                 //By default do not keep credentials
-                bool keepCredentials = false;
+                bool bAcrEnabled = false;
                 //By default ask for credentials
-                bool alwaysPromptForCredentials = true;
-                bool alwaysPromptForCredentialsForFirstLogon = true;
-                RetrieveAcrDecisionBooleans(out keepCredentials, out alwaysPromptForCredentials, out alwaysPromptForCredentialsForFirstLogon);
+                bool bAcrConnection = true;
+                bool bAcrRequiresReauthentication = true;
+                RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
                 //If AlwaysPrompt is not set and KeepLockReconnect is OFF, we need to send SSON
-                if (!alwaysPromptForCredentials)
+                if (!bAcrConnection)
                 {
                     if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                     {
@@ -490,7 +490,7 @@ namespace Obrotro.Portica
                     }
                 }
 
-                if (!keepCredentials)
+                if (!bAcrEnabled)
                 {
                     ClearCredentials();
                 }
@@ -649,17 +649,17 @@ namespace Obrotro.Portica
             if (rcgIsOn && ValidRcgCredentials)
             {
                 //By default do not keep credentials
-                bool keepCredentials = false;
+                bool bAcrEnabled = false;
                 //By default ask for credentials
-                bool alwaysPromptForCredentials = true;
-                bool alwaysPromptForCredentialsFirstLogon = true;
-                RetrieveAcrDecisionBooleans(out keepCredentials, out alwaysPromptForCredentials, out alwaysPromptForCredentialsFirstLogon);
+                bool bAcrConnection = true;
+                bool bAcrRequiresReauthentication = true;
+                RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
 
                 //There is no case where we will not send SSOn Rcg credentials
                 //If AlwaysPrompt is set for First SignOn (but not for subsequents) and a previous LOGON has already occurred, we need to clear the caps, otherwise we send it
                 //If AlwaysPrompt is set (but not for subsequents) and a previous LOGON has already occurred, we need to clear the caps, otherwise we send it
                 //If AlwaysPrompt is not even set and KeepLockReconnect is OFF, we need to send SSON
-                if (!alwaysPromptForCredentials || (alwaysPromptForCredentials && !alwaysPromptForCredentialsFirstLogon))
+                if (!bAcrConnection || (bAcrConnection && !bAcrRequiresReauthentication))
                 {
                     if (!AlwaysPromptForCredentials() && !KeepLockOnReconnect())
                     {

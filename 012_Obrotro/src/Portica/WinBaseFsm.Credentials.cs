@@ -586,12 +586,12 @@ namespace Obrotro.Portica
 
                 if (bIsRcgSSOn)
                 {
-                    bool bIsAcrStoreEnabled = false;
-                    bool bIsAcrUpdateOngoing = false;
-                    bool bIsAcrUpdateSuccessful = false;
-                    RetrieveAcrDecisionBooleans(out bIsAcrStoreEnabled, out bIsAcrUpdateOngoing, out bIsAcrUpdateSuccessful);
-                    if ((!bIsAcrUpdateOngoing) ||
-                       (bIsAcrUpdateOngoing && (!bIsAcrUpdateSuccessful)))
+                    bool bAcrEnabled = false;
+                    bool bAcrConnection = false;
+                    bool bAcrRequiresReauthentication = false;
+                    RetrieveAcrDecisionBooleans(out bAcrEnabled, out bAcrConnection, out bAcrRequiresReauthentication);
+                    if ((!bAcrConnection) ||
+                       (bAcrConnection && (!bAcrRequiresReauthentication)))
                     {
                         if ((AlwaysPromptForCredentials() == false) &&
                            (KeepLockOnReconnect() == false))
