@@ -88,7 +88,7 @@ namespace Ralrelia.Guest.Core.Components
             try
             {
                 bytesReturned = task.GetAwaiter().GetResult();
-                return 0;
+                return Win32ErrorCodes.ErrorSuccess;
             }
             catch (Win32Exception ex)
             {
@@ -147,7 +147,7 @@ namespace Ralrelia.Guest.Core.Components
             {
                 // On success the I/O completion port still posts a completion, so completing here
                 // would free the overlapped twice.
-                case 0 /* UnsafeNativeMethods.ERROR_SUCCESS */:
+                case Win32ErrorCodes.ErrorSuccess:
                     // Notification will come through the callback
                     break;
                 case 997 /* UnsafeNativeMethods.ERROR_IO_PENDING */:
@@ -174,7 +174,7 @@ namespace Ralrelia.Guest.Core.Components
             uint numBytes,
             NativeOverlapped* overlapped)
         {
-            if (result == 0 /* UnsafeNativeMethods.ERROR_SUCCESS */)
+            if (result == Win32ErrorCodes.ErrorSuccess)
             {
                 tcs.SetResult(numBytes);
             }
