@@ -67,8 +67,8 @@ namespace Ralrelia.Guest.LayeringService.Installers
                 new OemDriverServiceInstaller());
 
             // Where a service is registered first with AsStub and then with real implementations,
-            // the stub is registered first and so is what a single dependency receives. The
-            // implementations that follow are reached only through collection resolution.
+            // MachineIdentitySelector gives a single dependency the first implementation whose
+            // machine identity attributes accept this machine, and the stub where none does.
             container.Register(
                 Component.For<IUserRestrictionService>().AsStub<IUserRestrictionService>(),
                 Component.For<IUserRestrictionService>().ImplementedBy<SessionUserRestrictionService>(),
