@@ -171,9 +171,8 @@ namespace Obrotro.Portica.Interop
 
             try
             {
-                // Declared outside the loop so the exit log after the loop can check which wait
-                // finished.
-                // Created once so that a single waiter observes the stop event across restarts.
+                // Created once, outside the loop, so that a single waiter observes the stop event
+                // across restarts and the exit log after the loop can check which wait finished.
                 Task CtxFufMonitorThreadStopTask = System.Threading.Tasks.Task.Run(() => StopMonitorThread.WaitOne());
 
                 //
@@ -215,7 +214,6 @@ namespace Obrotro.Portica.Interop
                     // Wait for the process to exit OR the event to stop monitoring. 
                     //
                     Task processExitTask = Task.Run(() => _ctxFufProcess.WaitForExit());
-                    // The stop wait created before the loop is reused on every restart.
 
                     await Task.WhenAny(processExitTask, CtxFufMonitorThreadStopTask);
 
