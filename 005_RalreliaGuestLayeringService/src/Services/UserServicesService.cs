@@ -113,10 +113,12 @@ namespace Ralrelia.Guest.LayeringService.Services
             {
                 Log.Error($"Caught exception: '{ex}' trying to process user layer services.");
             }
-
-            _hiveConnector.UnloadHive(TempUepMountPoint, RegistryHive.LocalMachine);
-            DismountDisk(mountPoint);
-            CleanUpMountPoint();
+            finally
+            {
+                _hiveConnector.UnloadHive(TempUepMountPoint, RegistryHive.LocalMachine);
+                DismountDisk(mountPoint);
+                CleanUpMountPoint();
+            }
         }
 
         private void DismountDisk(string mountPoint)
