@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Castle.DynamicProxy;
+using Ralrelia.Guest.Core.Installers;
 using Ralrelia.Guest.Core.Services;
 using Ralrelia.Guest.Core.Services.Interfaces;
 using Ralrelia.Guest.LayeringService.Interfaces;
@@ -19,7 +20,7 @@ namespace ULayer.Tests
         private readonly List<string> _calls = new List<string>();
 
         private T Recorded<T>() where T : class =>
-            new ProxyGenerator().CreateInterfaceProxyWithoutTarget<T>(new Recorder(_calls));
+            new ProxyGenerator().CreateInterfaceProxyWithoutTarget<T>(new Recorder(_calls), new StubInterceptor());
 
         [Fact]
         public void AVolumeWithoutTheTemplateHiveIsDismountedAgain()
@@ -44,8 +45,8 @@ namespace ULayer.Tests
             public void Intercept(IInvocation invocation)
             {
                 _calls.Add(invocation.Method.Name);
-                var type = invocation.Method.ReturnType;
-                invocation.ReturnValue = type == typeof(string) ? @"M:\" : type.IsValueType && type != typeof(void) ? System.Activator.CreateInstance(type) : null;
+                invocation.Proceed();
+                if (invocation.Method.ReturnType == typeof(string)) invocation.ReturnValue = @"M:\";
             }
         }
     }
